@@ -1,0 +1,17 @@
+namespace SELVODOR.LMS.WeighbridgeDesktop.Common.Config;
+
+public enum GateArea
+{
+    In,
+    Out
+}
+
+/// <summary>
+/// PersistentWithAck keeps one socket and waits for an ack; ConnectPerCommand opens a socket per
+/// command.
+/// </summary>
+public enum GateCommandMode
+{
+    PersistentWithAck,
+    ConnectPerCommand
+}

@@ -1,0 +1,48 @@
+using System.Linq;
+using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
+using SELVODOR.LMS.WeighbridgeDesktop.Services.Hardware;
+
+namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection;
+
+/// <summary>
+/// Core contract implementation backed by the Services hardware layer.
+/// </summary>
+internal sealed class BridgeService : Core.Contracts.IBridgeService
+{
+    private readonly BridgeManager _manager;
+
+    public IReadOnlyList<BridgeOption> Bridges { get; }
+
+    public BridgeService(BridgeManager manager)
+    {
+        _manager = manager;
+        // Copied once here; if manager.Bridges later changes, this list won't follow, though
+        // lookups below read the manager live.
+        Bridges = manager.Bridges
+            .Select(b => new BridgeOption
+            {
+                BridgeId = b.Config.BridgeId,
+                BridgeName = b.Config.BridgeName,
+                LineId = b.Config.LineId
+            })
+            .ToList();
+    }
+
+    public IScaleReader? GetScale(int bridgeId)
+        => FindBridge(bridgeId)?.Scale;
+
+    public IBarrierGate? GetGate(int bridgeId)
+        => FindBridge(bridgeId)?.Gate;
+
+    public IQrScanner? GetScanner(int bridgeId)
+        => FindBridge(bridgeId)?.Scanner;
+
+    public ILineSensorReader? GetLineSensor(int bridgeId)
+        => FindBridge(bridgeId)?.LineSensor;
+
+    /// <summary>
+    /// Unknown ids give null rather than throwing; duplicate ids resolve to the first match.
+    /// </summary>
+    private BridgeInstance? FindBridge(int bridgeId)
+        => _manager.Bridges.FirstOrDefault(b => b.Config.BridgeId == bridgeId);
+}

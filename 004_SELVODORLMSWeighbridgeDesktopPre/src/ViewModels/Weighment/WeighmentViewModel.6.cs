@@ -1,0 +1,210 @@
+using System;
+using CommunityToolkit.Mvvm.ComponentModel;
+using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums;
+using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
+
+namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment;
+
+public sealed partial class WeighmentViewModel
+{
+    [ObservableProperty]
+    private string refDoc;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(Packaging), nameof(ExpectedWeightKg), nameof(MaxAllowedWeightKg), nameof(PackagingSummary))]
+    private UomOptionDto? selectedPackaging;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ExpectedWeightKg), nameof(MaxAllowedWeightKg), nameof(PackagingSummary))]
+    private decimal amount;
+
+    partial void OnAmountChanged(decimal value)
+    {
+        // The Ref Doc shares are split by quantity, so re-split on every change.
+        RecalcRefDocShares();
+    }
+
+    [ObservableProperty]
+    private string destination;
+
+    [ObservableProperty]
+    private string shipTo;
+
+    [ObservableProperty]
+    private string address;
+
+    [ObservableProperty]
+    private string? selectedAddress;
+
+    // Selecting a Ship To address prefills the editable Address box
+    // (the operator can still override it).
+    partial void OnSelectedAddressChanged(string? value)
+    {
+        // A blank selection leaves Address untouched, so clearing the picker keeps what the
+        // operator typed.
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return;
+        }
+
+        Address = value!;
+    }
+
+    [ObservableProperty]
+    private bool isSampling10Bags;
+
+    [ObservableProperty]
+    private bool isProRate;
+
+    // Turning Pro-Rate off clears the Temporary exception too — it only
+    // makes sense while Pro-Rate is active.
+    partial void OnIsProRateChanged(bool value)
+    {
+        if (!value)
+        {
+            IsTemporary = false;
+        }
+    }
+
+    [ObservableProperty]
+    private bool isTemporary;
+
+    // ── Seal ──
+    [ObservableProperty]
+    private bool hasSealNumber;
+
+    [ObservableProperty]
+    private string sealNumber;
+
+    partial void OnPlatePhotoChanged(byte[]? value) =>
+        OnPropertyChanged(nameof(HasPlatePhoto));
+
+    partial void OnIsPlateBusyChanged(bool value) =>
+        OnPropertyChanged(nameof(ShowPlatePlaceholder));
+
+    partial void OnRecognizedPlateChanged(string? value)
+    {
+        OnPropertyChanged(nameof(HasRecognizedPlate));
+        OnPropertyChanged(nameof(ShowPlatePlaceholder));
+    }
+
+    partial void OnPlateVerdictChanged(string? value)
+    {
+        OnPropertyChanged(nameof(PlateIsValid));
+        OnPropertyChanged(nameof(PlateIsNotValid));
+    }
+
+    partial void OnOperationModeChanged(OperationMode? value)
+    {
+        // Only POSeeding gives GeneralWeighing. Any other mode, including null, gives
+        // ProductionWeighing.
+        WeighingMode = value == OperationMode.POSeeding
+            ? WeighingMode.GeneralWeighing
+            : WeighingMode.ProductionWeighing;
+
+        OnPropertyChanged(nameof(IsPlateActive));
+        AnnounceDetailLayout();
+    }
+
+    // A manually picked Weigh Stage lets the same tap be taken again.
+    partial void OnWeighStageChanged(WeighStage? value)
+    {
+        // Only a manual stage change re-allows the same tap. Stages set from code leave it alone.
+        if (IsWeighStageManual)
+        {
+            AllowSameTapAgain();
+        }
+    }
+
+    /// <summary>
+    /// Net is recomputed when either weight changes, so it never lags behind the other.
+    /// </summary>
+    partial void OnEmptyWeightKgChanged(decimal value) => RecalcNet();
+
+    partial void OnFullWeightKgChanged(decimal value) => RecalcNet();
+
+    partial void OnSelectedStorageChanged(StorageOptionDto? value)
+    {
+        // A null selection clears the name to empty rather than leaving the previous one.
+        Storage = value?.Name ?? string.Empty;
+        // The warning is set only for a chosen storage that doesn't match the product. A null
+        // selection clears it, and a blank ItemProduct reads as "this product".
+        StorageWarning = value is not null && !value.MatchesProduct
+            ? value.Code + " is reserved for specific items and is not mapped to "
+              + (string.IsNullOrWhiteSpace(ItemProduct) ? "this product" : ItemProduct) + "."
+            : string.Empty;
+
+        // The planned location is only preselected for the planned storage.
+        string? plannedLocationCode = string.Equals(value?.Code, PreselectStorageCode, StringComparison.OrdinalIgnoreCase)
+            ? Location_PlannedCode
+            : null;
+        // Not awaited, so the setter returns before the location options arrive. The planned
+        // location is passed only when the storage code matches PreselectStorageCode, ignoring
+        // case.
+        _ = LoadLocationOptionsAsync(value?.Code, plannedLocationCode);
+    }
+
+    partial void OnSelectedLocationChanged(LoadingPointOptionDto? value)
+    {
+        Location = value?.Name ?? string.Empty;
+    }
+
+    [ObservableProperty]
+    private bool isColumnsLayout;
+
+    partial void OnIsColumnsLayoutChanged(bool value)
+    {
+        OnPropertyChanged(nameof(OtpColumns));
+        OnPropertyChanged(nameof(EntryPassSpan));
+        AnnounceDetailLayout();
+    }
+
+    [ObservableProperty]
+    private string remarks;
+
+    [ObservableProperty]
+    private bool isLoading;
+
+    /// <summary>
+    /// CaptureWeightCommand re-checks whether it can run whenever the plan appears or goes away.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(CaptureWeightCommand))]
+    private bool hasActivePlan;
+
+    [ObservableProperty]
+    private Guid? activeTransactionId;
+
+    [ObservableProperty]
+    private string statusMessage;
+
+    /// <summary>
+    /// IsNullOrEmpty, not IsNullOrWhiteSpace, so a message of only spaces still counts as shown.
+    /// </summary>
+    partial void OnStatusMessageChanged(string value) =>
+        HasStatusMessage = !string.IsNullOrEmpty(value);
+
+    [ObservableProperty]
+    private bool isStatusError;
+
+    [ObservableProperty]
+    private bool hasStatusMessage;
+
+    // Read-only stage label; HasWeighStage tracks whether one is set.
+    [ObservableProperty]
+    private string weighStageLabel;
+
+    partial void OnWeighStageLabelChanged(string value) =>
+        HasWeighStage = !string.IsNullOrEmpty(value);
+
+    [ObservableProperty]
+    private bool hasWeighStage;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanSubmit), nameof(SubmitLabel))]
+    private bool isSubmitting;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanSubmit))]
+    private bool isLoadingDetails;
+}
