@@ -1,15 +1,6 @@
 namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 
 /// <summary>
-/// One bridge record resolved from warehouse config: a bridge (HardwareConfig
-/// ID) plus the weighbridge line it is assigned to.
-/// </summary>
-/// <param name="BridgeId">HardwareConfig.ID — the bridge (scale/gate/scanner) itself.</param>
-/// <param name="LineId">CalWeighBridges.Id — the weighbridge line this bridge is assigned to.</param>
-/// <param name="LineName">WeighbridgeName — the line name (e.g. "DETACH IN", "BRIDGE 1").</param>
-public sealed record BridgeOption(int BridgeId, Guid LineId, string LineName);
-
-/// <summary>
 /// Resolves a scale, an optional gate (NULL for detach/scan-only lines) and
 /// an optional QR scanner for every weighbridge line assigned to the
 /// warehouse — GET /weighbridge/config.

@@ -74,3 +74,16 @@ public sealed class SupervisorApprovalResult
     /// </summary>
     public static readonly SupervisorApprovalResult Cancelled = new();
 }
+
+/// <summary>
+/// Used for hardware subsystem failures only. Tare and plate gates use their own dialogs.
+/// </summary>
+public interface ISupervisorApprovalDialogService
+{
+    /// <summary>
+    /// Null when the operator cancels (never attempted auth), otherwise the
+    /// supervisor's own username + the reason's canonical string — the caller
+    /// writes that into the DB's own per-event override column pair.
+    /// </summary>
+    Task<SupervisorApprovalResult?> ShowAsync(SupervisorApprovalRequest request, string? lineName = null);
+}

@@ -36,3 +36,16 @@ public sealed class TareApprovalResult
     /// </summary>
     public static readonly TareApprovalResult Cancelled = new() { Outcome = TareApprovalOutcome.Cancelled };
 }
+
+/// <summary>Whether the operator approved past the tare tolerance (mezür tartı farkı).</summary>
+public enum TareApprovalOutcome
+{
+    /// <summary>
+    /// Declined, so nothing is saved and the new tare is not stored.
+    /// </summary>
+    Cancelled,
+    /// <summary>
+    /// The only path that saves a tare outside tolerance. It goes through the same weigh request.
+    /// </summary>
+    Approved
+}

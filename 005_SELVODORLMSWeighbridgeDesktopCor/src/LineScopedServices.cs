@@ -119,20 +119,6 @@ public sealed class LineScopedSupervisorApprovalDialogService : ISupervisorAppro
         _inner.ShowAsync(request, _lineName);
 }
 
-/// <summary>
-/// Modal gate when ANPR reads a plate that differs from the truck's recorded
-/// licence plate. This contract just returns the operator's choice so tests
-/// can substitute a fake.
-/// </summary>
-public interface IPlateBypassDialogService
-{
-    /// <summary>
-    /// When requireSupervisor is true, the caller is asking that the override need supervisor
-    /// credentials.
-    /// </summary>
-    Task<PlateBypassResult> ShowAsync(string expectedPlate, string recognizedPlate, bool requireSupervisor = false, string? lineName = null);
-}
-
 public sealed class PlateBypassResult
 {
     public PlateBypassOutcome Outcome { get; init; }

@@ -58,6 +58,6 @@ public sealed class AppSettings
     /// <summary>True when this PC runs ACTIONS at <paramref name="area"/>. With neither gate flagged, the
     /// historical both-gates behaviour applies rather than serving nothing.</summary>
     public bool Serves(GateArea area) => ServesGateIn || ServesGateOut
-        ? area == GateArea.GateIn ? ServesGateIn : ServesGateOut
+        ? area == GateArea.In ? ServesGateIn : ServesGateOut
         : true;
 }

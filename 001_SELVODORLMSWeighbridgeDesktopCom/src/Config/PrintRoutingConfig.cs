@@ -32,7 +32,8 @@ public enum PrintDocType
 	DetachPhase2Out,
 	DeliveryNotePort,
 	Seal,
-	Charge
+	Charge,
+	DeliveryNoteBridalia
 }
 
 public sealed class PrintRoutingConfig

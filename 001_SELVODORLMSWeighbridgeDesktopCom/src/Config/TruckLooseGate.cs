@@ -20,8 +20,8 @@ public static class TruckLooseGate
 		WeighStage? chosen) =>
 		chosen switch
 		{
-			WeighStage.First => GateArea.In,
-			WeighStage.Second => GateArea.Out,
+			WeighStage.WbIn => GateArea.In,
+			WeighStage.WbOut => GateArea.Out,
 			_ => lane
 		};
 }

@@ -213,6 +213,7 @@ public sealed partial class WeighmentSlipData
         .Where(r => !string.IsNullOrWhiteSpace(r.RefDocNo))
         .Select(r => r.TakeQty > 0m ? $"{r.RefDocNo} #{r.TakeQty.ToString("N0", Id)}" : r.RefDocNo));
 
+    public bool HasBothWeighTimes => TareWeightAt.HasValue && GrossWeightAt.HasValue;
     public bool HasWeighingLine => !string.IsNullOrWhiteSpace(WeighingLine);
     public string WeighedInDisplay => TimeOf(Earlier);
     public string WeighedOutDisplay => TimeOf(Later);

@@ -133,3 +133,12 @@ public static class ActivityRecordPolicy
         ActivityKind.PlateBypass or ActivityKind.TareApproval
         or ActivityKind.AllocationApproval or ActivityKind.OverrideRefused;
 }
+
+public interface IActivityLog
+{
+    void Record(ActivityEvent entry);
+    /// <summary>
+    /// Returns events recorded between the two dates.
+    /// </summary>
+    IReadOnlyList<ActivityEvent> Read(DateOnly from, DateOnly to);
+}

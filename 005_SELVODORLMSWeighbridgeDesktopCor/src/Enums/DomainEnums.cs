@@ -36,3 +36,10 @@ public enum WeighingStage
     SecondWeigh,
     Completed
 }
+
+/// <summary>What the first weigh of a WB IN weighed: the loaded or the empty vehicle.</summary>
+public enum FirstWeightKind
+{
+    LoadedVehicle,
+    EmptyVehicle
+}
