@@ -103,7 +103,7 @@ public sealed partial class RefitWeighbridgeApiClient
         ConsigneeDestination = b.ConsigneeDestination ?? string.Empty,
         QrEncryptedWeighingNo = b.QrEncryptedWeighingNo ?? string.Empty,
         TargetWeightKg = b.TargetWeight,
-        LoyaltyQrEligible = b.LoyaltyQrEligible ?? 0,
+        LoyaltyQrEligible = b.LoyaltyQrEligible ?? false,
         EmptyWeight = b.Tare ?? 0,
         FullWeight = b.Bruto ?? 0,
         EmptyWeightAt = b.FirstWeighingIsTare ? FirstWeighedAt(b) : SecondWeighedAt(b),

@@ -15,3 +15,6 @@ public enum FirewallVerdict
     Off,
     Unknown,
 }
+
+/// <summary>What the firewall says about one inbound port, and a line the operator can read.</summary>
+public sealed record FirewallCheck(FirewallVerdict Verdict, string Message);

@@ -82,7 +82,7 @@ public sealed class BridgeHardwareFactory
     {
         // Any mode other than TcpClient falls through to the listening scanner, which binds
         // ScannerBindIp instead of dialling ScannerHost.
-        return config.ScannerMode == ScannerConnectionMode.TcpClient
+        return config.ScannerMode == ScannerConnectionMode.Client
             ? new TcpClientQrScanner(
                 config.ScannerHost,
                 config.ScannerPort,
@@ -110,7 +110,7 @@ public sealed class BridgeHardwareFactory
         {
             // Only a TCP scale can carry the alignment tokens. A serial scale in these modes drops
             // to the null reader without a warning.
-            case AlignmentSensorMode.Scale or AlignmentSensorMode.ScaleToken
+            case AlignmentSensorMode.SerialToken or AlignmentSensorMode.SerialTokenOrRestApi
                 when scale is TcpScaleReader tcp:
                 // The alignment verdict rides the one TCP stream this bridge
                 // already reads.
@@ -122,17 +122,17 @@ public sealed class BridgeHardwareFactory
 
             // The pattern order matters: this guarded case must stay above the bare Rest case, or
             // every REST line would take the warning path.
-            case AlignmentSensorMode.Rest when HasEndpoint(config.AlignmentSensor.RestApi):
+            case AlignmentSensorMode.RestApi when HasEndpoint(config.AlignmentSensor.RestApi):
                 return new RestLineSensorReader(
                     config.AlignmentSensor.RestApi,
                     _loggerFactory.CreateLogger<RestLineSensorReader>(),
-                    gateId: lmsSensorId,
-                    askLmsStable: _askLmsStable is null ? null
+                    sensorId: lmsSensorId,
+                    askLmsAuthenticated: _askLmsStable is null ? null
                         : (id, ct) => _askLmsStable(id, config.WarehouseCode, ct),
                     warehouseCode: config.WarehouseCode);
             // REST with no usable base URL is logged and degraded rather than thrown, so the line
             // still starts without a line sensor.
-            case AlignmentSensorMode.Rest:
+            case AlignmentSensorMode.RestApi:
                 return NoRestEndpoint(config);
         }
 

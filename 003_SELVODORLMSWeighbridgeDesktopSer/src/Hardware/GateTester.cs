@@ -61,7 +61,7 @@ public sealed class GateTester : IGateTester
         {
             // In fire-and-forget mode the connection wait is skipped, since the write alone is
             // what gets judged.
-            bool fireAndForget = config.GateCommandMode == GateCommandMode.FireAndForget;
+            bool fireAndForget = config.GateCommandMode == GateCommandMode.ConnectPerCommand;
 
             try
             {

@@ -9,6 +9,9 @@ public sealed partial class ReversedDigitsScaleProtocolParser : IScaleProtocolPa
     /// </summary>
     private const char FrameStart = '=';
 
+    /// <summary>Longest body read as a weight; anything longer is noise or several frames glued together.</summary>
+    private const int MaxBodyLength = 16;
+
     public IReadOnlyCollection<char> FrameStarts => new[] { FrameStart };
 
     public decimal? TryParse(string rawFrame)

@@ -86,7 +86,7 @@ public sealed class SerialScalePort : IScalePort, IDisposable
 
     private static StopBits MapStopBits(ScaleStopBits sb) => sb switch
     {
-        ScaleStopBits.One5 => StopBits.OnePointFive,
+        ScaleStopBits.OnePointFive => StopBits.OnePointFive,
         ScaleStopBits.Two => StopBits.Two,
         _ => StopBits.One,
     };

@@ -112,7 +112,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
         _running = true;
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-        if (_mode == GateCommandMode.PerConnection)
+        if (_mode == GateCommandMode.ConnectPerCommand)
         {
             // Nothing resident to keep up: a one-time reachability probe is all
             // the connection management this mode has. Each command connects,
@@ -125,6 +125,49 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
         }
         return Task.CompletedTask;
     }
+
+    /// <summary>
+    /// PersistentWithAck: keeps one connection open, reads its replies, and reconnects after a
+    /// pause whenever the controller drops it, until the gate is stopped.
+    /// </summary>
+    private async Task ConnectLoopAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            var tcp = new TcpClient();
+            try
+            {
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                {
+                    timeout.CancelAfter(_connectTimeoutMs);
+                    await tcp.ConnectAsync(_host, _port, timeout.Token);
+                }
+                _tcp = tcp;
+                _stream = tcp.GetStream();
+                SetConnected(true);
+                _logger.LogInformation("TcpBarrierGate [{Gate}]: connected to {Host}:{Port}", _who, _host, _port);
+                await ReceiveLoopAsync(_stream, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                _logger.LogWarning(
+                    "TcpBarrierGate [{Gate}]: cannot connect to {Host}:{Port} — {Type}: {Message}",
+                    _who, _host, _port, ex.GetType().Name, ex.Message);
+            }
+            catch (OperationCanceledException) { }
+            finally
+            {
+                _stream = null;
+                tcp.Dispose();
+                SetConnected(false);
+            }
+
+            try { await Task.Delay(ReconnectDelayMs, ct); }
+            catch (OperationCanceledException) { break; }
+        }
+    }
+
+    private const int ReconnectDelayMs = 2000;
 
     /// <summary>
     /// One-shot connect attempt so the status surface reflects reality at startup
@@ -201,7 +244,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
             // failed exchange marks the gate disconnected, and the next success marks it connected
             // again.
             SetConnected(false);
-            SetStatus(GateStatus.Fault);
+            SetStatus(GateStatus.Error);
             return false;
         }
         finally
@@ -299,7 +342,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
     }
 
     public Task<bool> OpenAsync(CancellationToken ct = default) =>
-        SendCommandAsync("OPEN", _openCmd, GateStatus.Opening, GateStatus.Opened, ct);
+        SendCommandAsync("OPEN", _openCmd, GateStatus.Opening, GateStatus.Open, ct);
 
     public Task<bool> CloseAsync(CancellationToken ct = default)
     {
@@ -407,7 +450,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
     private async Task<bool> SendCommandAsync(
         string verb, byte[] cmd, GateStatus transitioning, GateStatus success, CancellationToken ct)
     {
-        if (_mode == GateCommandMode.PerConnection)
+        if (_mode == GateCommandMode.ConnectPerCommand)
         {
             return await SendPerConnectionAsync(verb, cmd, transitioning, success, ct);
         }
@@ -465,7 +508,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
                 _logger.LogWarning(
                     "TcpBarrierGate [{Gate}]: {Verb} got no ACK from {Host}:{Port} within {Timeout} ms",
                     _who, verb, _host, _port, _ackTimeoutMs);
-                SetStatus(GateStatus.Fault);
+                SetStatus(GateStatus.Error);
                 return false;
             }
 
@@ -484,7 +527,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
             _logger.LogWarning(
                 "TcpBarrierGate [{Gate}]: {Verb} got unexpected reply from {Host}:{Port}: {Ack}",
                 _who, verb, _host, _port, ack);
-            SetStatus(GateStatus.Fault);
+            SetStatus(GateStatus.Error);
             return false;
         }
         catch (Exception ex)
@@ -492,7 +535,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
             _logger.LogError(
                 "TcpBarrierGate [{Gate}]: {Verb} to {Host}:{Port} failed after {Elapsed} ms — {Type}: {Message}",
                 _who, verb, _host, _port, sw.ElapsedMilliseconds, ex.GetType().Name, ex.Message);
-            SetStatus(GateStatus.Fault);
+            SetStatus(GateStatus.Error);
             return false;
         }
         finally

@@ -44,7 +44,7 @@ public sealed class PrinterRouter : IPrinterRouter
     public bool WantsLoyaltyQr(WeighmentSlipData data)
     {
         PrintRoutingRule? rule = RuleFor(data);
-        var hasQrOutput = rule is not null && rule.Outputs.Any(o => o.DocType == PrintDocType.OcQr);
+        var hasQrOutput = rule is not null && rule.Outputs.Any(o => o.DocType == PrintDocType.LoyaltyQr);
         // Both conditions must hold. If the party is not eligible or the rule has no QR output,
         // the reason is logged and false is returned.
         if (data.LoyaltyQrEligible && hasQrOutput) return true;
@@ -69,7 +69,7 @@ public sealed class PrinterRouter : IPrinterRouter
     /// </summary>
     public bool PrintsLoyaltyQrAnywhere =>
         _bridgeConfig.PrintRouting.Rules.Any(
-            r => r.Outputs.Any(o => o.DocType == PrintDocType.OcQr));
+            r => r.Outputs.Any(o => o.DocType == PrintDocType.LoyaltyQr));
 
     /// <summary>
     /// Only the first rule matching the channel and stage counts. Any later duplicate rule for the
@@ -138,14 +138,14 @@ public sealed class PrinterRouter : IPrinterRouter
         // The loyalty QR only prints for a party registered in Product Loyalty
         // (see WantsLoyaltyQr). Anywhere else this is a no-op, so a channel's
         // standard invoice stamps without a pointless QR on every one.
-        if (!data.LoyaltyQrEligible && outputs.Any(o => o.DocType == PrintDocType.OcQr))
+        if (!data.LoyaltyQrEligible && outputs.Any(o => o.DocType == PrintDocType.LoyaltyQr))
         {
             _logger.LogInformation(
                 "PrinterRouter: loyalty QR skipped for {WeighingNumber} — not registered in Product Loyalty",
                 data.WeighingNumber);
             // This repeats the eligibility half of WantsLoyaltyQr, so a caller that skips that
             // check still never prints a QR for an unregistered party.
-            outputs = outputs.Where(o => o.DocType != PrintDocType.OcQr).ToList();
+            outputs = outputs.Where(o => o.DocType != PrintDocType.LoyaltyQr).ToList();
         }
 
         // The printed invoice doubles as the delivery note, so even when the

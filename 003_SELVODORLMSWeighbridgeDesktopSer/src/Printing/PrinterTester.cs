@@ -42,7 +42,7 @@ public sealed class PrinterTester : IPrinterTester
             return config.Connection switch
             {
                 PrinterConnection.Network => await TestNetworkAsync(config, ct),
-                PrinterConnection.Spooler => OperatingSystem.IsWindows()
+                PrinterConnection.WindowsSpooler => OperatingSystem.IsWindows()
                     ? TestSpooler(config)
                     : PrinterTestResult.Fail("Spooler printers are only supported on Windows."),
                 _ => PrinterTestResult.Fail($"Unsupported connection type '{config.Connection}'.")
@@ -71,7 +71,7 @@ public sealed class PrinterTester : IPrinterTester
     /// </para>
     /// </summary>
     public Task<PrinterTestResult> PrintSampleAsync(PrinterConfig config, CancellationToken ct = default)
-        => PrintSampleAsync(config, PrintDocType.WeighSlip, PrintTransactionFlow.Transaction, PrintStage.Custom, ct);
+        => PrintSampleAsync(config, PrintDocType.WeighSlip, PrintTransactionFlow.Outbound, PrintStage.WbOut, ct);
 
     /// <inheritdoc/>
     public async Task<PrinterTestResult> PrintSampleAsync(PrinterConfig config, PrintDocType docType, PrintTransactionFlow flow, PrintStage stage, CancellationToken ct = default)
@@ -110,12 +110,12 @@ public sealed class PrinterTester : IPrinterTester
         PrintDocType.WeighSlip           => "weigh slip",
         PrintDocType.LoadSlip            => "load slip",
         PrintDocType.LoyaltyQr           => "loyalty QR",
-        PrintDocType.SealTicket          => "seal ticket",
-        PrintDocType.OperationalCharge   => "charge receipt",
-        PrintDocType.DetachPhase1WbInSlip  => "detach Phase 1 WB In slip",
-        PrintDocType.DetachPhase1WbOutSlip => "detach Phase 1 WB Out slip",
-        PrintDocType.DetachPhase2WbInSlip  => "detach Phase 2 WB In slip",
-        PrintDocType.DetachPhase2WbOutSlip => "detach Phase 2 WB Out slip",
+        PrintDocType.Seal                => "seal ticket",
+        PrintDocType.Charge              => "charge receipt",
+        PrintDocType.DetachPhase1In  => "detach Phase 1 WB In slip",
+        PrintDocType.DetachPhase1Out => "detach Phase 1 WB Out slip",
+        PrintDocType.DetachPhase2In  => "detach Phase 2 WB In slip",
+        PrintDocType.DetachPhase2Out => "detach Phase 2 WB Out slip",
         _ => docType.ToString()
     };
 

@@ -71,12 +71,12 @@ public sealed class SaveToFilePrinter : IPrinter
             PrintDocType.DeliveryNote        => "SURAT JALAN / DELIVERY NOTE (WH)",
             PrintDocType.DeliveryNotePort    => "SURAT JALAN / DELIVERY NOTE (PORT)",
             PrintDocType.LoadSlip            => "SLIP MUAT / LOAD SLIP",
-            PrintDocType.SealTicket          => "SEAL PAS KELUAR",
-            PrintDocType.OperationalCharge   => "TANDA TERIMA BIAYA OPERASIONAL PEMUATAN",
-            PrintDocType.DetachPhase1WbInSlip  => "SLIP TIMBANG — PHASE 1 WB IN",
-            PrintDocType.DetachPhase1WbOutSlip => "SLIP TIMBANG — PHASE 1 WB OUT",
-            PrintDocType.DetachPhase2WbInSlip  => "SLIP TIMBANG — PHASE 2 WB IN",
-            PrintDocType.DetachPhase2WbOutSlip => "SLIP TIMBANG — PHASE 2 WB OUT",
+            PrintDocType.Seal                => "SEAL PAS KELUAR",
+            PrintDocType.Charge              => "TANDA TERIMA BIAYA OPERASIONAL PEMUATAN",
+            PrintDocType.DetachPhase1In  => "SLIP TIMBANG — PHASE 1 WB IN",
+            PrintDocType.DetachPhase1Out => "SLIP TIMBANG — PHASE 1 WB OUT",
+            PrintDocType.DetachPhase2In  => "SLIP TIMBANG — PHASE 2 WB IN",
+            PrintDocType.DetachPhase2Out => "SLIP TIMBANG — PHASE 2 WB OUT",
             _ => docType.ToString()
         });
         Sep('=');
