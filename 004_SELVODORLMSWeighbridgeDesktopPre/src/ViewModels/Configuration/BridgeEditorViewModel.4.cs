@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Config;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Requests;
-using SELVODOR.LMS.WeighbridgeDesktop.Domain.Enums;
 using PrintRoutingCfg = SELVODOR.LMS.WeighbridgeDesktop.Common.Config.PrintRoutingConfig;
 using PrintRoutingRuleCfg =
     SELVODOR.LMS.WeighbridgeDesktop.Common.Config.PrintRoutingRule;
@@ -259,104 +258,4 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         // re-read it.
         OnPropertyChanged(nameof(ShowPrintRoutingEmptyState));
     }
-
-    // ---- Section: Bridge --------------------------------------------------
-    [ObservableProperty]
-    public partial Guid? Id { get; set; }
-
-    /// <summary>
-    /// Defaults apply only to a line not created through FromDto, which overwrites them from the
-    /// row.
-    /// </summary>
-    [ObservableProperty]
-    public partial string WarehouseCode { get; set; } = "WH01";
-
-    /// <summary>
-    /// Held as text and turned into the gate-area type by ParseGateArea in ToConfig, so it must be
-    /// a value that helper accepts.
-    /// </summary>
-    [ObservableProperty]
-    public partial string LineGateArea { get; set; } = "IN";
-
-    [ObservableProperty]
-    public partial string LineNo { get; set; } = "W01";
-
-    /// <summary>
-    /// This is the list position passed to FromDto, not the database key held in Id. ToConfig
-    /// carries both, as BridgeId and LineId.
-    /// </summary>
-    [ObservableProperty]
-    public partial int BridgeId { get; set; }
-
-    [ObservableProperty]
-    public partial string BridgeName { get; set; } = string.Empty;
-
-    /// <summary>
-    /// This flag goes into ToConfig only. The server save sends MasterIsEnable, so changing this
-    /// alone does not change the saved row.
-    /// </summary>
-    [ObservableProperty]
-    public partial bool IsEnable { get; set; } = true;
-
-    // ---- Section: Scale ---------------------------------------------------
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(AlignmentModeHint))]
-    public partial ScaleMode ScaleMode { get; set; } = ScaleMode.TcpClient;
-
-    /// <summary>
-    /// Used only by serial scale modes and blank by default. A new line starts in TcpClient mode,
-    /// so this may stay blank.
-    /// </summary>
-    [ObservableProperty]
-    public partial string ScaleComPort { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Serial defaults give 9600 baud, 8 data bits, no parity, one stop bit and no handshake (9600
-    /// 8N1).
-    /// </summary>
-    [ObservableProperty]
-    public partial int ScaleBaudRate { get; set; } = 9600;
-
-    [ObservableProperty]
-    public partial ScaleParity ScaleParity { get; set; } = ScaleParity.None;
-
-    [ObservableProperty]
-    public partial int ScaleDataBits { get; set; } = 8;
-
-    [ObservableProperty]
-    public partial ScaleStopBits ScaleStopBits { get; set; } = ScaleStopBits.One;
-
-    [ObservableProperty]
-    public partial ScaleHandshake ScaleHandshake { get; set; } = ScaleHandshake.None;
-
-    /// <summary>
-    /// Read and write timeouts are in milliseconds, so 1000 means one second.
-    /// </summary>
-    [ObservableProperty]
-    public partial int ScaleReadTimeoutMs { get; set; } = 1000;
-
-    [ObservableProperty]
-    public partial int ScaleWriteTimeoutMs { get; set; } = 1000;
-
-    /// <summary>
-    /// Delay between scale reads. At 250 ms that is about 4 reads per second.
-    /// </summary>
-    [ObservableProperty]
-    public partial int ScaleReadIntervalMs { get; set; } = 250;
-
-    [ObservableProperty]
-    public partial string ScaleTcpHost { get; set; } = string.Empty;
-
-    /// <summary>
-    /// Used when ScaleMode is a TCP mode. A new line starts with TcpClient, so this port and
-    /// ScaleTcpHost are the ones in effect.
-    /// </summary>
-    [ObservableProperty]
-    public partial int ScaleTcpPort { get; set; } = 7001;
-
-    /// <summary>
-    /// Blank until a parser profile is chosen, and sent as-is in both the request and the config.
-    /// </summary>
-    [ObservableProperty]
-    public partial string ScaleParserProfileId { get; set; } = string.Empty;
 }

@@ -10,18 +10,12 @@ using CommunityToolkit.Mvvm.Input;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Api;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Config;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Hardware;
-using SELVODOR.LMS.WeighbridgeDesktop.Common.State;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Activity;
-using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Auth;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Requests;
-using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Responses;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Rules;
-using SELVODOR.LMS.WeighbridgeDesktop.Core.Transport;
-using SELVODOR.LMS.WeighbridgeDesktop.Presentation.Services.Navigation;
-using SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Dialogs;
 
 namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment;
 

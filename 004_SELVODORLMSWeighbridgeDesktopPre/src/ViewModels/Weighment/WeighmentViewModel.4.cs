@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Config;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Printing;
-using SELVODOR.LMS.WeighbridgeDesktop.Common.Sampling;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Activity;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
@@ -19,51 +18,6 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
     /// </summary>
     public sealed partial class WeighmentViewModel : ObservableObject
     {
-        [ObservableProperty]
-        private bool _isSecondWeighIn;
-
-        [ObservableProperty]
-        private int _bridgeId;
-
-        [ObservableProperty]
-        private Guid? _weighbridgeLineId;
-
-        [ObservableProperty]
-        private string _bridgeName;
-
-        /// <summary>
-        /// Changing this re-raises IsAlignmentCheckAvailable, ShowCentered and ShowNotCentered so
-        /// bound views refresh with it.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsAlignmentCheckAvailable))]
-        [NotifyPropertyChangedFor(nameof(ShowCentered))]
-        [NotifyPropertyChangedFor(nameof(ShowNotCentered))]
-        private bool _isSensorEnabled;
-
-        [ObservableProperty]
-        private bool _isScaleOnline;
-
-        [ObservableProperty]
-        private bool _isGateOnline;
-
-        [ObservableProperty]
-        private bool _isScannerOnline;
-
-        [ObservableProperty]
-        private bool _isSensorOnline;
-
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(ShowCentered))]
-        [NotifyPropertyChangedFor(nameof(ShowNotCentered))]
-        private bool _isTruckCentered;
-
-        [ObservableProperty]
-        private bool _isPrinterOnline;
-
-        [ObservableProperty]
-        private byte[]? _platePhoto;
-
         /// <summary>
         /// Blocks submit until the recognised plate has been confirmed against the entry pass
         /// truck/container number, or a supervisor has explicitly bypassed the check.

@@ -7,34 +7,11 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment;
 
 public sealed partial class WeighmentViewModel
 {
-    [ObservableProperty]
-    private string refDoc;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Packaging), nameof(ExpectedWeightKg), nameof(MaxAllowedWeightKg), nameof(PackagingSummary))]
-    private UomOptionDto? selectedPackaging;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ExpectedWeightKg), nameof(MaxAllowedWeightKg), nameof(PackagingSummary))]
-    private decimal amount;
-
     partial void OnAmountChanged(decimal value)
     {
         // The Ref Doc shares are split by quantity, so re-split on every change.
         RecalcRefDocShares();
     }
-
-    [ObservableProperty]
-    private string destination;
-
-    [ObservableProperty]
-    private string shipTo;
-
-    [ObservableProperty]
-    private string address;
-
-    [ObservableProperty]
-    private string? selectedAddress;
 
     // Selecting a Ship To address prefills the editable Address box
     // (the operator can still override it).
@@ -50,12 +27,6 @@ public sealed partial class WeighmentViewModel
         Address = value!;
     }
 
-    [ObservableProperty]
-    private bool isSampling10Bags;
-
-    [ObservableProperty]
-    private bool isProRate;
-
     // Turning Pro-Rate off clears the Temporary exception too — it only
     // makes sense while Pro-Rate is active.
     partial void OnIsProRateChanged(bool value)
@@ -65,16 +36,6 @@ public sealed partial class WeighmentViewModel
             IsTemporary = false;
         }
     }
-
-    [ObservableProperty]
-    private bool isTemporary;
-
-    // ── Seal ──
-    [ObservableProperty]
-    private bool hasSealNumber;
-
-    [ObservableProperty]
-    private string sealNumber;
 
     partial void OnPlatePhotoChanged(byte[]? value) =>
         OnPropertyChanged(nameof(HasPlatePhoto));
@@ -149,9 +110,6 @@ public sealed partial class WeighmentViewModel
         Location = value?.Name ?? string.Empty;
     }
 
-    [ObservableProperty]
-    private bool isColumnsLayout;
-
     partial void OnIsColumnsLayoutChanged(bool value)
     {
         OnPropertyChanged(nameof(OtpColumns));
@@ -159,52 +117,13 @@ public sealed partial class WeighmentViewModel
         AnnounceDetailLayout();
     }
 
-    [ObservableProperty]
-    private string remarks;
-
-    [ObservableProperty]
-    private bool isLoading;
-
-    /// <summary>
-    /// CaptureWeightCommand re-checks whether it can run whenever the plan appears or goes away.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(CaptureWeightCommand))]
-    private bool hasActivePlan;
-
-    [ObservableProperty]
-    private Guid? activeTransactionId;
-
-    [ObservableProperty]
-    private string statusMessage;
-
     /// <summary>
     /// IsNullOrEmpty, not IsNullOrWhiteSpace, so a message of only spaces still counts as shown.
     /// </summary>
     partial void OnStatusMessageChanged(string value) =>
         HasStatusMessage = !string.IsNullOrEmpty(value);
 
-    [ObservableProperty]
-    private bool isStatusError;
-
-    [ObservableProperty]
-    private bool hasStatusMessage;
-
-    // Read-only stage label; HasWeighStage tracks whether one is set.
-    [ObservableProperty]
-    private string weighStageLabel;
-
     partial void OnWeighStageLabelChanged(string value) =>
         HasWeighStage = !string.IsNullOrEmpty(value);
 
-    [ObservableProperty]
-    private bool hasWeighStage;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSubmit), nameof(SubmitLabel))]
-    private bool isSubmitting;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanSubmit))]
-    private bool isLoadingDetails;
 }
