@@ -141,6 +141,7 @@ _ = Task.Run(async () =>
 await quit.Task;
 Log("stopping");
 await StopAll();
+Log("stopped");
 return 0;
 
 async Task StopAll()

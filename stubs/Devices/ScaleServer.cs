@@ -10,7 +10,9 @@ namespace Stubs.Devices;
 /// A scale indicator the client's TcpScaleReader dials: it never reads anything useful from the
 /// client and pushes one frame per <see cref="IntervalMs"/> to every open connection, in the
 /// frame form of the chosen parser profile. Lines queued with <see cref="SendLine"/> (the
-/// scale-token alignment lines "Status SYes" / "Status SNo") go out once, ahead of the next frame.
+/// scale-token alignment lines "Status SYes" / "Status SNo", which the client's
+/// ScaleTokenLineSensorReader matches by "line contains token", ignoring case) go out once, ahead
+/// of the next frame, to the connections open then (held until one is).
 /// </summary>
 public sealed class ScaleServer : LoopbackTcpServer
 {
@@ -44,7 +46,7 @@ public sealed class ScaleServer : LoopbackTcpServer
     /// <summary>Raised with each frame as sent (without the terminator).</summary>
     public event Action<string>? FrameSent;
 
-    /// <summary>Queues a raw line (e.g. "Status SYes") for every connection, sent before the next frame.</summary>
+    /// <summary>Queues a raw line (e.g. "Status SYes") for every open connection, sent once before the next frame.</summary>
     public void SendLine(string line) => _pending.Enqueue(line);
 
     public override void Start()
@@ -84,10 +86,11 @@ public sealed class ScaleServer : LoopbackTcpServer
             try { await Task.Delay(Math.Max(10, IntervalMs), ct); }
             catch (OperationCanceledException) { break; }
             var text = new StringBuilder();
-            while (_pending.TryDequeue(out var line))
+            // Queued lines wait for a connection, so a token typed before the client dials still arrives.
+            while (ClientCount > 0 && _pending.TryDequeue(out var line))
             {
                 text.Append(line).Append(Terminator);
-                Say($"scale: line sent: {line}");
+                Say($"scale: line sent to {ClientCount} connection(s): {line}");
             }
             var frame = CurrentFrame();
             Interlocked.Increment(ref _tick);
