@@ -1,24 +1,19 @@
-// Device stand-in (stubs/Devices): plays the weighbridge's devices on 127.0.0.1 for the desktop
-// client, speaking what the client's own code speaks: the scale indicator (TCP frames in the
-// chosen parser profile, plus the "Status SYes"/"Status SNo" alignment lines), the barrier gate
-// (OPEN/CLOSE lines answered "OK ..."), the QR scanner (dialling the client's listener or
-// listening for it), a raw-port network printer (jobs saved to files) and the plate camera
-// (HTTP JPEG snapshot). This file is part of the device stand-in: argument parsing and the
-// standard-input commands; the devices themselves are the public classes beside it.
+// Device stand-in (stubs/Devices): stands in for the weighbridge's devices on 127.0.0.1 so the
+// desktop client can run without hardware: scale indicator (TCP frames in the chosen parser
+// profile, plus "Status SYes"/"Status SNo" alignment lines), barrier gate (OPEN/CLOSE answered
+// "OK ..."), QR scanner (dials the client or listens for it), raw-port network printer (jobs to
+// files) and plate camera (HTTP JPEG snapshot). This file, part of the device stand-in, parses
+// the arguments and standard-input commands; the devices are the public classes beside it.
 using System.Runtime.InteropServices;
 using Stubs.Devices;
 
 const string Usage = """
-    usage: Devices [--scale PORT] [--protocol ID] [--interval MS]
-                   [--gate PORT]
+    usage: Devices [--scale PORT] [--protocol ID] [--interval MS] [--gate PORT]
                    [--scanner-mode server|client] [--scanner-port PORT] [--scanner-host HOST] [--delimiter TEXT]
-                   [--printer PORT] [--print-dir DIR]
-                   [--camera PORT]
-      With no device option every device runs on its default port (scale 5000, gate 5001,
-      scanner 6000, printer 9100, camera 8091); naming any device runs only the named ones.
-      --scanner-mode is the CLIENT's ScannerMode: server (default) = the client listens and the
-      stand-in dials it; client = the stand-in listens and the client dials it.
-      --delimiter takes escapes \r \n \t ("" = none). Scale protocols: 
+                   [--printer PORT] [--print-dir DIR] [--camera PORT]
+      No device option: all on (5000, 5001, 6000, 9100, 8091); naming any runs only those.
+      --scanner-mode is the client's ScannerMode: server = the stand-in dials the client, client = it listens.
+      Protocols: 
     """;
 const string Commands = """
     commands: w KG | motion | stable | Status SYes | Status SNo | line TEXT | scan CODE | help | quit
