@@ -3,7 +3,8 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Common.Config;
 public enum GateArea
 {
     In,
-    Out
+    Out,
+    Weighing
 }
 
 /// <summary>

@@ -12,7 +12,8 @@ public enum BridgeLayout
 public enum OperationMode
 {
     Inbound,
-    Outbound
+    Outbound,
+    Export
 }
 
 public enum WeighStage

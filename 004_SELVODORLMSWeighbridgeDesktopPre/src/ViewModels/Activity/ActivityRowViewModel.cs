@@ -16,7 +16,7 @@ public sealed class ActivityRowViewModel(ActivityEvent source)
         var source = new ActivityEvent
         {
             At = new DateTimeOffset(DateTime.SpecifyKind(dto.OccurredAt, DateTimeKind.Utc)).ToLocalTime(),
-            Kind = ActivityKindNames.FromWire(dto.EventKind) ?? ActivityKind.Blocked,
+            Kind = ActivityKindNames.FromWire(dto.EventKind) ?? ActivityKind.OverrideRefused,
             BridgeId = dto.BridgeId,
             BridgeName = dto.BridgeName ?? string.Empty,
             Operator = dto.OperatorName ?? string.Empty,
@@ -49,13 +49,13 @@ public sealed class ActivityRowViewModel(ActivityEvent source)
 
     public string Event => UnknownKindName ?? _event.Kind switch
     {
-        ActivityKind.PassageRecorded => "Tap",
-        ActivityKind.PortIn => "WB IN",
-        ActivityKind.PortOut => "WB OUT",
-        ActivityKind.SupervisorBypass => "Bypass by supervisor",
-        ActivityKind.TareApproved => "Tare approved",
-        ActivityKind.AllocationApproved => "Allocation approved",
-        ActivityKind.Blocked => "Blocked",
+        ActivityKind.Tap => "Tap",
+        ActivityKind.WeighIn => "WB IN",
+        ActivityKind.WeighOut => "WB OUT",
+        ActivityKind.PlateBypass => "Bypass by supervisor",
+        ActivityKind.TareApproval => "Tare approved",
+        ActivityKind.AllocationApproval => "Allocation approved",
+        ActivityKind.OverrideRefused => "Blocked",
         var other => other.ToString(),
     };
 
@@ -81,5 +81,5 @@ public sealed class ActivityRowViewModel(ActivityEvent source)
 
     public string Note => _event.Note ?? string.Empty;
 
-    public string RowColor => _event.Kind == ActivityKind.Blocked ? "#C0392B" : "#B7791F";
+    public string RowColor => _event.Kind == ActivityKind.OverrideRefused ? "#C0392B" : "#B7791F";
 }

@@ -33,12 +33,12 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         var sensor = ResolvedSensorId;
         if (sensor.Length == 0)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, "Give this line a Warehouse and Line No, or a Sensor ID, before testing the callback.");
+            SetStabilityCheck(DeviceHealth.Problem, "Give this line a Warehouse and Line No, or a Sensor ID, before testing the callback.");
             return;
         }
         if (Api is null)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, "NEXFLOW is not reachable from this screen.");
+            SetStabilityCheck(DeviceHealth.Problem, "NEXFLOW is not reachable from this screen.");
             return;
         }
 
@@ -59,7 +59,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
 
             // The call signs in as this operator, not with the WBMS credential, so Green proves
             // the endpoint and the sensor id only.
-            SetStabilityCheck(DeviceHealth.Green,
+            SetStabilityCheck(DeviceHealth.Healthy,
                 $"NEXFLOW accepted start and stop for '{sensor}'" + (status is null ? "." : ", and the session is closed again.")
                 + " This proves the NEXFLOW end only — WBMS still needs its own Basic credential.");
         }
@@ -68,11 +68,11 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
             // A cancel shows as Unknown, not Unavailable, so it does not read as a failure. This
             // catch must stay above the general one, because C# rejects a specific catch placed
             // after a broader one.
-            SetStabilityCheck(DeviceHealth.Unknown, "Test cancelled.");
+            SetStabilityCheck(DeviceHealth.Waiting, "Test cancelled.");
         }
         catch (Exception ex)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, ex.Message);
+            SetStabilityCheck(DeviceHealth.Problem, ex.Message);
         }
         finally
         {
@@ -91,12 +91,12 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         var sensor = ResolvedSensorId;
         if (sensor.Length == 0)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, "Give this line a Warehouse and Line No, or a Sensor ID, before testing the NEXFLOW stop.");
+            SetStabilityCheck(DeviceHealth.Problem, "Give this line a Warehouse and Line No, or a Sensor ID, before testing the NEXFLOW stop.");
             return;
         }
         if (Api is null)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, "NEXFLOW is not reachable from this screen.");
+            SetStabilityCheck(DeviceHealth.Problem, "NEXFLOW is not reachable from this screen.");
             return;
         }
 
@@ -112,16 +112,16 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
                 WarehouseCode = ScopedWarehouse,
             }, ct);
 
-            SetStabilityCheck(DeviceHealth.Green,
+            SetStabilityCheck(DeviceHealth.Healthy,
                 $"NEXFLOW closed the session for '{sensor}'. This is the call the desktop makes once a weighing is finished, because WBMS reports its start but never its stop.");
         }
         catch (OperationCanceledException)
         {
-            SetStabilityCheck(DeviceHealth.Unknown, "Test cancelled.");
+            SetStabilityCheck(DeviceHealth.Waiting, "Test cancelled.");
         }
         catch (Exception ex)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, ex.Message);
+            SetStabilityCheck(DeviceHealth.Problem, ex.Message);
         }
         finally
         {
@@ -155,7 +155,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     {
         if (DeviceProbe is null)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, "Device checks are unavailable.");
+            SetStabilityCheck(DeviceHealth.Problem, "Device checks are unavailable.");
             return;
         }
 
@@ -169,11 +169,11 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            SetStabilityCheck(DeviceHealth.Unknown, "Test cancelled.");
+            SetStabilityCheck(DeviceHealth.Waiting, "Test cancelled.");
         }
         catch (Exception ex)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, ex.Message);
+            SetStabilityCheck(DeviceHealth.Problem, ex.Message);
         }
         finally
         {
@@ -226,7 +226,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     {
         if (DeviceProbe is null)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, "Device checks are unavailable.");
+            SetStabilityCheck(DeviceHealth.Problem, "Device checks are unavailable.");
             return;
         }
 
@@ -248,7 +248,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
             if (check is null)
             {
                 // No reader to ask. What NEXFLOW holds for the row is all there is to say.
-                SetStabilityCheck(masterHealth ?? DeviceHealth.Unknown,
+                SetStabilityCheck(masterHealth ?? DeviceHealth.Waiting,
                     masterMessage ?? "This line has no reader to ask and no sensor id to look up.");
                 return;
             }
@@ -258,7 +258,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
                 : check.Message + " " + masterMessage;
 
             // A reader that fails outranks the master; otherwise the master row's word stands.
-            var health = masterHealth is null || check.Health == DeviceHealth.Unavailable ? check.Health : masterHealth.Value;
+            var health = masterHealth is null || check.Health == DeviceHealth.Problem ? check.Health : masterHealth.Value;
 
             SetStabilityCheck(health, message);
             // The sensor row shows the reader's own result, without the master's verdict mixed in.
@@ -266,11 +266,11 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            SetStabilityCheck(DeviceHealth.Unknown, "Check cancelled.");
+            SetStabilityCheck(DeviceHealth.Waiting, "Check cancelled.");
         }
         catch (Exception ex)
         {
-            SetStabilityCheck(DeviceHealth.Unavailable, ex.Message);
+            SetStabilityCheck(DeviceHealth.Problem, ex.Message);
         }
         finally
         {
@@ -301,14 +301,14 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
             // A sensor NEXFLOW does not know is Unavailable. A known but disabled one is Unknown,
             // not Green, because weighing goes ahead without it.
             return sensor is null
-                ? (DeviceHealth.Unavailable, $"NEXFLOW has no sensor '{sensorId}' — register it in the Sensor master, or correct the id.")
-                : (sensor.IsEnable ? DeviceHealth.Green : DeviceHealth.Unknown, Describe(sensor));
+                ? (DeviceHealth.Problem, $"NEXFLOW has no sensor '{sensorId}' — register it in the Sensor master, or correct the id.")
+                : (sensor.IsEnable ? DeviceHealth.Healthy : DeviceHealth.Waiting, Describe(sensor));
         }
         catch (Exception ex)
         {
             // A failed lookup becomes an Unavailable row instead of an exception, so the reader's
             // half of the status still shows.
-            return (DeviceHealth.Unavailable, $"NEXFLOW could not be asked about '{sensorId}' ({ex.Message}).");
+            return (DeviceHealth.Problem, $"NEXFLOW could not be asked about '{sensorId}' ({ex.Message}).");
         }
     }
 
@@ -360,7 +360,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         // is disabled while the call runs.
         IsTestingStability = true;
         NotifyStabilityCommands();
-        SetStabilityCheck(DeviceHealth.Unknown, message);
+        SetStabilityCheck(DeviceHealth.Waiting, message);
     }
 
     private void EndStabilityTest()

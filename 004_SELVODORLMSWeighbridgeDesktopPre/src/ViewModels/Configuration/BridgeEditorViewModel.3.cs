@@ -38,7 +38,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
 
     // Scanner
     public IReadOnlyList<ScannerConnectionMode> ScannerModes { get; } =
-        [ScannerConnectionMode.TcpClient, ScannerConnectionMode.TcpServer];
+        [ScannerConnectionMode.Client, ScannerConnectionMode.Server];
 
     [ObservableProperty] private string _scannerBindIp = "0.0.0.0";
     [ObservableProperty] private string _scannerHost = string.Empty;
@@ -59,7 +59,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
 
     // Gate
     public IReadOnlyList<GateCommandMode> GateCommandModes { get; } =
-        [GateCommandMode.TcpRaw, GateCommandMode.TcpSerial];
+        [GateCommandMode.ConnectPerCommand, GateCommandMode.PersistentWithAck];
 
     [ObservableProperty] private string _gateTcpHost = string.Empty;
     [ObservableProperty] private int _gateConnectTimeoutMs = 3000;
@@ -74,7 +74,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     // LPR snapshot
     [ObservableProperty] private string _plateSnapshotUrl = string.Empty;
     [ObservableProperty] private int _plateTimeoutMs = 4000;
-    [ObservableProperty] private OperationMode _plateAppliesTo = OperationMode.In;
+    [ObservableProperty] private OperationMode _plateAppliesTo = OperationMode.Inbound;
     [ObservableProperty] private int _plateMinConfidencePct = 85;
     [ObservableProperty] private int _plateMaxRetry = 2;
     [ObservableProperty] private string _plateTestStatus = string.Empty;
@@ -85,11 +85,11 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasScannerCheck))]
     private string _scannerCheckStatus = string.Empty;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ScannerCheckColor))]
-    private DeviceHealth _scannerCheckHealth = DeviceHealth.Unknown;
+    private DeviceHealth _scannerCheckHealth = DeviceHealth.Waiting;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasSensorCheck), nameof(ShowSensorCheckInScaleCard), nameof(ShowSensorCheckInSensorCard))]
     private string _sensorCheckStatus = string.Empty;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SensorCheckColor))]
-    private DeviceHealth _sensorCheckHealth = DeviceHealth.Unknown;
+    private DeviceHealth _sensorCheckHealth = DeviceHealth.Waiting;
 
     // Alignment sensor
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasAlignmentSensor))]
@@ -99,7 +99,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(AlignmentModeHint))]
     [NotifyPropertyChangedFor(nameof(ShowSensorCheckInScaleCard))]
     [NotifyPropertyChangedFor(nameof(ShowSensorCheckInSensorCard))]
-    private AlignmentSensorMode _alignmentMode = AlignmentSensorMode.ScaleSerialToken;
+    private AlignmentSensorMode _alignmentMode = AlignmentSensorMode.SerialToken;
 
     /// <summary>
     /// StabilityEndpointPreview and StabilityCallbackHelp refresh only when a field listing them in
@@ -134,7 +134,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     private string _stabilityCheckStatus = string.Empty;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(StabilityCheckColor))]
-    private DeviceHealth _stabilityCheckHealth = DeviceHealth.Unknown;
+    private DeviceHealth _stabilityCheckHealth = DeviceHealth.Waiting;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(StabilityCallbackHelp), nameof(StabilityEndpointPreview))]
     private string _lmsBaseUrl = string.Empty;
@@ -205,8 +205,8 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         Printers.Add(new PrinterEditorViewModel
         {
             PrinterId = $"PRN-{Printers.Count + 1:D2}",
-            Type = PrinterType.Thermal,
-            Connection = PrinterConnection.Tcp,
+            Type = PrinterType.EscPosThermal,
+            Connection = PrinterConnection.Network,
             Port = 9100,
             PaperWidthMm = 80
         });

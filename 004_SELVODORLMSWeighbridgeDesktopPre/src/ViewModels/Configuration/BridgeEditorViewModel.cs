@@ -168,7 +168,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     /// Null or unrecognised text falls back to Serial.
     /// </summary>
     private static GateCommandMode ParseGateCommandMode(string? value) =>
-        Enum.TryParse<GateCommandMode>(value, ignoreCase: true, out var m) ? m : GateCommandMode.Serial;
+        Enum.TryParse<GateCommandMode>(value, ignoreCase: true, out var m) ? m : GateCommandMode.PersistentWithAck;
 
     [RelayCommand]
     private async Task TestPlateCapture()
@@ -265,7 +265,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     /// Sensor result shown under Scale — only when the sensor is read from scale tokens.
     /// </summary>
     public bool ShowSensorCheckInScaleCard =>
-        HasSensorCheck && AlignmentMode == AlignmentSensorMode.ScaleTokens;
+        HasSensorCheck && AlignmentMode == AlignmentSensorMode.SerialToken;
 
     /// <summary>Sensor result in its own card when the sensor is read over REST.</summary>
     public bool ShowSensorCheckInSensorCard => HasSensorCheck && IsAlignmentSensorSectionVisible;
@@ -278,8 +278,8 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     /// </summary>
     private static string HealthColour(DeviceHealth health) => health switch
     {
-        DeviceHealth.Ok => "#0F7A4D",
-        DeviceHealth.Busy => "#B7791F",
+        DeviceHealth.Healthy => "#0F7A4D",
+        DeviceHealth.Waiting => "#B7791F",
         _ => "#C0392B",
     };
 
@@ -288,15 +288,15 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     {
         if (DeviceProbe is null)
         {
-            SetScannerCheck(DeviceHealth.Error, "Device checks are unavailable.");
-            SetSensorCheck(DeviceHealth.Error, "Device checks are unavailable.");
+            SetScannerCheck(DeviceHealth.Problem, "Device checks are unavailable.");
+            SetSensorCheck(DeviceHealth.Problem, "Device checks are unavailable.");
             return;
         }
 
         IsCheckingDevices = true;
         CheckDevicesCommand.NotifyCanExecuteChanged();
-        SetScannerCheck(DeviceHealth.Busy, "Checking…");
-        SetSensorCheck(DeviceHealth.Busy, "Checking…");
+        SetScannerCheck(DeviceHealth.Waiting, "Checking…");
+        SetSensorCheck(DeviceHealth.Waiting, "Checking…");
         try
         {
             // Let the caller show the busy state before device I/O starts.
@@ -314,13 +314,13 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            SetScannerCheck(DeviceHealth.Busy, "Check cancelled.");
-            SetSensorCheck(DeviceHealth.Busy, "Check cancelled.");
+            SetScannerCheck(DeviceHealth.Waiting, "Check cancelled.");
+            SetSensorCheck(DeviceHealth.Waiting, "Check cancelled.");
         }
         catch (Exception ex)
         {
-            SetScannerCheck(DeviceHealth.Error, ex.Message);
-            SetSensorCheck(DeviceHealth.Error, ex.Message);
+            SetScannerCheck(DeviceHealth.Problem, ex.Message);
+            SetSensorCheck(DeviceHealth.Problem, ex.Message);
         }
         finally
         {
@@ -396,13 +396,13 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     /// </summary>
     public bool HasAlignmentSensor
     {
-        get => AlignmentMode != AlignmentSensorMode.Offline;
+        get => AlignmentMode != AlignmentSensorMode.None;
         set
         {
             if (value == HasAlignmentSensor) return;
             // Switching the sensor on always picks RestApi. Because of the early return above,
             // setting true while a token mode is active keeps that token mode.
-            AlignmentMode = value ? AlignmentSensorMode.RestApi : AlignmentSensorMode.Offline;
+            AlignmentMode = value ? AlignmentSensorMode.RestApi : AlignmentSensorMode.None;
         }
     }
 
@@ -413,14 +413,14 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     {
         // The fallback mode counts as a token mode here. Only plain RestApi shows the REST
         // section.
-        get => AlignmentMode is AlignmentSensorMode.ScaleTokens or AlignmentSensorMode.ScaleTokensWithFallback;
+        get => AlignmentMode is AlignmentSensorMode.SerialToken or AlignmentSensorMode.SerialTokenOrRestApi;
         set
         {
             if (value == ScaleIncludesAlignmentSensor) return;
             // Clearing the token option falls back to RestApi, not Offline, so the sensor stays
             // on.
             AlignmentMode = value
-                ? AlignmentSensorMode.ScaleTokens
+                ? AlignmentSensorMode.SerialToken
                 : AlignmentSensorMode.RestApi;
         }
     }
@@ -440,9 +440,9 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     // and whether it reads anything.
     public string AlignmentModeHint => AlignmentMode switch
     {
-        AlignmentSensorMode.Offline =>
+        AlignmentSensorMode.None =>
             "This line has no alignment sensor. Centering is not checked and weighing is allowed without it.",
-        AlignmentSensorMode.ScaleTokens =>
+        AlignmentSensorMode.SerialToken =>
             "The scale streams alignment tokens together with the weight." + TokenModeWarning,
         AlignmentSensorMode.RestApi =>
             "A separate sensor answered over HTTP. Give its address below — an IP is enough.",

@@ -223,8 +223,8 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
             GateAckTimeoutMs = 2000,
             GateOpenCommand = "OPEN\r\n",
             GateCloseCommand = "CLOSE\r\n",
-            AlignmentMode = AlignmentSensorMode.Disabled,
-            AlignmentFailSafe = AlignmentFailSafe.Off,
+            AlignmentMode = AlignmentSensorMode.None,
+            AlignmentFailSafe = AlignmentFailSafe.AlwaysAllow,
         };
 
         // Selecting the new line right after adding it runs its device check.
@@ -652,7 +652,7 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
     {
         foreach (var line in lines)
         {
-            var listens = line.ScannerMode == ScannerConnectionMode.Tcp;
+            var listens = line.ScannerMode == ScannerConnectionMode.Server;
             line.ScannerBindIpWarning = listens ? BindIpWarning(line.ScannerBindIp) : null;
 
             var clash = listens
@@ -714,7 +714,7 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
     private static bool ScannerListenersCollide(BridgeEditorViewModel a, BridgeEditorViewModel b)
     {
         if (a.ScannerPort != b.ScannerPort) return false;
-        if (a.ScannerMode != ScannerConnectionMode.Tcp || b.ScannerMode != ScannerConnectionMode.Tcp) return false;
+        if (a.ScannerMode != ScannerConnectionMode.Server || b.ScannerMode != ScannerConnectionMode.Server) return false;
 
         if (!LocalNetwork.IsWildcardBind(a.ScannerBindIp) && !LocalNetwork.IsWildcardBind(b.ScannerBindIp))
             return string.Equals((a.ScannerBindIp ?? string.Empty).Trim(), (b.ScannerBindIp ?? string.Empty).Trim(),

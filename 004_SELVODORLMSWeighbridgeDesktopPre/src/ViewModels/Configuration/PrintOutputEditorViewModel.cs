@@ -22,7 +22,7 @@ public sealed partial class PrintOutputEditorViewModel : ObservableObject
     public Func<PrintDocType, string, CancellationToken, Task<PrinterTestResult>>? TestPrint { get; set; }
 
     [ObservableProperty]
-    private PrintDocType _docType = PrintDocType.TareSlip;
+    private PrintDocType _docType = PrintDocType.WeighSlip;
 
     [ObservableProperty]
     private string _printerId = "";

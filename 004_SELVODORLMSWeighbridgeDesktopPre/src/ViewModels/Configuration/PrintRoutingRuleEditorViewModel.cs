@@ -22,7 +22,7 @@ public sealed partial class PrintRoutingRuleEditorViewModel : ObservableObject
     private PrintTransactionFlow _transactionFlow = PrintTransactionFlow.Inbound;
 
     [ObservableProperty]
-    private PrintStage _stage = PrintStage.EntryPort;
+    private PrintStage _stage = PrintStage.WbIn;
 
     /// <summary>True when another rule already claims the same flow+stage.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(DuplicateMessage))]

@@ -32,16 +32,16 @@ public sealed partial class PrinterEditorViewModel : ObservableObject
         PaperSizeOptions = PaperSizeLookup?.Invoke(SpoolerName ?? string.Empty) ?? [];
     }
 
-    public IReadOnlyList<PrinterType> TypeOptions { get; } = [PrinterType.Slip, PrinterType.Report, PrinterType.Ticket];
-    public IReadOnlyList<PrinterConnection> ConnectionOptions { get; } = [PrinterConnection.Network, PrinterConnection.Spooler];
+    public IReadOnlyList<PrinterType> TypeOptions { get; } = [PrinterType.EscPosThermal, PrinterType.Standard, PrinterType.DotMatrix, PrinterType.SaveToFile];
+    public IReadOnlyList<PrinterConnection> ConnectionOptions { get; } = [PrinterConnection.Network, PrinterConnection.WindowsSpooler];
 
-    public IReadOnlyList<PrintRenderMode> RenderModeOptions { get; } = [PrintRenderMode.Native, PrintRenderMode.Bitmap];
+    public IReadOnlyList<PrintRenderMode> RenderModeOptions { get; } = [PrintRenderMode.Text, PrintRenderMode.Image];
 
     public bool IsNetwork => Connection == PrinterConnection.Network;
-    public bool IsSpooler => Connection == PrinterConnection.Spooler;
+    public bool IsSpooler => Connection == PrinterConnection.WindowsSpooler;
 
-    public bool IsThermal => Type == PrinterType.Slip;
-    public bool IsRenderedForm => Type is PrinterType.Report or PrinterType.Ticket;
+    public bool IsThermal => Type == PrinterType.EscPosThermal;
+    public bool IsRenderedForm => Type is PrinterType.Standard or PrinterType.DotMatrix;
 
     public IPrinterTester? Tester { get; set; }
 
@@ -66,7 +66,7 @@ public sealed partial class PrinterEditorViewModel : ObservableObject
     /// <summary>
     /// Starts at the slip's small size whatever the type; FromConfig and FromDto overwrite it.
     /// </summary>
-    [ObservableProperty] private int _textSizePercent = PrintTextScale.FromNamedSize(PrinterType.Slip, PrintTextSize.Small);
+    [ObservableProperty] private int _textSizePercent = PrintTextScale.FromNamedSize(PrinterType.EscPosThermal, PrintTextSize.Normal);
     [ObservableProperty] private PrintFontWeight _fontWeight;
     [ObservableProperty] private PrintOrientation _orientation;
     [ObservableProperty] private string _paperName = string.Empty;
@@ -82,7 +82,7 @@ public sealed partial class PrinterEditorViewModel : ObservableObject
 
     // ComboBox option lists.
     public IReadOnlyList<int> TextSizeOptions { get; } = PrintTextScale.Options;
-    public IReadOnlyList<PrintFontWeight> FontWeightOptions { get; } = [PrintFontWeight.Normal, PrintFontWeight.Bold, PrintFontWeight.ExtraBold];
+    public IReadOnlyList<PrintFontWeight> FontWeightOptions { get; } = [PrintFontWeight.AsDesigned, PrintFontWeight.Bold, PrintFontWeight.Bolder];
     public IReadOnlyList<PrintOrientation> OrientationOptions { get; } = [PrintOrientation.Portrait, PrintOrientation.Landscape, PrintOrientation.Auto];
 
     /// <summary>
@@ -180,7 +180,7 @@ public sealed partial class PrinterEditorViewModel : ObservableObject
         PaperWidthMm = p.PaperWidthMm,
         SpoolerName = p.SpoolerName,
         // The line-config payload carries no text scale, so downloaded printers start at the named size.
-        TextSizePercent = PrintTextScale.FromNamedSize(Enum.Parse<PrinterType>(p.Type, true), PrintTextSize.Small),
+        TextSizePercent = PrintTextScale.FromNamedSize(Enum.Parse<PrinterType>(p.Type, true), PrintTextSize.Normal),
     };
 
     /// <summary>

@@ -407,7 +407,7 @@ public sealed partial class HistoryViewModel : ObservableObject, INavigationAwar
     {
         // The QR loyalty slip has its own eligibility check.
         return Enum.GetValues<PrintDocType>()
-            .Where(d => d == PrintDocType.QrForLoyaltySlip ? _printerRouter.WantsLoyaltyQr(slip) : _printerRouter.Wants(slip, d))
+            .Where(d => d == PrintDocType.LoyaltyQr ? _printerRouter.WantsLoyaltyQr(slip) : _printerRouter.Wants(slip, d))
             .ToList();
     }
 
@@ -639,7 +639,7 @@ public sealed partial class HistoryViewModel : ObservableObject, INavigationAwar
         // The LoadingIn stage takes its lane from the in-bridge line; every other stage uses the
         // out-bridge line.
         var stage = PrintStages.FromWeighingStatus(dto.Status);
-        var lineId = stage == PrintStage.LoadingIn ? dto.BridgeInLineId : dto.BridgeOutLineId;
+        var lineId = stage == PrintStage.WbIn ? dto.BridgeInLineId : dto.BridgeOutLineId;
 
         // IsReprint is always set here. PrintedAt falls back from the full-weight time to the
         // empty-weight time, then to the current UTC time.

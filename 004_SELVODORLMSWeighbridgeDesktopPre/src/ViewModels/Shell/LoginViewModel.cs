@@ -251,9 +251,9 @@ public sealed partial class LoginViewModel : ObservableObject, IDisposable
                 accessToken:        response.AccessToken,
                 refreshToken:       response.RefreshToken,
                 userId:             response.UserData.Id,
-                userName:           response.UserData.FullName,
-                businessUnit:       buCode,
-                operatorUserRoleId: response.UserData.Roles.RoleCode);
+                operatorName:       response.UserData.FullName,
+                businessUnitCode:   buCode,
+                roleCode:           response.UserData.Roles.RoleCode);
 
             // Capture the WEIGHBRIDGE_APPROVE permission.
             _session.SetCanApprove(

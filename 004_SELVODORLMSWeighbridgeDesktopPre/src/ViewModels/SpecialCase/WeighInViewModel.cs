@@ -526,7 +526,7 @@ public sealed partial class WeighInViewModel : ObservableObject, INavigationAwar
                 // Truck head = the "2nd container" row in the company template.
                 TruckContainerNo = TruckPlateNumber ?? string.Empty,
 
-                Stage      = PrintStage.WeighIn,
+                Stage      = PrintStage.WbIn,
                 PrintedAt  = printedAt,
                 Detach = new DetachSlipInfo
                 {
@@ -540,11 +540,11 @@ public sealed partial class WeighInViewModel : ObservableObject, INavigationAwar
                 },
             };
 
-            // A false result means nothing printed. HasRuleFor only tells apart "no rule matched"
+            // Zero copies means nothing printed. HasRuleFor only tells apart "no rule matched"
             // and "every printer in the rule failed" for the log.
-            var ok = await _printer.RouteAsync(data, docType);
+            var printed = await _printer.RouteAsync(data, docType);
 
-            if (!ok)
+            if (printed == 0)
                 _logger.LogWarning(
                     "Detach arrival slip produced no output for {DocType} — {Reason}.",
                     docType,

@@ -466,7 +466,7 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
 
             // The final slip takes Phase-1 values from the lookup, because the selected item is
             // the empty-container trip.
-            await PrintDetachSlipAsync(item, PrintDocType.DetachFinal, result.WeighingNumber);
+            await PrintDetachSlipAsync(item, PrintDocType.DetachPhase2Out, result.WeighingNumber);
             SelectedItem = null;
             await RefreshListAsync();
         }
@@ -482,7 +482,7 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
     {
         try
         {
-            var isFinal = docType == PrintDocType.DetachFinal;
+            var isFinal = docType == PrintDocType.DetachPhase2Out;
             var printedAt = isFinal ? (CapturedAtUtc ?? DateTime.UtcNow) : (CapturedAtUtc ?? DateTime.UtcNow);
 
             var detach = new DetachSlipInfo
@@ -502,7 +502,7 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
 
             var ctx = new WeighmentSlipData
             {
-                Stage = PrintStage.TransactionComplete,
+                Stage = PrintStage.WbOut,
                 WeighingLine = SelectedBridge?.BridgeName ?? string.Empty,
                 WeighingNumber = weighingNumber ?? string.Empty,
                 EntryPassCode = (isFinal ? Phase1Lookup?.EntryPassCode : item.EntryPassCode) ?? string.Empty,

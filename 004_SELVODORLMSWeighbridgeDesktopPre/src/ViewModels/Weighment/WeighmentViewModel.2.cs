@@ -295,21 +295,21 @@ public sealed partial class WeighmentViewModel : ObservableObject
         catch (LmsApiException ex) when (ex.Code == AllocationLimitCode && _allocationLimit is not null)
         {
             var choice = await _allocationLimit.ShowAsync(ex.ServerMessage);
-            if (choice == AllocationLimitChoice.Stop)
+            if (choice == AllocationLimitChoice.Cancelled)
             {
                 throw; // keep blocking; the caller's catch surfaces the message
             }
 
             // Every answer other than Stop marks Pro Rate. ProRateTemporary adds Temporary on top.
             IsProRate = true;
-            if (choice == AllocationLimitChoice.ProRateTemporary)
+            if (choice == AllocationLimitChoice.ProrateAndTemporary)
             {
                 IsTemporary = true;
             }
 
             RecordActivity(
-                ActivityKind.Decision,
-                choice == AllocationLimitChoice.ProRateTemporary
+                ActivityKind.Tap,
+                choice == AllocationLimitChoice.ProrateAndTemporary
                     ? "Allocation limit answered: marked Pro Rate + Temporary."
                     : "Allocation limit answered: marked Pro Rate.");
 
@@ -449,7 +449,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             }
 
             // OUT completes a pass that already has its IN time.
-            if (WeighStage == SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.WeighStage.Out && dto.WeighInAt is null)
+            if (WeighStage == SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.WeighStage.WbOut && dto.WeighInAt is null)
             {
                 StatusMessage = dto.EntryPassCode + " has not been weighed in yet — switch to WB IN";
                 IsStatusError = true;
@@ -488,7 +488,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             }
             IsStatusError = false;
 
-            RecordActivity(ActivityKind.PassScanned,
+            RecordActivity(ActivityKind.Tap,
                 _passCameFromScanner
                     ? $"Entry pass {EntryPassCode} scanned."
                     : $"Entry pass {EntryPassCode} entered by hand.");
@@ -706,7 +706,7 @@ private void RecordActivity(
         }
 
         // A new capture replaces the earlier weight for that mode.
-        if (WeighingMode == WeighingMode.Empty)
+        if (WeighingMode == WeighingMode.EmptyWeight)
         {
             EmptyWeightKg = LiveWeightKg;
             EmptyWeightAt = DateTime.UtcNow;
@@ -861,7 +861,7 @@ private void RecordActivity(
 
         // On a blocking gate the re-reads are limited; once the budget is used up a
         // supervisor has to resolve the plate.
-        bool blocking = _plateConfig.FailSafe == PlateFailSafe.Block;
+        bool blocking = _plateConfig.FailSafe == PlateFailSafe.BlockWhenNotMatched;
         // A MaxRetry of 0 or less still allows one read.
         int budget = Math.Max(1, _plateConfig.MaxRetry);
         int used = PlateAttemptsUsed;

@@ -51,7 +51,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
         // Tare Only records the empty weight; every other mode records the full weight. Zero means
         // nothing was captured.
-        var capturedWeight = WeighingMode == WeighingMode.TareOnly ? EmptyWeightKg : FullWeightKg;
+        var capturedWeight = WeighingMode == WeighingMode.EmptyWeight ? EmptyWeightKg : FullWeightKg;
 
         if (capturedWeight == 0)
         {
@@ -70,7 +70,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         bool submitted, wbOutWasTemporary;
         try
         {
-            (submitted, wbOutWasTemporary) = await SubmitCapturedAsync(capturedWeight, weights);
+            (submitted, wbOutWasTemporary) = await ExecuteSubmitAsync(capturedWeight, weights);
         }
         finally
         {
@@ -83,7 +83,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         {
             await StopStabilitySensorAsync();
             var weighingNumber = WeighingNumber; // capture before form clear
-            ClearForm(tareAlreadyClaimed: true);
+            ClearForm();
             _notification.ShowSuccess(
                 wbOutWasTemporary
                     ? $"Weighing recorded as TEMPORARY (on hold).\n\n" +
@@ -104,7 +104,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         if (!IsPlateActive) return true;
 
         // Only the blocking fail-safe holds the weighing to the plate check.
-        if (_plateConfig.FailSafe != PlateFailSafe.Block) return true;
+        if (_plateConfig.FailSafe != PlateFailSafe.BlockWhenNotMatched) return true;
 
         // A supervisor's bypass.
         if (_plateBypassed) return true;
@@ -189,7 +189,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
         if (!open)
         {
-            ClearForm(tareAlreadyClaimed: true);
+            ClearForm();
             // Set again after ClearForm so this message is what stays on screen.
             StatusMessage = dto.EntryPassCode + " was already weighed in at " + weighedInAt + " — no second WB IN";
             IsStatusError = true;
@@ -198,7 +198,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
         var opened = await _gate.OpenWithAutoCloseAsync();
         // The form is cleared whether or not the gate confirmed opening.
-        ClearForm(tareAlreadyClaimed: true);
+        ClearForm();
         if (opened)
         {
             StatusMessage = "Gate opened — " + dto.EntryPassCode + " was already weighed in at " + weighedInAt;
@@ -221,7 +221,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
     public static GateArea? GateFor(string stage) => stage switch
     {
         "WbOut" => GateArea.Out,
-        "WbIn" => GateArea.AreaA,
+        "WbIn" => GateArea.In,
         _ => null,
     };
 
@@ -239,7 +239,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         }
 
         // A loose truck is only held to its WB IN lane.
-        if (dto.IsTruckLoose && belongsAt != GateArea.AreaA)
+        if (dto.IsTruckLoose && belongsAt != GateArea.In)
         {
             return false;
         }
@@ -252,8 +252,8 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
         // GateFor only yields AreaA or Out, and AreaA was handled above for mismatches, so
         // anything else is WB OUT.
-        var what = belongsAt == GateArea.AreaA ? "WB IN" : "WB OUT";
-        var way = belongsAt == GateArea.AreaA
+        var what = belongsAt == GateArea.In ? "WB IN" : "WB OUT";
+        var way = belongsAt == GateArea.In
             ? "has not been weighed in yet"
             : "was already weighed in and is due its WB OUT";
 
@@ -267,7 +267,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             "\n\nWeigh it at this lane anyway?",
             $"Due {what}",
             $"{(what == "WB IN" ? "Weigh in here" : "Weigh out here")}",
-            $"Send to the {(belongsAt == GateArea.AreaA ? "in" : "out")} gate");
+            $"Send to the {(belongsAt == GateArea.In ? "in" : "out")} gate");
 
         // The confirm button is "Weigh in/out here", so true means the operator keeps the truck at
         // this lane and the caller continues.
@@ -279,7 +279,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         }
 
         // Choosing the other gate clears the form and stops the load.
-        ClearForm(tareAlreadyClaimed: true);
+        ClearForm();
         StatusMessage = $"{dto.EntryPassCode} sent to the {belongsAt} gate for its {what}";
         IsStatusError = false;
         return true;
@@ -451,10 +451,10 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
     private async Task ResolveWithSupervisorAsync(int budget, int used)
     {
-        // The dialog is always told no plate was recognised.
+        // The read budget is spent, so the dialog always asks for a supervisor.
         var result = await _plateBypass.ShowAsync(
             TruckContainerNo ?? string.Empty, RecognizedPlate ?? string.Empty,
-            noPlateRecognized: true);
+            requireSupervisor: true);
 
         switch (result.Outcome)
         {
@@ -471,9 +471,9 @@ public sealed partial class WeighmentViewModel : ObservableObject
                         "Plate '" + RecognizedPlate + "' matches the entry pass. You can submit the weighing.");
                     // A hand-typed plate unlocks the weighing but is flagged as typed.
                     _plateTypedByHand = true;
-                    RecordActivity(ActivityKind.PlateSupervisorCleared,
+                    RecordActivity(ActivityKind.PlateBypass,
                         $"Field unlocked after {used} of {budget} reads; plate entered by hand as {RecognizedPlate}, which matches the entry pass.",
-                        result.SupervisorUser, actorUserId: result.SupervisorUserId, note: result.Note);
+                        result.SupervisorUser, supervisorUserId: result.SupervisorUserId, note: result.Note);
                 }
                 else
                 {
@@ -485,23 +485,23 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 }
                 break;
 
-            case PlateBypassOutcome.Bypassed:
+            case PlateBypassOutcome.SupervisorOverride:
                 // This flag makes PlateGatePassed pass.
                 _plateBypassed = true;
                 _plateBypassBy = result.SupervisorUser ?? string.Empty;
                 PlateStatus = "Gate bypassed by supervisor: " + _plateBypassBy;
                 _notification.ShowWarning("Plate gate bypassed by " + _plateBypassBy + ".");
-                RecordActivity(ActivityKind.PlateSupervisorCleared,
+                RecordActivity(ActivityKind.PlateBypass,
                     $"Plate gate bypassed after {used} of {budget} reads; recognised '{RecognizedPlate}' " +
                     $"against entry pass plate {TruckContainerNo}.",
-                    _plateBypassBy, actorUserId: result.SupervisorUserId, note: result.Note);
+                    _plateBypassBy, supervisorUserId: result.SupervisorUserId, note: result.Note);
                 break;
 
             // Any other outcome, including a cancelled dialog, is recorded as a refusal.
             default:
                 PlateStatus = $"Plate re-read limit reached ({used}/{budget}). " +
                               "Supervisor sign-in required to enter the plate manually.";
-                RecordActivity(ActivityKind.SupervisorRefused,
+                RecordActivity(ActivityKind.OverrideRefused,
                     $"Plate re-read limit reached ({used} of {budget}) and no supervisor authorised it.");
                 break;
         }
@@ -532,8 +532,8 @@ public sealed partial class WeighmentViewModel : ObservableObject
             // Gross Only takes the captured weight as arriving and Tare Only takes it as base;
             // other modes use both stored weights. Math.Abs keeps the netto positive whichever
             // side is heavier, e.g. full 30,000 and empty 12,000 give 18,000 either way.
-            var arriving = WeighingMode == WeighingMode.GrossOnly ? capturedWeight : FullWeightKg;
-            var baseWeight = WeighingMode == WeighingMode.TareOnly ? capturedWeight : EmptyWeightKg;
+            var arriving = WeighingMode == WeighingMode.FullWeight ? capturedWeight : FullWeightKg;
+            var baseWeight = WeighingMode == WeighingMode.EmptyWeight ? capturedWeight : EmptyWeightKg;
             check = await _api.CheckAllocationAsync(
                 EntryPassCode, Math.Abs(arriving - baseWeight));
         }
@@ -575,7 +575,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
                     new("Already out", $"{check.TotalActualNetto:N0} kg"),
                     new("This truck", $"{check.PendingNetto:N0} kg"),
                     new(check.BaseQuantityName, $"{check.BaseQuantity:N0} kg"),
-                    new("Would reach", $"{check.ProgressPct:0.##}%", Attention: true),
+                    new("Would reach", $"{check.ProgressPct:0.##}%", IsAlarming: true),
                     new("Threshold", $"{check.ThresholdPct:0.00}%"),
                 ],
             });
@@ -596,9 +596,9 @@ public sealed partial class WeighmentViewModel : ObservableObject
         if (!approval.IsApproved)
         {
             // A refusal is recorded too, with no actor.
-            RecordActivity(ActivityKind.SupervisorRefused,
+            RecordActivity(ActivityKind.OverrideRefused,
                 check.Message + " Nobody authorised it.",
-                actorUserId: null, amount: check.PendingNetto);
+                weightKg: check.PendingNetto);
             _notification.ShowError(check.Message ?? "Allocation threshold reached.");
             return false;
         }
@@ -606,10 +606,10 @@ public sealed partial class WeighmentViewModel : ObservableObject
         // Setting the approver makes later calls return true at the top without asking again.
         _allocationApprovedBy = approval.SupervisorUser ?? string.Empty;
         _notification.ShowWarning("Allocation approved by " + _allocationApprovedBy + ".");
-        RecordActivity(ActivityKind.AllocationApproved,
+        RecordActivity(ActivityKind.AllocationApproval,
             check.Message + " Approved.",
-            _allocationApprovedBy, actorUserId: approval.SupervisorUserId,
-            amount: check.PendingNetto, note: approval.Note);
+            _allocationApprovedBy, supervisorUserId: approval.SupervisorUserId,
+            weightKg: check.PendingNetto, note: approval.Note);
         return true;
     }
 
@@ -636,7 +636,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
     {
         var plate = (TruckContainerNo ?? string.Empty).Trim();
         // Only a non-NCD Tare Only truck with a plate is prefetched.
-        if (plate.Length == 0 || _isNcd || WeighingMode != WeighingMode.TareOnly)
+        if (plate.Length == 0 || _isNcd || WeighingMode != WeighingMode.EmptyWeight)
         {
             return;
         }
@@ -664,7 +664,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             try
             {
                 return await _api.CheckTareHistoryAsync(
-                    plate, excludeTransactionId: ActiveTransactionId);
+                    plate, excludeWeighingId: ActiveTransactionId);
             }
             catch (Exception ex) when (attempt < 3 && TareHistoryRetryPolicy.ShouldRetry(ex))
             {
@@ -682,7 +682,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
     /// The message shown when the reference document is closed.
     /// </summary>
     private static string ClosedReferenceMessage(OperationModeKind mode) =>
-        mode == OperationModeKind.OutboundPlan
+        mode == OperationModeKind.Outbound
             ? "Outbound plan has been Closed, Please Contact to your Supervisor"
             : "Inbound work order has been Closed, Please Contact to your Supervisor";
 }

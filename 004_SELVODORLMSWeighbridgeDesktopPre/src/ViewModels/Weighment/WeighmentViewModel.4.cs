@@ -37,7 +37,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
                 var result = await _plateBypass.ShowAsync(TruckContainerNo ?? string.Empty, RecognizedPlate ?? string.Empty);
                 switch (result.Outcome)
                 {
-                    case PlateBypassOutcome.Manual:
+                    case PlateBypassOutcome.ManualPlate:
                         RecognizedPlate = result.ManualPlate ?? string.Empty;
                         if (PlatesMatch(RecognizedPlate, TruckContainerNo))
                         {
@@ -48,7 +48,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
                             // A plain retype that matches leaves no approval entry.
                             if (!string.IsNullOrWhiteSpace(result.SupervisorUser))
                             {
-                                RecordActivity(ActivityKind.SupervisorApproval,
+                                RecordActivity(ActivityKind.PlateBypass,
                                     $"Field unlocked; plate entered by hand as {RecognizedPlate}, which matches the entry pass.",
                                     result.SupervisorUser, supervisorUserId: result.SupervisorUserId, note: result.Note);
                             }
@@ -58,14 +58,14 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
 
                         _notification.ShowWarning("Entered plate still doesn't match. Retype it or use supervisor override.");
                         break;
-                    case PlateBypassOutcome.Supervisor:
+                    case PlateBypassOutcome.SupervisorOverride:
                         // This flag drives the remark tag and PlateSourceNote, so it must stay set
                         // until submit. ClearForm and PopulateFromLoad reset it.
                         _plateBypassed = true;
                         _plateBypassBy = result.SupervisorUser ?? string.Empty;
                         PlateStatus = $"Gate bypassed by supervisor: {_plateBypassBy}";
                         _notification.ShowWarning($"Plate gate bypassed by {_plateBypassBy}.");
-                        RecordActivity(ActivityKind.SupervisorApproval,
+                        RecordActivity(ActivityKind.PlateBypass,
                             $"Plate gate bypassed at submit; recognised '{RecognizedPlate}' against " +
                             $"entry pass plate {TruckContainerNo}.",
                             _plateBypassBy, supervisorUserId: result.SupervisorUserId, note: result.Note);
@@ -75,7 +75,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
                     // activity log.
                     default:
                         _notification.ShowWarning("Weighing blocked: plate not matched.");
-                        RecordActivity(ActivityKind.PlateMismatch,
+                        RecordActivity(ActivityKind.OverrideRefused,
                             $"Weighing left blocked: recognised '{RecognizedPlate}' does not match " +
                             $"entry pass plate {TruckContainerNo}.");
                         return false;
@@ -124,7 +124,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
                 return;
             }
 
-            if (!_printerRouter.Wants(slipData, PrintDocType.TruckChargeReceipt))
+            if (!_printerRouter.Wants(slipData, PrintDocType.Charge))
             {
                 return;
             }
@@ -250,7 +250,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
             StatusMessage = string.Empty;
             IsStatusError = false;
             OperationMode = null;
-            WeighingMode = WeighingMode.FullBasis;
+            WeighingMode = WeighingMode.EmptyWeight;
             SelectedStorage = null;
             SelectedLocation = null;
             StorageOptions.Clear();
@@ -299,8 +299,8 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
             if (!IsWeighStageManual)
             {
                 WeighStage = dto.Stage == "WbOut"
-                    ? global::SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.WeighStage.Out
-                    : global::SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.WeighStage.In;
+                    ? global::SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.WeighStage.WbOut
+                    : global::SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.WeighStage.WbIn;
             }
 
             WeighingNumber = dto.WeighingNumber;
@@ -351,13 +351,13 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
                     // A missing existing weight shows as 0 kg rather than failing.
                     EmptyWeightKg = dto.ExistingWeight ?? 0m;
                     EmptyWeightAt = dto.WeighInAt;
-                    WeighingMode = WeighingMode.TareBasis;
+                    WeighingMode = WeighingMode.FullWeight;
                 }
                 else
                 {
                     FullWeightKg = dto.ExistingWeight ?? 0m;
                     FullWeightAt = dto.WeighInAt;
-                    WeighingMode = WeighingMode.FullBasis;
+                    WeighingMode = WeighingMode.EmptyWeight;
                 }
 
                 // Releasing an allowed-out pass: the held weight fills the other side, stamped now.
@@ -387,7 +387,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
                 FullWeightKg = 0m;
                 // Both weights start at zero for a first weigh-in, since neither side has been
                 // captured yet.
-                WeighingMode = dto.FirstWeighingIsTare ? WeighingMode.FullBasis : WeighingMode.TareBasis;
+                WeighingMode = dto.FirstWeighingIsTare ? WeighingMode.EmptyWeight : WeighingMode.FullWeight;
             }
 
             HasActivePlan = true;
@@ -434,7 +434,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
             // The barrier is opened only after the crossing was written. A failed write returns
             // above without opening it.
             var opened = await _gate.OpenWithAutoCloseAsync();
-            RecordActivity(ActivityKind.Forwarded,
+            RecordActivity(ActivityKind.Tap,
                 $"Entry pass {dto.EntryPassCode} passed through — nothing to weigh at this lane.");
             ClearForm();
 

@@ -57,12 +57,6 @@ public sealed partial class WeighmentViewModel
 
     partial void OnOperationModeChanged(OperationMode? value)
     {
-        // Only POSeeding gives GeneralWeighing. Any other mode, including null, gives
-        // ProductionWeighing.
-        WeighingMode = value == OperationMode.POSeeding
-            ? WeighingMode.GeneralWeighing
-            : WeighingMode.ProductionWeighing;
-
         OnPropertyChanged(nameof(IsPlateActive));
         AnnounceDetailLayout();
     }

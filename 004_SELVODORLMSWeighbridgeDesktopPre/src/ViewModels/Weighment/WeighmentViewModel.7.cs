@@ -54,7 +54,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 QrEncryptedWeighingNo = _qrEncryptedWeighingNo,
                 TargetWeightKg        = _targetWeightKg,
                 LoyaltyQrEligible     = _loyaltyQrEligible,
-                OperationMode         = OperationMode ?? OperationMode.Bulk_Weight,
+                OperationMode         = OperationMode ?? SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.OperationMode.Outbound,
                 Stage                 = stage,
                 TareWeightKg          = tare,
                 TareWeightAt          = tareAt,
@@ -87,9 +87,9 @@ public sealed partial class WeighmentViewModel : ObservableObject
             // The loyalty QR is sent only after routing finishes. If printing throws, the catch
             // below skips it.
             await _printerRouter.RouteAsync(slipData,
-                onYesNoDelivery: () => ConfirmDeliveryNoteAsync(slipData));
+                confirmDeliveryNote: () => ConfirmDeliveryNoteAsync(slipData));
             // TADA loyalty QR hand-off for eligible final slips.
-            if (stage == PrintStage.FinalSlip && _printerRouter.WantsLoyaltyQr(slipData) && weighingId.HasValue)
+            if (stage == PrintStage.WbOut && _printerRouter.WantsLoyaltyQr(slipData) && weighingId.HasValue)
                 await _api.SendTadaLoyaltyQrAsync(weighingId.Value);
         }
         catch (Exception ex)
@@ -111,7 +111,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
     {
         // These cases pass without a check: non-standard mode, the _isNcd flag, or a tare already
         // approved for this weighing.
-        if (WeighingMode != WeighingMode.Standard || _isNcd || _tareApprovedBy is not null)
+        if (WeighingMode != WeighingMode.EmptyWeight || _isNcd || _tareApprovedBy is not null)
             return true;
 
         var truckContainerNo = (TruckContainerNo ?? string.Empty).Trim();
@@ -125,7 +125,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         {
             var previous = await TareHistoryFor(truckContainerNo);
             check = previous is null
-                ? TareToleranceCheck.Unavailable(EmptyWeightKg)
+                ? TareToleranceCheck.Unavailable(EmptyWeightKg, TareToleranceRule.FallbackToleranceKg)
                 : TareToleranceRule.Evaluate(EmptyWeightKg, previous.PreviousTareKg, previous.ToleranceKg)
                       with { RecentTares = RecentTaresOf(previous) };
         }
@@ -133,7 +133,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         {
             _notification.ShowWarning(
                 $"Tare history check failed ({ex.Message}). Supervisor approval is required.");
-            check = TareToleranceCheck.Unavailable(EmptyWeightKg);
+            check = TareToleranceCheck.Unavailable(EmptyWeightKg, TareToleranceRule.FallbackToleranceKg);
         }
 
         if (!check.RequiresApproval)
@@ -157,11 +157,10 @@ public sealed partial class WeighmentViewModel : ObservableObject
         {
             // A refusal is logged as TareBlocked before the operator is told why.
             RecordActivity(
-                ActivityKind.TareBlocked,
+                ActivityKind.OverrideRefused,
                 check.Outcome == TareToleranceOutcome.NoHistory
                     ? "Tare could not be checked against this truck's history and nobody approved it."
                     : $"Tare differs by {check.DifferenceKg:+#,##0;-#,##0} kg against an allowance of {check.ToleranceKg:N0} kg, and nobody approved it.",
-                detail: null,
                 weightKg: EmptyWeightKg);
 
             _notification.ShowError(
@@ -179,13 +178,13 @@ public sealed partial class WeighmentViewModel : ObservableObject
         // otherwise an approved save looks identical to an unchecked one.
         _notification.ShowWarning($"Tare approved by {_tareApprovedBy}.");
         RecordActivity(
-            ActivityKind.TareApproved,
+            ActivityKind.TareApproval,
             check.Outcome == TareToleranceOutcome.NoHistory
                 ? "Tare could not be checked against this truck's history; approved anyway."
                 : $"Tare differs by {check.DifferenceKg:+#,##0;-#,##0} kg against an allowance of {check.ToleranceKg:N0} kg; approved.",
-            detail: _tareApprovedBy,
+            supervisor: _tareApprovedBy,
             weightKg: EmptyWeightKg,
-            supervisorPartyId: result.SupervisorUserId,
+            supervisorUserId: result.SupervisorUserId,
             note: result.Note);
         return true;
     }

@@ -51,7 +51,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
         // The tare gate applies to both legs. Only the allocation gate and the weigh-out
         // confirmation are limited to WB OUT.
-        if (!await EnsureTareGateAsync())
+        if (!await EnsureTareWithinToleranceAsync())
             return default;
 
         // WB OUT: the allocation band is checked against the captured weight unless
@@ -79,7 +79,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             {
                 // Any mode other than Empty takes the full-weight time. If no capture time was
                 // recorded, the current UTC time is used instead.
-                var capturedAt = WeighingMode != WeighingMode.Empty
+                var capturedAt = WeighingMode != WeighingMode.EmptyWeight
                     ? FullWeightAt ?? DateTime.UtcNow
                     : EmptyWeightAt ?? DateTime.UtcNow;
 
@@ -92,47 +92,25 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 {
                     var req = new WeighInSubmitRequest
                     {
+                        WeighingId = ActiveTransactionId ?? Guid.Empty,
+                        EntryPassCode = pendingCode ?? EntryPassCode,
                         WeighbridgeLineId = WeighbridgeLineId,
-                        LorryLookupIdentifier = LorryLookupIdentifier,
-                        CargoKinds = BuildSelectedCargoKinds(),
                         Weight = capturedWeight,
-                        // First weight is the WB IN: Full mode = loaded truck, Empty mode = bare chassis.
-                        FirstWeightKind = WeighingMode == WeighingMode.Full
-                            ? FirstWeightKind.LoadedVehicle
-                            : FirstWeightKind.EmptyVehicle,
-                        HkvKat = string.IsNullOrWhiteSpace(Kategori) ? null : Kategori.Trim(),
-                        CargoType = (CargoType ?? Nama)?.Trim(),
-                        CargoGrade = Gred,
-                        CargoSize = Saiz,
                         WeightCapturedAt = capturedAt,
-                        ReferenceDocument = _hasRefDoc ? ReferenceDocument : null,
                         SelectedRefDocs = RefDocItems
                             .Where(r => r.IsSelected || r.TakeQty > 0)
                             .Select(r => new RefDocItemDto { RefDocNo = r.RefDocNo, RemainingQty = r.RemainingQty, TakeQty = r.TakeQty, TotalBags = r.TotalBags })
                             .ToList(),
-                        Palka = !string.IsNullOrWhiteSpace(Palka) ? Palka.Trim()
-                            : EntryPass?.Strut is { } struts ? struts.GetValueOrDefault("Palka") : null,
+                        Palka = string.IsNullOrWhiteSpace(Palka) ? null : Palka.Trim(),
                         IsProRate = IsProRate,
                         IsTemporary = IsTemporary,
-                        SealNumber = HasSealNumber ? SealNumber : null,
-                        SjExternal = string.IsNullOrWhiteSpace(SjExternal) ? null : SjExternal.Trim(),
-                        SamplingBags = IsSampling10Bags ? CollectBoxValues(SamplingBags) : null,
-                        SealNumbers = HasSealNumber ? CollectBoxValues(SealNumbers) : null,
-                        Remarks = BuildRemarksWithBypassAudit(),
                         StorageCode = _isTruckLoose ? null : SelectedStorage?.Code,
                         StorageName = _isTruckLoose ? null : SelectedStorage?.Name,
                         LocationCode = _isTruckLoose ? null : SelectedLocation?.Code,
                         LocationName = _isTruckLoose ? null : SelectedLocation?.Name,
-                        ProductCode = string.IsNullOrWhiteSpace(ProductCode) ? null : ProductCode.Trim(),
-                        ProductDescription = string.IsNullOrWhiteSpace(ProductDescription) ? null : ProductDescription.Trim(),
-                        PackagingWeight = SelectedProduct?.PackagingWeight > 0 ? SelectedProduct.PackagingWeight : null,
                         PackagingName = string.IsNullOrWhiteSpace(Packaging) ? null : Packaging,
-                        LoadedProductWeight = capturedWeight,
+                        PackagingAmount = Amount > 0 ? Amount : null,
                     };
-                    // The context is built from the code captured before the call, not from the
-                    // field. A change to the pending code while the call is awaited cannot leak
-                    // into this request.
-                    req.ProgContext = BuildProgContext(pendingCode);
                     return req;
                 });
 
@@ -150,12 +128,12 @@ public sealed partial class WeighmentViewModel : ObservableObject
                     ? WeighingNumber
                     : wsResult.WeighingNumber;
 
-                RecordActivity(ActivityKind.EntryPassRead,
-                    $"WB IN recorded as {weighingNumber}.{PlateSourceNote()}", weight: capturedWeight);
+                RecordActivity(ActivityKind.WeighIn,
+                    $"WB IN recorded as {weighingNumber}.{PlateSourceNote()}", weightKg: capturedWeight);
 
                 // Printing is started but not awaited, so a slow printer does not delay the gate
                 // or the form reset. The transaction id is read here, before ClearForm runs.
-                PrintSlipsAsync(weights, ActiveTransactionId, PrintStage.WeighIn);
+                PrintSlipAsync(weights, PrintStage.WbIn, ActiveTransactionId);
                 // Gate AFTER commit — a failed weigh never opens the barrier.
                 if (!await _gate.OpenWithAutoCloseAsync())
                 {
@@ -165,9 +143,8 @@ public sealed partial class WeighmentViewModel : ObservableObject
                         "WB IN saved, but the barrier gate did not confirm it opened — open it manually.");
                 }
 
-                // The form is cleared after printing and the gate have been started. preserveOps
-                // keeps operator settings for the next truck.
-                ClearForm(preserveOps: true);
+                // The form is cleared after printing and the gate have been started.
+                ClearForm();
 
                 _notification.ShowSuccess(
                     $"WB IN recorded successfully.\n\n" +
@@ -178,7 +155,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             {
                 // This is the mirror of the WB IN test: any mode other than Full takes the
                 // empty-weight time. The two legs fall back to UTC now in the same way.
-                var stampTime = (WeighingMode != WeighingMode.Full
+                var stampTime = (WeighingMode != WeighingMode.FullWeight
                     ? EmptyWeightAt
                     : FullWeightAt) ?? DateTime.UtcNow;
 
@@ -222,11 +199,11 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 // lorry is not parked and the gate opens.
                 willHold = IsTemporary && !_releasingAllowOut && !_finishingAdjust;
 
-                RecordActivity(ActivityKind.Exited,
+                RecordActivity(ActivityKind.WeighOut,
                     (willHold
                         ? $"WB OUT recorded as {WeighingNumber}, held as Temporary."
                         : $"WB OUT recorded as {WeighingNumber}.") + PlateSourceNote(),
-                    weight: capturedWeight);
+                    weightKg: capturedWeight);
 
                 // A second-weigh result can leave the transaction open for another weighing. That
                 // branch is checked before the Temporary hold, so a released-to-load truck always
@@ -263,7 +240,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
                     // Out slips are printed only on the completed path. A held Temporary leg and a
                     // released-to-load leg print nothing here.
-                    PrintSlipsAsync(weights, ActiveTransactionId, PrintStage.WeighOut);
+                    PrintSlipAsync(weights, PrintStage.WbOut, ActiveTransactionId);
                 }
             }
         }

@@ -332,7 +332,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         ISupervisorApprovalDialogService? supervisorApproval = null,
         IAllocationLimitDialogService? allocationLimit = null,
         IStabilitySensor? stabilitySensor = null,
-        WeighStageSelection stageSelection = WeighStageSelection.Disabled,
+        WeighStageSelection stageSelection = WeighStageSelection.Auto,
         IReadOnlyCollection<GateArea>? siteGateAreas = null,
         ISensorStatusStream? sensorStream = null,
         TimeProvider? clock = null)
@@ -368,7 +368,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         // Alignment counts as active only when a sensor section exists and its mode is not
         // Disabled. Otherwise the sensor id stays empty, which turns off both the status stream
         // and the server refresh.
-        var alignmentActive = bridgeConfig.AlignmentSensor is { } al && mode != AlignmentSensorMode.Disabled;
+        var alignmentActive = bridgeConfig.AlignmentSensor is { } al && mode != AlignmentSensorMode.None;
         _lmsSensorId = alignmentActive
             ? WbmsSensorUrl.ResolveSensorId(
                 bridgeConfig.AlignmentSensor?.DeviceId,
@@ -505,14 +505,14 @@ public sealed partial class WeighmentViewModel : ObservableObject
     /// OB puts the tally officer on row 22, other modes on row 14. The weighbridge officer follows
     /// two rows lower, at 24 or 16.
     /// </summary>
-    public int TallyOfficerRow => OperationMode == SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.OperationMode.OB ? 22 : 14;
+    public int TallyOfficerRow => OperationMode == SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.OperationMode.Outbound ? 22 : 14;
     public int WeighbridgeOfficerRow => TallyOfficerRow + 2;
     /// <summary>
     /// Row 0 when not in the columns layout. In the columns layout OB gives the transporter row 26.
     /// Other modes share ItemProductRow (18) and sit in columns 3 and 4 beside it.
     /// </summary>
     public int TransporterRow => IsColumnsLayout ? (TransporterOwnRow ? 26 : ItemProductRow) : 0;
-    public bool TransporterOwnRow => IsColumnsLayout && OperationMode == SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.OperationMode.OB;
+    public bool TransporterOwnRow => IsColumnsLayout && OperationMode == SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums.OperationMode.Outbound;
     /// <summary>
     /// Columns 0 and 1 on its own row. Columns 3 and 4 when sharing the item-product row.
     /// </summary>
