@@ -1,4 +1,5 @@
 // Stand-in for the LMS API: host set-up, JSON rules, correlation id, bearer check, envelope.
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
@@ -17,6 +18,7 @@ public static class LmsServerApp
         o.PropertyNamingPolicy = null;
         o.PropertyNameCaseInsensitive = true;
         o.IncludeFields = true;
+        o.Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping;
         o.Converters.Add(new JsonStringEnumConverter());
         return o;
     }

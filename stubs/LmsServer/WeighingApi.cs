@@ -102,6 +102,9 @@ public static class WeighingApi
             if (w.Status == "COMPLETED") return Reply.Fail(422, $"Weighing {w.Number} is already completed.");
             if (req.Weight <= 0) return Reply.Fail(400, "Weight must be greater than zero.");
             var at = Store.Utc(req.WeightCapturedAt);
+            var hold = req.IsTemporary && !w.IsAllowOut;
+            var (bruto, tare) = p.FirstIsTare ? (req.Weight, w.Tare ?? 0) : (w.Bruto ?? 0, req.Weight);
+            if (!hold && bruto - tare <= 0) return Reply.Fail(422, $"Net weight must be positive (gross {bruto:N0} kg, tare {tare:N0} kg).");
             w.IsSampling = req.IsSampling; w.LineOut = req.WeighbridgeLineId; w.GateOut = st.GateOfLine(req.WeighbridgeLineId) ?? "Out";
             w.SealNumber = req.SealNumber ?? (req.SealNumbers is { Count: > 0 } s ? string.Join(",", s) : w.SealNumber);
             w.SjExternal = req.SjExternal ?? w.SjExternal;
@@ -110,13 +113,11 @@ public static class WeighingApi
             w.LocationCode = req.LocationCode ?? w.LocationCode; w.LocationName = req.LocationName ?? w.LocationName; w.Palka = req.Palka ?? w.Palka;
             w.PackagingName = req.PackagingName ?? w.PackagingName; w.PackagingAmount = req.PackagingAmount ?? w.PackagingAmount;
             w.IsProRate |= req.IsProRate;
-            if (req.IsTemporary && !w.IsAllowOut)
+            if (hold)
             {   // a temporary hold: the truck goes out to load and comes back once released
                 w.IsTemporary = true; w.HeldWeight = req.Weight; w.SecondAt = at;
                 return Reply.Ok(Txn(p, w, req.Weight), $"Weighing {w.Number} is held at {req.Weight:N0} kg until it is released.");
             }
-            var (bruto, tare) = p.FirstIsTare ? (req.Weight, w.Tare ?? 0) : (w.Bruto ?? 0, req.Weight);
-            if (bruto - tare <= 0) return Reply.Fail(422, $"Net weight must be positive (gross {bruto:N0} kg, tare {tare:N0} kg).");
             w.Bruto = bruto; w.Tare = tare; w.Netto = bruto - tare; w.SecondAt = at; w.Status = "COMPLETED";
             var shares = req.SelectedRefDocs is { Count: > 0 } sel && sel.Sum(d => d.TakeQty) > 0
                 ? sel.Select(d => new Take { RefDocNo = d.RefDocNo ?? "", TakeQty = d.TakeQty, TotalBags = d.TotalBags }).ToList() : w.Docs;
