@@ -4,10 +4,10 @@
 // Net = (P1 gross - P1 head tare) - (P2 combined - P2 head tare).
 namespace LmsServer;
 
-public sealed record P1InRequest(string? EntryPassCode, int BridgeId, string? DriverName, string? ContainerNo, string? TruckPlateNumber,
+public sealed record P1InRequest(string? EntryPassCode, int BridgeId, string? ContainerNo, string? TruckPlateNumber,
     Guid? WeighbridgeLineId, decimal Weight, DateTime WeightCapturedAt, List<TakeDto>? References, string? Remarks);
 public sealed record P1OutRequest(Guid WeighingId, string? TruckPlateNumber, decimal Weight, DateTime WeightCapturedAt);
-public sealed record P2InRequest(string? TruckPlateNumber, string? DriverName, int BridgeId, decimal Weight, DateTime WeightCapturedAt, string? Remarks);
+public sealed record P2InRequest(string? TruckPlateNumber, int BridgeId, decimal Weight, DateTime WeightCapturedAt);
 public sealed record P2OutRequest(string? ContainerNo, Guid ContainerTareLogId, decimal Weight, DateTime WeightCapturedAt, string? SealNumber,
     string? Remarks, Guid? WeighbridgeLineId);
 
@@ -46,21 +46,16 @@ public static class DetachApi
             var p1 = st.Weighings.Where(w => w.Type == "DETACH" && w.Status == "OPEN_P1").Select(w =>
             {
                 var p = st.PassOf(w.PassCode)!;
-                return new
+                return (object)new
                 {
                     w.Id, Kind = "Phase1", TruckPlate = w.Plate, ContainerNo = w.ContainerNo ?? "", CapturedInAt = w.FirstAt ?? w.WeighingDate, w.BridgeId,
-                    EntryPassCode = (string?)p.EntryPassCode, ItemProduct = (string?)p.ItemProduct, CargoOwner = (string?)p.CargoOwner, ItrNo = (string?)p.ItrNo,
-                    WarehouseCode = (string?)p.WarehouseCode, Destination = (string?)p.Destination, ProductCode = (string?)p.ProductCode,
-                    Transporter = (string?)p.Transporter, CurrentWeightKg = w.Bruto, Phase1GrossKg = w.Bruto, Phase1HeadTareKg = w.HeadTare,
+                    p.EntryPassCode, p.ItemProduct, p.CargoOwner, p.ItrNo, p.WarehouseCode, p.Destination, p.ProductCode, p.Transporter,
+                    CurrentWeightKg = w.Bruto, Phase1GrossKg = w.Bruto, Phase1HeadTareKg = w.HeadTare,
                 };
             });
-            var p2 = st.TareLogs.Where(t => t.Open).Select(t => new
-            {
-                t.Id, Kind = "Phase2", TruckPlate = (string?)t.Plate, ContainerNo = "", CapturedInAt = t.At, t.BridgeId,
-                EntryPassCode = (string?)null, ItemProduct = (string?)null, CargoOwner = (string?)null, ItrNo = (string?)null, WarehouseCode = (string?)null,
-                Destination = (string?)null, ProductCode = (string?)null, Transporter = (string?)null, CurrentWeightKg = (decimal?)t.Weight,
-                Phase1GrossKg = (decimal?)null, Phase1HeadTareKg = (decimal?)null,
-            });
+            // phase-2 rows are the open tare logs: an empty head waiting to pick a container up
+            var p2 = st.TareLogs.Where(t => t.Open).Select(t => (object)new
+                { t.Id, Kind = "Phase2", TruckPlate = t.Plate, ContainerNo = "", CapturedInAt = t.At, t.BridgeId, CurrentWeightKg = t.Weight });
             return Reply.List(p1.Concat(p2));
         });
 
@@ -77,7 +72,7 @@ public static class DetachApi
             {
                 PassCode = p.EntryPassCode, Type = "DETACH", Status = "OPEN_P1", WeighingDate = DateTime.UtcNow, FirstServerAt = DateTime.UtcNow,
                 FirstAt = at, Bruto = req.Weight, ContainerNo = req.ContainerNo.Trim().ToUpperInvariant(), Plate = req.TruckPlateNumber ?? p.TruckContainerNo,
-                DriverName = req.DriverName, BridgeId = req.BridgeId, LineIn = req.WeighbridgeLineId, GateIn = st.GateOfLine(req.WeighbridgeLineId) ?? "In",
+                BridgeId = req.BridgeId, LineIn = req.WeighbridgeLineId, GateIn = st.GateOfLine(req.WeighbridgeLineId) ?? "In",
                 Remarks = req.Remarks, Number = st.Next("DT", at),
                 Docs = (req.References ?? []).Select(d => new Take { RefDocNo = d.RefDocNo ?? "", TakeQty = d.TakeQty, TotalBags = d.TotalBags }).ToList(),
             };
@@ -100,7 +95,7 @@ public static class DetachApi
         {
             if (string.IsNullOrWhiteSpace(req.TruckPlateNumber)) return Reply.Fail(400, "Truck plate is required.");
             if (req.Weight <= 0) return Reply.Fail(400, "Weight must be greater than zero.");
-            var t = new TareLog { Plate = req.TruckPlateNumber.Trim(), DriverName = req.DriverName, BridgeId = req.BridgeId, Weight = req.Weight, At = Store.Utc(req.WeightCapturedAt), Remarks = req.Remarks };
+            var t = new TareLog { Plate = req.TruckPlateNumber.Trim(), BridgeId = req.BridgeId, Weight = req.Weight, At = Store.Utc(req.WeightCapturedAt) };
             st.TareLogs.Add(t);
             return Reply.Ok(new { TareLogId = t.Id });
         });

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace LmsServer;
 
 public sealed record ManualRequest(string? TruckNumber, string? DocumentNumber, string? DocumentType, string? CargoOwnerName, string? CargoOwnerCode,
-    string? ProductName, string? ProductCode, string? Project, string? VesselName, string? Remarks, string? WarehouseCode, int BridgeId,
+    string? ProductName, string? ProductCode, string? Project, string? VesselName, string? Remarks, int BridgeId,
     decimal EmptyWeight, DateTime? EmptyWeightAt, decimal FullWeight, DateTime? FullWeightAt);
 
 public static class ServiceApi
@@ -58,7 +58,7 @@ public static class ServiceApi
             m.DocumentNumber = req.DocumentNumber ?? m.DocumentNumber; m.DocumentType = req.DocumentType ?? m.DocumentType;
             m.CargoOwnerName = req.CargoOwnerName ?? m.CargoOwnerName; m.CargoOwnerCode = req.CargoOwnerCode ?? m.CargoOwnerCode;
             m.ProductName = req.ProductName ?? m.ProductName; m.ProductCode = req.ProductCode ?? m.ProductCode; m.Project = req.Project ?? m.Project;
-            m.VesselName = req.VesselName ?? m.VesselName; m.Remarks = req.Remarks ?? m.Remarks; m.WarehouseCode = req.WarehouseCode ?? m.WarehouseCode;
+            m.VesselName = req.VesselName ?? m.VesselName; m.Remarks = req.Remarks ?? m.Remarks;
             m.BridgeId = req.BridgeId;
             if (m.Empty <= 0 && req.EmptyWeight > 0) { m.Empty = req.EmptyWeight; m.EmptyAt = Store.Utc(req.EmptyWeightAt) ?? now; }
             if (m.Full <= 0 && req.FullWeight > 0) { m.Full = req.FullWeight; m.FullAt = Store.Utc(req.FullWeightAt) ?? now; }

@@ -39,7 +39,7 @@ public sealed class Pass
     public decimal? TargetWeightKg;
     public Guid? ShipToCustomerId;
     public bool IsLoyalty, IsTruckLoose, IsNcd;
-    public DateTime? TruckSecondInAt, GateInAt, GateOutAt;
+    public DateTime? TruckSecondInAt;
     public List<string> RefDocs = [];
     public bool FirstIsTare => OperationMode == "Outbound";
 }
@@ -57,23 +57,22 @@ public sealed class Weighing
     public bool IsProRate, IsTemporary, IsAllowOut, IsNeedAdjustment, IsSampling;
     public Guid? LineIn, LineOut;
     public string? GateIn, GateOut, SealNumber, Remarks, SjExternal, StorageCode, StorageName, LocationCode, LocationName, Palka, PackagingName;
-    public decimal? PackagingAmount;
     public List<Take> Docs = [];
     // detach
-    public string? ContainerNo, Plate, DriverName;
+    public string? ContainerNo, Plate;
     public int BridgeId;
     public decimal? HeadTare;
     public DateTime? HeadTareAt;
     public bool IsOpen => Status is "OPEN" or "OPEN_P1";
 }
 
-public sealed class TareLog { public Guid Id = Guid.NewGuid(); public string Plate = ""; public string? DriverName, Remarks; public int BridgeId; public decimal Weight; public DateTime At; public bool Open = true; }
+public sealed class TareLog { public Guid Id = Guid.NewGuid(); public string Plate = ""; public int BridgeId; public decimal Weight; public DateTime At; public bool Open = true; }
 
 public sealed class ManualWeighing
 {
     public Guid Id = Guid.NewGuid();
     public string Number = "", Truck = "";
-    public string? DocumentNumber, DocumentType, CargoOwnerName, CargoOwnerCode, ProductName, ProductCode, Project, VesselName, Remarks, WarehouseCode;
+    public string? DocumentNumber, DocumentType, CargoOwnerName, CargoOwnerCode, ProductName, ProductCode, Project, VesselName, Remarks;
     public int BridgeId;
     public decimal Empty, Full;
     public decimal? Netto;
@@ -165,6 +164,12 @@ public sealed class Store
     void Init()
     {
         foreach (var p in S.EntryPasses) if (p.Id == Guid.Empty) p.Id = GuidOf(p.EntryPassCode);
+        var kg = S.Uoms.FirstOrDefault();
+        foreach (var d in S.RefDocs)
+        {
+            d.UomId ??= (Guid?)kg?["Id"]; d.UomName ??= (string?)kg?["Name"];
+            d.StorageName ??= S.Storages.FirstOrDefault(s => Eq(s.Code, d.StorageCode))?.Name;
+        }
         foreach (var l in S.Lines) Lines.Add(ConfigApi.ToLine(l["Id"] is { } id ? id.GetValue<Guid>() : Guid.NewGuid(), l));
         var now = DateTime.UtcNow;
         foreach (var sw in S.Weighings.OrderByDescending(x => x.AgeHours))

@@ -1,6 +1,5 @@
 // Stand-in for the LMS API: entry passes, WB IN / WB OUT, allocation, tare history, gate pass, charges, KBS, history.
 using System.Text;
-using System.Text.Json;
 
 namespace LmsServer;
 
@@ -9,10 +8,10 @@ public sealed record DetailsRequest(string? EntryPassCode, bool NeedsLoyaltyQr =
 public sealed record TakeDto(string? RefDocNo, decimal RemainingQty, decimal TakeQty, int TotalBags);
 public sealed record WeighInRequest(Guid WeighingId, string? EntryPassCode, decimal Weight, DateTime WeightCapturedAt, Guid? WeighbridgeLineId,
     bool IsProRate, bool IsTemporary, List<TakeDto>? SelectedRefDocs, string? StorageCode, string? StorageName, string? LocationCode,
-    string? LocationName, string? Palka, string? PackagingName, decimal? PackagingAmount);
+    string? LocationName, string? Palka, string? PackagingName);
 public sealed record WeighOutRequest(Guid TransactionId, decimal Weight, DateTime WeightCapturedAt, bool IsProRate, bool IsTemporary, bool IsSampling,
     string? SealNumber, string? SjExternal, List<TakeDto>? SelectedRefDocs, List<string>? SealNumbers, string? Remarks, Guid? WeighbridgeLineId,
-    string? StorageCode, string? StorageName, string? LocationCode, string? LocationName, string? Palka, string? PackagingName, decimal? PackagingAmount);
+    string? StorageCode, string? StorageName, string? LocationCode, string? LocationName, string? Palka, string? PackagingName);
 public sealed record AllocationRequest(string? EntryPassCode, decimal PendingNetto);
 public sealed record GatePassRequest(string? EntryPassCode, string? GateArea);
 public sealed record PlateRequest(string? ImageBase64, string? SnapshotUrl, string? ExpectedPlate, double? MinConfidence);
@@ -89,7 +88,7 @@ public static class WeighingApi
             w.IsProRate = req.IsProRate; w.IsTemporary = req.IsTemporary && req.IsProRate;
             w.LineIn = req.WeighbridgeLineId; w.GateIn = st.GateOfLine(req.WeighbridgeLineId) ?? "In";
             w.StorageCode = req.StorageCode ?? p.StorageCode; w.StorageName = req.StorageName; w.LocationCode = req.LocationCode ?? p.LocationCode;
-            w.LocationName = req.LocationName; w.Palka = req.Palka ?? p.Palka; w.PackagingName = req.PackagingName; w.PackagingAmount = req.PackagingAmount;
+            w.LocationName = req.LocationName; w.Palka = req.Palka ?? p.Palka; w.PackagingName = req.PackagingName;
             w.Docs = (req.SelectedRefDocs ?? []).Select(d => new Take { RefDocNo = d.RefDocNo ?? "", RemainingQty = d.RemainingQty, TakeQty = d.TakeQty, TotalBags = d.TotalBags }).ToList();
             return Reply.Ok(Txn(p, w));
         });
@@ -111,7 +110,7 @@ public static class WeighingApi
             if (!string.IsNullOrWhiteSpace(req.Remarks)) w.Remarks = string.IsNullOrEmpty(w.Remarks) ? req.Remarks : $"{w.Remarks} {req.Remarks}";
             w.StorageCode = req.StorageCode ?? w.StorageCode; w.StorageName = req.StorageName ?? w.StorageName;
             w.LocationCode = req.LocationCode ?? w.LocationCode; w.LocationName = req.LocationName ?? w.LocationName; w.Palka = req.Palka ?? w.Palka;
-            w.PackagingName = req.PackagingName ?? w.PackagingName; w.PackagingAmount = req.PackagingAmount ?? w.PackagingAmount;
+            w.PackagingName = req.PackagingName ?? w.PackagingName;
             w.IsProRate |= req.IsProRate;
             if (hold)
             {   // a temporary hold: the truck goes out to load and comes back once released
@@ -144,10 +143,8 @@ public static class WeighingApi
         {
             var p = st.PassOf(req.EntryPassCode);
             if (p is null) return Reply.Fail(404, $"Entry pass '{req.EntryPassCode}' not found.");
-            var now = DateTime.UtcNow;
             var gate = Store.Eq(req.GateArea, "Out") ? "Out" : "In";
-            if (gate == "In") p.GateInAt = now; else p.GateOutAt = now;
-            return Reply.Ok(new { p.EntryPassCode, GateArea = gate, ReleasedAt = now }, $"Gate {gate} released for {p.EntryPassCode}.");
+            return Reply.Ok(new { p.EntryPassCode, GateArea = gate, ReleasedAt = DateTime.UtcNow }, $"Gate {gate} released for {p.EntryPassCode}.");
         });
 
         app.MapGet($"{Wb}/weighing/charge/{{weighingId:guid}}", (Guid weighingId, Store st) =>
@@ -239,25 +236,13 @@ public static class WeighingApi
                 && (from is null || x.w.WeighingDate >= from) && (to is null || x.w.WeighingDate < to)
                 && (string.IsNullOrWhiteSpace(searchTerm) || new[] { x.w.Number, x.p.EntryPassCode, x.p.TruckContainerNo, x.w.ContainerNo, x.p.CargoOwner,
                     x.p.ItemProduct, x.p.DocNo, x.p.DeliveryNo, x.p.SjExternal }.Any(f => Store.Has(f, searchTerm.Trim()))));
-            var (key, desc) = ParseOrder(OrderBy);
-            rows = key.Equals("WeighingNumber", StringComparison.OrdinalIgnoreCase)
-                ? (desc ? rows.OrderByDescending(x => x.w.Number) : rows.OrderBy(x => x.w.Number))
-                : (desc ? rows.OrderByDescending(x => x.w.WeighingDate) : rows.OrderBy(x => x.w.WeighingDate));
+            // OrderBy is JSON like {"WeighingDate":"DESC"}; only the weighing date is sortable here
+            var asc = OrderBy?.Contains("\"ASC\"", StringComparison.OrdinalIgnoreCase) == true;
+            rows = asc ? rows.OrderBy(x => x.w.WeighingDate) : rows.OrderByDescending(x => x.w.WeighingDate);
             var all = rows.ToList();
             int page = Math.Max(1, Page ?? 1), limit = Math.Clamp(Limit ?? 20, 1, 1000);
             return Reply.List(all.Skip((page - 1) * limit).Take(limit).Select(x => HistoryRow(st, x.w, x.p)), Reply.Paging(page, limit, all.Count));
         });
-    }
-
-    static (string Key, bool Desc) ParseOrder(string? orderBy)
-    {
-        try
-        {
-            if (!string.IsNullOrWhiteSpace(orderBy) && JsonDocument.Parse(orderBy).RootElement.EnumerateObject().FirstOrDefault() is { Name: { } n } prop && n.Length > 0)
-                return (n, !Store.Eq(prop.Value.GetString(), "ASC"));
-        }
-        catch (JsonException) { }
-        return ("WeighingDate", true);
     }
 
     static object HistoryRow(Store st, Weighing w, Pass p) => new
