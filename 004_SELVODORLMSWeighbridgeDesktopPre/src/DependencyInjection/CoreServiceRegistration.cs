@@ -176,6 +176,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection
                     .Distinct()
                     .ToHashSet();
                 deps.sensorStream = sp.GetService<ISensorStatusStream>();
+                deps.allocationLimit = sp.GetService<IAllocationLimitDialogService>();
 
                 // One weighment view model is made per bridge, in the order BridgeManager exposes
                 // them.
@@ -235,7 +236,6 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection
             services.AddSingleton<ConfigurationViewModel>();
             services.AddSingleton<ShellViewModel>();
             services.AddSingleton<WeighingServiceViewModel>();
-            services.AddTransient<ManualWeighingViewModel>();
             services.AddTransient<WeighInViewModel>();
             services.AddTransient<WeighOutViewModel>();
 
