@@ -6,7 +6,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Setup;
 
 namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Configuration;
 

@@ -11,7 +11,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Printing;
 /// plain slip text. <see cref="FitToWidth"/> scales the font so a full-width
 /// line spans the panel width, keeping the Courier columns aligned.
 /// </summary>
-public class PlainSlipControl : UserControl
+public partial class PlainSlipControl : UserControl
 {
     /// <summary>
     /// Advance width of Courier New as a fraction of the font size (em).

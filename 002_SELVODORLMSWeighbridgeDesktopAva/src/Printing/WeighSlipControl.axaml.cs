@@ -1,8 +1,6 @@
 using System.IO;
 using Avalonia.Controls;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Printing;
-using SELVODOR.LMS.WeighbridgeDesktop.Common.Printing.Html;
-using SELVODOR.LMS.WeighbridgeDesktop.Presentation.Printing;
 using QRCoder;
 
 namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Printing;

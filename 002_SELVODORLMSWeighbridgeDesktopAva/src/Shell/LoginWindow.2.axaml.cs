@@ -53,7 +53,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
             Background = Brushes.Transparent;
 
-            Resources["ConnectionDotConverter"] = CreateConnectionDotConverter();
+            Resources["ConnectionDotConverter"] = ConnectionStateBrushConverter;
 
             AddStyles();
 
@@ -223,7 +223,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                     new Setter(TemplatedControl.FontWeightProperty, FontWeight.Bold),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateSignInButtonTemplate())
+                    new Setter(TemplatedControl.TemplateProperty, RoundedChromeTemplate)
                 }
             });
             Styles.Add(new Style(x => x.OfType<Button>().Class("signin").Class(":pointerover").Template().OfType<Border>().Name("Bd"))
@@ -258,7 +258,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                     new Setter(TemplatedControl.FontSizeProperty, 12.5),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateOutlinedButtonTemplate())
+                    new Setter(TemplatedControl.TemplateProperty, OutlinedChromeTemplate)
                 }
             });
             Styles.Add(new Style(x => x.OfType<Button>().Class("outlined").Class(":pointerover").Template().OfType<Border>().Name("Bd"))
@@ -287,7 +287,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                     new Setter(TemplatedControl.FontSizeProperty, 13d),
                     new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                     new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
-                    new Setter(TemplatedControl.TemplateProperty, CreateIconButtonTemplate())
+                    new Setter(TemplatedControl.TemplateProperty, CompactChromeTemplate)
                 }
             });
             Styles.Add(new Style(x => x.OfType<Button>().Class("iconBtn").Class(":pointerover").Template().OfType<Border>().Name("Bd"))
@@ -309,7 +309,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                     new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
                     new Setter(TemplatedControl.PaddingProperty, new Thickness(10, 4)),
-                    new Setter(TemplatedControl.TemplateProperty, CreateDevChipButtonTemplate())
+                    new Setter(TemplatedControl.TemplateProperty, PaddedChromeTemplate)
                 }
             });
             Styles.Add(new Style(x => x.OfType<Button>().Class("devChip").Class(":pointerover").Template().OfType<Border>().Name("Bd"))
@@ -587,7 +587,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
             eyeButton.Click += TogglePassword;
 
             // IsDefault makes Enter anywhere in the window invoke LoginCommand. Exactly one of the
-            // two labels is visible at a time, driven by IsBusy, and the arrow hides together with
+            // two labels is visible at a time, driven by IsLoggingIn, and the arrow hides together with
             // "Sign In".
             var signInButton = new Button
             {
@@ -606,20 +606,20 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                         {
                             VerticalAlignment = VerticalAlignment.Center,
                             Text = "Sign In",
-                            [!Visual.IsVisibleProperty] = new Binding("!IsBusy")
+                            [!Visual.IsVisibleProperty] = new Binding("!IsLoggingIn")
                         },
                         new TextBlock
                         {
                             VerticalAlignment = VerticalAlignment.Center,
                             Text = "Signing in...",
-                            [!Visual.IsVisibleProperty] = new Binding("IsBusy")
+                            [!Visual.IsVisibleProperty] = new Binding("IsLoggingIn")
                         },
                         new TextBlock
                         {
                             Text = "  →",
                             FontSize = 15,
                             VerticalAlignment = VerticalAlignment.Center,
-                            [!Visual.IsVisibleProperty] = new Binding("!IsBusy")
+                            [!Visual.IsVisibleProperty] = new Binding("!IsLoggingIn")
                         }
                     }
                 }
@@ -785,7 +785,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                 [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedWarehouse"),
                 [!Visual.IsVisibleProperty] = new Binding("!IsLoadingWarehouses"),
                 [ScrollViewer.HorizontalScrollBarVisibilityProperty] = ScrollBarVisibility.Disabled,
-                ItemTemplate = CreateWarehouseItemTemplate()
+                ItemTemplate = SiteCardTemplate
             };
 
             // The layout is three rows: the title, a fill row that the list scrolls in, and the
@@ -988,14 +988,14 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                                     Height = 6,
                                     VerticalAlignment = VerticalAlignment.Center,
                                     Margin = new Thickness(0, 0, 5, 0),
-                                    [!Shape.FillProperty] = new Binding("IsServerConnected")
+                                    [!Shape.FillProperty] = new Binding("ConnectionState")
                                     {
                                         Converter = Resources["ConnectionDotConverter"] as IValueConverter
                                     }
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("ServerStatusText"),
+                                    [!TextBlock.TextProperty] = new Binding("ConnectionStatusText"),
                                     FontSize = 11,
                                     Foreground = textPrimary,
                                     VerticalAlignment = VerticalAlignment.Center
@@ -1077,7 +1077,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                                                 Classes = { "field" },
                                                 Margin = new Thickness(0, 0, 12, 0),
                                                 Watermark = "http://10.0.0.5:8080",
-                                                [!TextBox.TextProperty] = new Binding("ServerBaseUrl") { Mode = BindingMode.TwoWay }
+                                                [!TextBox.TextProperty] = new Binding("ServerUrlDraft") { Mode = BindingMode.TwoWay }
                                             }
                                         }
                                     }

@@ -120,14 +120,7 @@ public partial class LoginWindow : Window
       }
    }
 
-   public async void SwitchBackToLogin()
-   {
-      await FadeOut(PickerPanel);
-      PickerPanel.IsVisible = false;
-      LoginPanel.IsVisible  = true;
-      await FadeIn(LoginPanel);
-      TxtUsername.Focus();
-   }
+   public void SwitchBackToLogin() => TransitionFromPickerAsync();
 
    /// <summary>
    /// Simple 150 ms linear opacity fade via the Avalonia Animation

@@ -1,6 +1,7 @@
 using System.Threading;
 
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums;
@@ -76,7 +77,7 @@ public partial class WeighingServiceView : UserControl
                 // The flag is reset only if Execute returns normally; an exception would leave it
                 // set and ignore later clicks.
                 _settingMode = true;
-                vm.SetModeCommand.Execute(WeighingMode.Empty);
+                vm.SetModeCommand.Execute(WeighingMode.EmptyWeight);
                 _settingMode = false;
             }
         }
@@ -91,7 +92,7 @@ public partial class WeighingServiceView : UserControl
             if (DataContext is WeighingServiceViewModel vm)
             {
                 _settingMode = true;
-                vm.SetModeCommand.Execute(WeighingMode.Loaded);
+                vm.SetModeCommand.Execute(WeighingMode.FullWeight);
                 _settingMode = false;
             }
         }

@@ -34,12 +34,12 @@ public sealed class AvaloniaAllocationLimitDialogService : IAllocationLimitDialo
         var owner = AvaloniaNotificationService.Owner;
         if (owner is null)
         {
-            return AllocationLimitChoice.Cancel;
+            return AllocationLimitChoice.Cancelled;
         }
 
         // Starts as Cancel so that closing the window by its own frame, without any button, counts
         // as cancel.
-        var result = AllocationLimitChoice.Cancel;
+        var result = AllocationLimitChoice.Cancelled;
         var dark = new SolidColorBrush(Color.Parse("#111827"));
         var muted = new SolidColorBrush(Color.Parse("#6B7280"));
 
@@ -108,17 +108,17 @@ public sealed class AvaloniaAllocationLimitDialogService : IAllocationLimitDialo
         // ShowDialog completes.
         proRate.Click += (_, _) =>
         {
-            result = AllocationLimitChoice.ProRate;
+            result = AllocationLimitChoice.Prorate;
             dialog.Close();
         };
         proRateTemporary.Click += (_, _) =>
         {
-            result = AllocationLimitChoice.ProRateTemporary;
+            result = AllocationLimitChoice.ProrateAndTemporary;
             dialog.Close();
         };
         cancel.Click += (_, _) =>
         {
-            result = AllocationLimitChoice.Cancel;
+            result = AllocationLimitChoice.Cancelled;
             dialog.Close();
         };
 

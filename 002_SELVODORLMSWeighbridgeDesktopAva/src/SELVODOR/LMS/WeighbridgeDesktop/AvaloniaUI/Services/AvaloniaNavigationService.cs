@@ -39,7 +39,7 @@ public sealed class AvaloniaNavigationService : INavigationService
         {
             ["Weighment"]      = () => sp.GetRequiredService<BridgeTabsViewModel>(),
             ["WeighingService"] = () => sp.GetRequiredService<WeighingServiceViewModel>(),
-            ["ManualWeighing"] = () => sp.GetRequiredService<ManualWeighingViewModel>(),
+            ["ManualWeighing"] = () => sp.GetRequiredService<WeighingServiceViewModel>(),
             ["WeighIn"]        = () => sp.GetRequiredService<WeighInViewModel>(),
             ["WeighOut"]       = () => sp.GetRequiredService<WeighOutViewModel>(),
             ["History"]        = () => sp.GetRequiredService<HistoryViewModel>(),

@@ -104,7 +104,7 @@ public sealed class AvaloniaSlipPrinter : IPrinter
         var scale = SlipTypography.ScaleFor(PrintTextScale.PercentOf(_config));
         // With nothing configured, the method exits before touching the tree, so the controls keep
         // the fonts they were designed with.
-        if (family.Length == 0 && weight == PrintFontWeight.Regular && scale == 1.0) return;
+        if (family.Length == 0 && weight == PrintFontWeight.AsDesigned && scale == 1.0) return;
 
         if (family.Length > 0)
             control.SetValue(Avalonia.Controls.Primitives.TemplatedControl.FontFamilyProperty,
@@ -112,7 +112,7 @@ public sealed class AvaloniaSlipPrinter : IPrinter
 
         foreach (var text in control.GetSelfAndVisualDescendants().OfType<Avalonia.Controls.TextBlock>())
         {
-            if (weight != PrintFontWeight.Regular)
+            if (weight != PrintFontWeight.AsDesigned)
                 text.FontWeight = (Avalonia.Media.FontWeight)SlipTypography.WeightFor(
                     (int)text.FontWeight, weight);
             if (scale != 1.0)
@@ -286,7 +286,7 @@ public sealed class AvaloniaSlipPrinter : IPrinter
     {
         var isDeliveryNote = PrintDocTypeLabels.IsDeliveryNote(docType);
 
-        if (_config.RenderMode == PrintRenderMode.PlainText && isDeliveryNote)
+        if (_config.RenderMode == PrintRenderMode.Text && isDeliveryNote)
         {
             PrintAsText(data, docType);
             return;
@@ -295,12 +295,12 @@ public sealed class AvaloniaSlipPrinter : IPrinter
         // ---- 1. Pick the right Avalonia visual ------------------------------------
         var control = docType switch
         {
-            PrintDocType.LoyaltyCoupon => (Avalonia.Controls.Control)new LoyaltyQrControl { DataContext = data },
+            PrintDocType.LoyaltyQr => (Avalonia.Controls.Control)new LoyaltyQrControl { DataContext = data },
             // Tiket Buang Sampah.
             PrintDocType.Seal => new SealControl { DataContext = data },
 
             // Tanda Terima Tagihan — a Surat Pengantar with a charge block.
-            PrintDocType.Kwitansi when data.Charge is not null => new ChargeControl { DataContext = data },
+            PrintDocType.Charge when data.Charge is not null => new ChargeControl { DataContext = data },
 
             PrintDocType.DeliveryNoteBridalia => new DeliveryNoteBridaliaControl { DataContext = data },
             PrintDocType.DeliveryNote => new DeliveryNoteControl { DataContext = data },
@@ -311,8 +311,8 @@ public sealed class AvaloniaSlipPrinter : IPrinter
             // its form and drops its own copy's rows, so the shared payload and both
             // paths (spooler PNG here, thermal ESC/POS in EscPosBuilder) stay the
             // single source of truth.
-            PrintDocType.WeighBill or PrintDocType.KeepWeigh or PrintDocType.Kuli
-                or PrintDocType.CashierVoucher =>
+            PrintDocType.DetachPhase1In or PrintDocType.DetachPhase1Out or PrintDocType.DetachPhase2In
+                or PrintDocType.DetachPhase2Out =>
                 new DetachSlipControl { DataContext = data, DocType = docType },
 
             _ => PlainSlip(data, docType),
