@@ -56,81 +56,9 @@ public sealed class SaveToFilePrinter : IPrinter
             _config.PrinterId, docType, filePath);
     }
 
-    private static string BuildTextSlip(WeighmentSlipData d, PrintDocType docType)
-    {
-        // Every separator and centred line is measured against this width; for example, a
-        // 20-character title gets (60−20)/2 = 20 spaces in front of it.
-        const int W = 60; // plain-text slip width
+    /// <summary>Plain-text slip width: the receipt layout of <see cref="EscPosBuilder"/> at 60 columns.</summary>
+    private const int TextWidth = 60;
 
-        var sb = new StringBuilder();
-        sb.AppendLine();
-        Center(d.CompanyName);
-        Center(docType switch
-        {
-            PrintDocType.WeighSlip           => "SLIP TIMBANG / WEIGH SLIP",
-            PrintDocType.DeliveryNote        => "SURAT JALAN / DELIVERY NOTE (WH)",
-            PrintDocType.DeliveryNotePort    => "SURAT JALAN / DELIVERY NOTE (PORT)",
-            PrintDocType.LoadSlip            => "SLIP MUAT / LOAD SLIP",
-            PrintDocType.Seal                => "SEAL PAS KELUAR",
-            PrintDocType.Charge              => "TANDA TERIMA BIAYA OPERASIONAL PEMUATAN",
-            PrintDocType.DetachPhase1In  => "SLIP TIMBANG — PHASE 1 WB IN",
-            PrintDocType.DetachPhase1Out => "SLIP TIMBANG — PHASE 1 WB OUT",
-            PrintDocType.DetachPhase2In  => "SLIP TIMBANG — PHASE 2 WB IN",
-            PrintDocType.DetachPhase2Out => "SLIP TIMBANG — PHASE 2 WB OUT",
-            _ => docType.ToString()
-        });
-        Sep('=');
-        Line("No. Timbang", d.WeighingNumber);
-        Line("Entry Pass", d.EntryPassCode);
-        Line("Tanggal", d.PrintedAt.ToString("dd MMM yyyy HH:mm"));
-        Line("Tipe", d.OperationMode.ToString().ToUpper());
-        Sep('-');
-        Line("Kendaraan", d.TruckContainerNo);
-        Line("Transporter", d.Transporter);
-        Line("Komoditi", d.ItemProduct);
-        Line("Gudang", d.Warehouse);
-        Line("Lokasi", d.Location);
-        // Destination and address are printed only on the delivery-note types.
-        if (PrintDocTypeLabels.IsDeliveryNote(docType))
-        {
-            Sep('-');
-            Line("Tujuan", d.Destination);
-            Line("Alamat", d.Address);
-        }
-        Sep('-');
-        sb.AppendLine($"Berat Kosong (Tare)  : {d.TareWeightKg:N0} kg    @ {d.TareWeightAt?.ToString("dd/MM/yy HH:mm:ss") ?? "-"}");
-        sb.AppendLine($"Berat Isi   (Gross)  : {d.GrossWeightKg:N0} kg    @ {d.GrossWeightAt?.ToString("dd/MM/yy HH:mm:ss") ?? "-"}");
-        Sep('=');
-        Center("BERAT BERSIH / NET WEIGHT");
-        Center($">>> {d.NetWeightKg:N0} KG <<<");
-        Sep('=');
-
-        // The reference-document block, along with its closing separator, is left out entirely
-        // when there are no reference documents.
-        if (d.SelectedRefDocs.Count > 0)
-        {
-            sb.AppendLine("Ref Dokumen:");
-            foreach (var b in d.SelectedRefDocs)
-                sb.AppendLine($"  {b.RefDocNo,-20}  {b.TakeQty:N0} kg  ({b.TotalBags} bags)");
-            Sep('-');
-        }
-        if (!string.IsNullOrEmpty(d.SealNumber)) Line("No. Seal", d.SealNumber);
-        if (!string.IsNullOrEmpty(d.Remarks)) Line("Catatan", d.Remarks);
-        Line("Dicetak", d.PrintedAt.ToString("dd/MM/yyyy HH:mm:ss"));
-        Sep('=');
-
-        return sb.ToString();
-
-        void Sep(char ch = '-') =>
-            sb.AppendLine(new string(ch, W));
-        void Center(string text)
-        {
-            // Text longer than W would give a negative pad, so it is clamped to 0 and the line is
-            // printed flush left and overflows.
-            var pad = Math.Max(0, (W - text.Length) / 2);
-            sb.AppendLine(new string(' ', pad) + text);
-        }
-        void Line(string label, string value) =>
-            sb.AppendLine($"{label,-18}: {value ?? "-"}");
-    }
+    private static string BuildTextSlip(WeighmentSlipData d, PrintDocType docType) =>
+        EscPosBuilder.Layout(d, docType, TextWidth);
 }
