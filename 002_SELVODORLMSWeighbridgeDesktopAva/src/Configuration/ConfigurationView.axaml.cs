@@ -13,6 +13,7 @@ public partial class ConfigurationView : UserControl
     public ConfigurationView()
     {
         InitializeComponent();
+        _showing = this;
         DataContextChanged += OnDataContextChanged;
     }
 
