@@ -24,7 +24,7 @@ public partial class LoginWindow : Window
         // The part is registered as "Bd" so styles and code can find it in the template's name
         // scope.
         scope.Register("Bd", bd);
-        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
         bd.CornerRadius = new CornerRadius(8);
         bd.Child = CreateCenteredPresenter();
         return bd;
@@ -35,9 +35,9 @@ public partial class LoginWindow : Window
     {
         var bd = new Border { Name = "Bd" };
         scope.Register("Bd", bd);
-        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-        bd.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-        bd.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
+        bd.Bind(Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty), BindingPriority.Template);
+        bd.Bind(Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty), BindingPriority.Template);
         bd.CornerRadius = new CornerRadius(8);
         bd.Child = CreateCenteredPresenter();
         return bd;
@@ -48,7 +48,7 @@ public partial class LoginWindow : Window
     {
         var bd = new Border { Name = "Bd" };
         scope.Register("Bd", bd);
-        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
         bd.CornerRadius = new CornerRadius(6);
         bd.Child = CreateCenteredPresenter();
         return bd;
@@ -59,9 +59,9 @@ public partial class LoginWindow : Window
     {
         var bd = new Border { Name = "Bd" };
         scope.Register("Bd", bd);
-        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+        bd.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty), BindingPriority.Template);
         bd.CornerRadius = new CornerRadius(5);
-        bd.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+        bd.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
         bd.Child = CreateCenteredPresenter();
         return bd;
     });
@@ -81,7 +81,7 @@ public partial class LoginWindow : Window
         };
         // Content is forwarded through a template binding, so the button's Content shows centered
         // inside the chrome.
-        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
         return presenter;
     }
 

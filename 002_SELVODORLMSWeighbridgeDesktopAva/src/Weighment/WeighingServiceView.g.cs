@@ -64,7 +64,7 @@ public partial class WeighingServiceView
                 VerticalAlignment = VerticalAlignment.Center
             };
             scope.Register("BadgeText", badgeText);
-            badgeText.Bind(TextBlock.TextProperty, new TemplateBinding(Control.TagProperty));
+            badgeText.Bind(TextBlock.TextProperty, new TemplateBinding(Control.TagProperty), BindingPriority.Template);
             badge.Child = badgeText;
 
             var checkDot = new Border
@@ -97,7 +97,7 @@ public partial class WeighingServiceView
                 VerticalAlignment = VerticalAlignment.Top
             };
             Grid.SetRow(presenter, 2);
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
             layout.Children.Add(presenter);
 
             return card;
@@ -114,14 +114,14 @@ public partial class WeighingServiceView
                 BorderThickness = new Thickness(0, 0, 0, 2)
             };
             scope.Register("Bd", border);
-            border.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            border.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty), BindingPriority.Template);
 
             var presenter = new ContentPresenter
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
             border.Child = presenter;
 
             return border;
