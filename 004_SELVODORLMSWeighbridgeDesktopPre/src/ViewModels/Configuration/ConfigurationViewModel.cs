@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Microsoft.Extensions.Options;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Api;
@@ -59,6 +60,99 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
 
     /// Raised after a successful save when the operator chooses to restart.
     public Action? RequestRestart { get; set; }
+
+    public ConfigurationViewModel(
+        IWeighbridgeApiClient api,
+        ISessionStore session,
+        IOptions<ApiSettings> apiOptions,
+        IOptions<AppSettings> appOptions,
+        INotificationService notification,
+        IBridgePrintConfigUpdater printConfigUpdater,
+        IPrinterTester printerTester,
+        IGateTester gateTester,
+        ILineDeviceProbe deviceProbe,
+        IBridgeService bridges,
+        IUiThreadDispatcher uiThread,
+        IInstalledPrinters installedPrinters,
+        IInstalledFonts installedFonts,
+        IReadOnlyList<BridgeConfig> startupBridges)
+    {
+        _api = api;
+        _session = session;
+        _apiDefaults = apiOptions.Value;
+        _appDefaults = appOptions.Value;
+        _notification = notification;
+        _printConfigUpdater = printConfigUpdater;
+        _printerTester = printerTester;
+        _gateTester = gateTester;
+        _deviceProbe = deviceProbe;
+        _bridges = bridges;
+        _uiThread = uiThread;
+        _installedPrinters = installedPrinters;
+        _spoolerNames = installedPrinters.GetNames();
+        _fontNames = installedFonts.GetNames();
+
+        BridgeLayoutOptions = Enum.GetValues<BridgeLayout>();
+        WeighStageSelectionOptions = Enum.GetValues<WeighStageSelection>();
+        LogLevelOptions = ["Debug", "Information", "Warning", "Error"];
+        UiScaleOptions = [50, 60, 70, 80, 90, 100, 110, 120, 130, 140, 150];
+        OperationModes = Enum.GetValues<OperationMode>();
+        ScaleModes = Enum.GetValues<ScaleMode>();
+        BaudRates = [1200, 2400, 4800, 9600, 19200, 38400, 57600, 115200];
+        DataBitOptions = [7, 8];
+        ParityOptions = Enum.GetValues<ScaleParity>();
+        StopBitOptions = Enum.GetValues<ScaleStopBits>();
+        HandshakeOptions = Enum.GetValues<ScaleHandshake>();
+        AlignmentModes = Enum.GetValues<AlignmentSensorMode>();
+        AlignmentFailSafes = Enum.GetValues<AlignmentFailSafe>();
+        PlateFailSafes = Enum.GetValues<PlateFailSafe>();
+        PrinterTypes = Enum.GetValues<PrinterType>();
+        PrinterConnections = Enum.GetValues<PrinterConnection>();
+        LineGateAreas = [nameof(GateArea.In), nameof(GateArea.Out)];
+
+        // Every editor, however it is made (startup configs, Load, auto-load, Add), is wired as it
+        // joins the list, and the port checks rerun whenever the list or a watched field changes.
+        BridgeEditors = new ObservableCollection<BridgeEditorViewModel>();
+        BridgeEditors.CollectionChanged += (_, e) =>
+        {
+            foreach (var editor in e.OldItems?.Cast<BridgeEditorViewModel>() ?? [])
+                editor.PropertyChanged -= OnBridgeEditorPropertyChanged;
+            foreach (var editor in e.NewItems?.Cast<BridgeEditorViewModel>() ?? [])
+                Wire(editor);
+            RevalidatePorts();
+        };
+
+        ApiBaseUrl = _apiDefaults.BaseUrl ?? string.Empty;
+        SelectedBridgeLayout = _appDefaults.BridgeLayout;
+        ServesGateIn = _appDefaults.ServesGateIn;
+        ServesGateOut = _appDefaults.ServesGateOut;
+        WeighStageSelection = _appDefaults.WeighStageSelection;
+        HealthProbeIntervalSeconds = _appDefaults.HealthProbeIntervalSeconds;
+        LogMinimumLevel = _appDefaults.LogMinimumLevel;
+        UiScalePercent = NearestUiScaleOption(_appDefaults.UiScalePercent);
+        CompanyName = _appDefaults.CompanyName;
+
+        // What this PC runs now, shown until a load from the API replaces it.
+        foreach (var config in startupBridges)
+            BridgeEditors.Add(BridgeEditorViewModel.FromConfig(config));
+    }
+
+    /// <summary>Hands an editor the services and lists it tests and edits with, and watches its ports.</summary>
+    private void Wire(BridgeEditorViewModel editor)
+    {
+        editor.Api = _api;
+        editor.GateTester = _gateTester;
+        editor.DeviceProbe = _deviceProbe;
+        editor.PrinterTester = _printerTester;
+        editor.Scanner = _bridges.GetScanner(editor.BridgeId);
+        editor.UiThread = _uiThread;
+        editor.LmsBaseUrl = ApiBaseUrl;
+        editor.SpoolerNameOptions = _spoolerNames;
+        editor.FontFamilyOptions = _fontNames;
+        editor.PaperSizeLookup = _installedPrinters.GetPaperSizes;
+        editor.PropertyChanged += OnBridgeEditorPropertyChanged;
+    }
+
 
     public ObservableCollection<BridgeEditorViewModel> BridgeEditors { get; }
 
