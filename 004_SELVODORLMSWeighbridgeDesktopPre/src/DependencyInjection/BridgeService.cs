@@ -11,21 +11,23 @@ internal sealed class BridgeService : Core.Contracts.IBridgeService
 {
     private readonly BridgeManager _manager;
 
-    public IReadOnlyList<BridgeOption> Bridges { get; }
+    private IReadOnlyList<BridgeOption>? _bridges;
+
+    // Copied once, on first read rather than here, so that building this service does not build
+    // the lines before startup has settled their list; if manager.Bridges later changes, this
+    // list won't follow, though lookups below read the manager live.
+    public IReadOnlyList<BridgeOption> Bridges => _bridges ??= _manager.Bridges
+        .Select(b => new BridgeOption
+        {
+            BridgeId = b.Config.BridgeId,
+            BridgeName = b.Config.BridgeName,
+            LineId = b.Config.LineId
+        })
+        .ToList();
 
     public BridgeService(BridgeManager manager)
     {
         _manager = manager;
-        // Copied once here; if manager.Bridges later changes, this list won't follow, though
-        // lookups below read the manager live.
-        Bridges = manager.Bridges
-            .Select(b => new BridgeOption
-            {
-                BridgeId = b.Config.BridgeId,
-                BridgeName = b.Config.BridgeName,
-                LineId = b.Config.LineId
-            })
-            .ToList();
     }
 
     public IScaleReader? GetScale(int bridgeId)

@@ -144,7 +144,6 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
         editor.GateTester = _gateTester;
         editor.DeviceProbe = _deviceProbe;
         editor.PrinterTester = _printerTester;
-        editor.Scanner = _bridges.GetScanner(editor.BridgeId);
         editor.UiThread = _uiThread;
         editor.LmsBaseUrl = ApiBaseUrl;
         editor.SpoolerNameOptions = _spoolerNames;
@@ -497,7 +496,13 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
     /// <summary>
     /// Loads with no cancellation token, so a load started by navigation cannot be cancelled.
     /// </summary>
-    public Task OnNavigatedToAsync() => LoadAsync(default);
+    public async Task OnNavigatedToAsync()
+    {
+        await LoadAsync(default);
+        // The running lines' scanners, for Listen. Looked up only here, once startup has built the
+        // lines from the final list; asking earlier would build them from the list before auto-load.
+        foreach (var editor in BridgeEditors) editor.Scanner = _bridges.GetScanner(editor.BridgeId);
+    }
 
     #endregion
 
