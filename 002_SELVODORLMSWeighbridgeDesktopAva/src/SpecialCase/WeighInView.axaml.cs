@@ -20,6 +20,9 @@ public partial class WeighInView : UserControl
     public WeighInView()
     {
         InitializeComponent();
+        // The card and bridge-name templates live in WeighInView.2.axaml.cs; the markup picks them up by key.
+        Resources["CaptureCardTemplate"] = CaptureCardTemplate;
+        Resources["BridgeNameTemplate"] = BridgeNameTemplate;
     }
 
     private void EntryPassTextBox_KeyDown(object? sender, KeyEventArgs e)
