@@ -13,7 +13,7 @@ fi
 dotnet build WeighbridgeDesktop.sln -v q -nologo
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
-dotnet run --no-build --project stubs/LmsServer -- --urls http://127.0.0.1:5080 > lms-server.log 2>&1 &
+dotnet stubs/LmsServer/bin/Debug/net10.0/LmsServer.dll --urls http://127.0.0.1:5080 > lms-server.log 2>&1 &
 pids+=($!)
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :99 -screen 0 1600x1000x24 > /dev/null 2>&1 &
@@ -21,6 +21,6 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 sleep 3
-dotnet run --no-build --project 002_SELVODORLMSWeighbridgeDesktopAva > app.log 2>&1 &
+dotnet 002_SELVODORLMSWeighbridgeDesktopAva/bin/Debug/net10.0/SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.dll > app.log 2>&1 &
 pids+=($!)
-dotnet run --no-build --project stubs/Devices -- --protocol toledo
+dotnet stubs/Devices/bin/Debug/net10.0/Devices.dll --protocol toledo
