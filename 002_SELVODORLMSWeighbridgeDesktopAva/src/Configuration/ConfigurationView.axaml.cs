@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Configuration;
 using System.ComponentModel;
@@ -14,6 +15,11 @@ public partial class ConfigurationView : UserControl
     {
         InitializeComponent();
         _showing = this;
+        // The lists' item templates are the code-built cards of the partial pieces.
+        BridgeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBridgeCard());
+        PrinterList.ItemTemplate = new FuncDataTemplate<object>((_, _) => PrinterSlotTemplates.BuildPrinterSlot());
+        RoutingRuleList.ItemTemplate = new FuncDataTemplate<object>((_, _) => PrintRoutingTemplates.BuildRuleItem());
+        UiScaleCombo.ItemTemplate = CreateUiScaleLabelTemplate();
         DataContextChanged += OnDataContextChanged;
     }
 

@@ -25,6 +25,22 @@ public partial class WeighingServiceView : UserControl
     public WeighingServiceView()
     {
         InitializeComponent();
+
+        // Templates built in WeighingServiceView.g.cs.
+        EntryFormTabRadio.Template = CreateUnderlineTabTemplate();
+        HistoryTabRadio.Template = CreateUnderlineTabTemplate();
+        EmptyWeightRadio.Template = CreateCardTemplate();
+        FullWeightRadio.Template = CreateCardTemplate();
+        BridgePicker.ItemTemplate = CreateBridgeNameTemplate();
+        DocumentPicker.ItemTemplate = CreateDisplayTemplate();
+        DocumentItemPicker.ItemTemplate = CreateDisplayTemplate();
+        TruckPicker.ItemTemplate = CreateDisplayTemplate();
+        HistoryGrid.Columns.Add(new DataGridTemplateColumn
+        {
+            Header = "PRINT",
+            Width = new DataGridLength(70),
+            CellTemplate = CreatePrintButtonTemplate(),
+        });
     }
 
     private void OnLoaded(object? sender, RoutedEventArgs e)
