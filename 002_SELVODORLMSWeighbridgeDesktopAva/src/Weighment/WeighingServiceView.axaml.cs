@@ -38,7 +38,7 @@ public partial class WeighingServiceView : UserControl
         HistoryGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "PRINT",
-            Width = new DataGridLength(70),
+            Width = new DataGridLength(80),
             CellTemplate = CreatePrintButtonTemplate(),
         });
     }
