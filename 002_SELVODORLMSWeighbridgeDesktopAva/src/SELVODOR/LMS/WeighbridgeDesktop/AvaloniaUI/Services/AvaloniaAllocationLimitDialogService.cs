@@ -92,17 +92,7 @@ public sealed class AvaloniaAllocationLimitDialogService : IAllocationLimitDialo
         body.Children.Add(explainer);
         body.Children.Add(buttons);
 
-        var dialog = new Window
-        {
-            Title = "Allocation limit",
-            Content = body,
-            Width = 460,
-            SizeToContent = SizeToContent.Height,
-            CanResize = false,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-            Background = new SolidColorBrush(Colors.White),
-        };
+        var dialog = CreateDialog("Allocation limit", body);
 
         // Each handler records the choice before closing, because the result is read only after
         // ShowDialog completes.
@@ -126,6 +116,20 @@ public sealed class AvaloniaAllocationLimitDialogService : IAllocationLimitDialo
         await dialog.ShowDialog(owner);
         return result;
     }
+
+    /// <summary>A fixed-width white modal whose height follows its content, centred on its owner.</summary>
+    internal static Window CreateDialog(string title, Control content) =>
+        new()
+        {
+            Title = title,
+            Content = content,
+            Width = 460,
+            SizeToContent = SizeToContent.Height,
+            CanResize = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            ShowInTaskbar = false,
+            Background = new SolidColorBrush(Colors.White),
+        };
 
     /// <summary>
     /// Shared with other dialogs; primary only changes font weight, and the right margin spaces the
