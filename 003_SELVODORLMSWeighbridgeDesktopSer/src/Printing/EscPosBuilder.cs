@@ -83,6 +83,8 @@ public static class EscPosBuilder
         sb.AppendLine();
         Center(d.CompanyName);
         Center(TitleFor(docType) ?? docType.ToString());
+        // A reprint says so on the page, as the rendered slips carry their COPY stamp.
+        if (d.IsReprint) Center("*** COPY ***");
         Sep('=');
         Line("No. Timbang", d.WeighingNumber);
         Line("Entry Pass", d.EntryPassCode);
