@@ -499,9 +499,6 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
     public async Task OnNavigatedToAsync()
     {
         await LoadAsync(default);
-        // The running lines' scanners, for Listen. Looked up only here, once startup has built the
-        // lines from the final list; asking earlier would build them from the list before auto-load.
-        foreach (var editor in BridgeEditors) editor.Scanner = _bridges.GetScanner(editor.BridgeId);
     }
 
     #endregion
@@ -550,6 +547,10 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
         {
             IsBusy = false;
         }
+        // The running lines' scanners, for Listen, after every load (arrival, Load, Reset) that made
+        // new editors. Looked up only here, once startup has built the lines from the final list;
+        // asking earlier would build them from the list before auto-load.
+        foreach (var editor in BridgeEditors) editor.Scanner = _bridges.GetScanner(editor.BridgeId);
     }
 
     [RelayCommand]
