@@ -504,13 +504,20 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     /// </summary>
     private void SyncPrinterIdOptions()
     {
-        // The same collection is cleared and refilled rather than replaced, so every Map card
-        // bound to it sees the change. Duplicate printer ids are kept in row order.
-        PrinterIdOptions.Clear();
-        foreach (var p in Printers)
+        // The same collection is edited in place rather than replaced, so every Map card bound to
+        // it sees the change. Ids still in use are never taken out: a combo whose chosen item leaves
+        // its list writes null back, which would clear that output's printer. Duplicate printer ids
+        // are kept in row order.
+        var ids = Printers.Select(p => p.PrinterId).ToList();
+        for (var i = PrinterIdOptions.Count - 1; i >= 0; i--)
         {
-            PrinterIdOptions.Add(p.PrinterId);
+            if (!ids.Contains(PrinterIdOptions[i])) PrinterIdOptions.RemoveAt(i);
         }
+        for (var i = 0; i < ids.Count; i++)
+        {
+            if (i >= PrinterIdOptions.Count || PrinterIdOptions[i] != ids[i]) PrinterIdOptions.Insert(i, ids[i]);
+        }
+        while (PrinterIdOptions.Count > ids.Count) PrinterIdOptions.RemoveAt(ids.Count);
     }
 
     /// <summary>

@@ -166,8 +166,11 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     {
         // Every change re-pushes the tester, option lists and paper-size lookup to all printers,
         // not only the new ones, so each printer holds the values current at the last change.
-        Printers.CollectionChanged += (_, _) =>
+        Printers.CollectionChanged += (_, e) =>
         {
+            // The pool follows each printer's id as it is typed, as well as adds and removes.
+            foreach (var p in e.NewItems?.Cast<PrinterEditorViewModel>() ?? [])
+                p.PropertyChanged += (_, a) => { if (a.PropertyName == nameof(PrinterEditorViewModel.PrinterId)) SyncPrinterIdOptions(); };
             OnPropertyChanged(nameof(PrinterIds));
             SyncPrinterIdOptions();
             BindOutputPrinterIdOptions();
