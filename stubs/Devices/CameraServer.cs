@@ -25,15 +25,7 @@ public sealed class CameraServer : LoopbackTcpServer
     protected override async Task HandleAsync(TcpClient client, string peer, CancellationToken ct)
     {
         var stream = client.GetStream();
-        var head = new StringBuilder();
-        var buffer = new byte[1024];
-        while (!head.ToString().Contains("\r\n\r\n") && head.Length < 16384)
-        {
-            var read = await stream.ReadAsync(buffer, ct);
-            if (read == 0) return;
-            head.Append(Encoding.ASCII.GetString(buffer, 0, read));
-        }
-        var requestLine = head.ToString().Split("\r\n")[0].Split(' ');
+        if (await ReadRequestLineAsync(stream, ct) is not { } requestLine) return;
         var method = requestLine[0];
         var path = requestLine.Length > 1 ? requestLine[1] : "/";
         var body = Jpeg;

@@ -2,6 +2,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace Stubs.Devices;
 
@@ -75,6 +76,20 @@ public abstract class LoopbackTcpServer : IAsyncDisposable
             catch { client.Dispose(); } // its handler ends and removes it
         }
         return sent;
+    }
+
+    /// <summary>Reads an HTTP request's head; its request line split on spaces, or null when the peer closes first.</summary>
+    protected static async Task<string[]?> ReadRequestLineAsync(NetworkStream stream, CancellationToken ct)
+    {
+        var head = new StringBuilder();
+        var buffer = new byte[1024];
+        while (!head.ToString().Contains("\r\n\r\n") && head.Length < 16384)
+        {
+            var read = await stream.ReadAsync(buffer, ct);
+            if (read == 0) return null;
+            head.Append(Encoding.ASCII.GetString(buffer, 0, read));
+        }
+        return head.ToString().Split("\r\n")[0].Split(' ');
     }
 
     /// <summary>Reads and drops whatever the peer sends until it closes.</summary>

@@ -2,16 +2,17 @@
 // desktop client can run without hardware: scale indicator (TCP frames in the chosen parser
 // profile, plus "Status SYes"/"Status SNo" alignment lines), barrier gate (OPEN/CLOSE answered
 // "OK ..."), QR scanner (dials the client or listens for it), raw-port network printer (jobs to
-// files) and plate camera (HTTP JPEG snapshot). This file, part of the device stand-in, parses
-// the arguments and standard-input commands; the devices are the public classes beside it.
+// files), plate camera (HTTP JPEG snapshot) and stability sensor (WBMS start/stop over HTTP).
+// This file, part of the device stand-in, parses the arguments and standard-input commands; the
+// devices are the public classes beside it.
 using System.Runtime.InteropServices;
 using Stubs.Devices;
 
 const string Usage = """
     usage: Devices [--scale PORT] [--protocol ID] [--interval MS] [--gate PORT]
                    [--scanner-mode server|client] [--scanner-port PORT] [--scanner-host HOST] [--delimiter TEXT]
-                   [--printer PORT] [--print-dir DIR] [--camera PORT]
-      No device option: all on (5000, 5001, 6000, 9100, 8091); naming any runs only those.
+                   [--printer PORT] [--print-dir DIR] [--camera PORT] [--wbms PORT]
+      No device option: all on (5000, 5001, 6000, 9100, 8091, 8092); naming any runs only those.
       --scanner-mode is the client's ScannerMode: server = the stand-in dials the client, client = it listens.
       Protocols: 
     """;
@@ -31,7 +32,7 @@ for (var i = 0; i < args.Length; i++)
     opts[args[i][2..]] = args[++i];
 }
 
-string[] deviceKeys = ["scale", "gate", "scanner-mode", "scanner-port", "printer", "camera"];
+string[] deviceKeys = ["scale", "gate", "scanner-mode", "scanner-port", "printer", "camera", "wbms"];
 var all = !deviceKeys.Any(opts.ContainsKey);
 int? PortOf(string key, int fallback) =>
     opts.TryGetValue(key, out var v) ? int.Parse(v) : all ? fallback : null;
@@ -42,6 +43,7 @@ GateServer? gate = null;
 ScannerPeer? scanner = null;
 PrinterSink? printer = null;
 CameraServer? camera = null;
+WbmsServer? wbms = null;
 try
 {
     if (PortOf("scale", 5000) is { } scalePort)
@@ -85,6 +87,12 @@ try
         camera = new CameraServer(cameraPort) { Log = Log };
         camera.Start();
         Log($"camera:  http://127.0.0.1:{camera.Port}/snapshot.jpg (any GET path) serves a {camera.Jpeg.Length}-byte JPEG");
+    }
+    if (PortOf("wbms", 8092) is { } wbmsPort)
+    {
+        wbms = new WbmsServer(wbmsPort) { Log = Log };
+        wbms.Start();
+        Log($"wbms:    http://127.0.0.1:{wbms.Port} answers GET …/sensorStart and …/sensorStop ?deviceid=ID");
     }
 }
 catch (Exception ex) when (ex is ArgumentException or FormatException or System.Net.Sockets.SocketException)
@@ -146,6 +154,7 @@ async Task StopAll()
     if (scanner is not null) await scanner.StopAsync();
     if (printer is not null) await printer.StopAsync();
     if (camera is not null) await camera.StopAsync();
+    if (wbms is not null) await wbms.StopAsync();
 }
 
 static string Visible(string frame) => frame.Replace("\u0002", "<STX>").Replace("\u0003", "<ETX>");
