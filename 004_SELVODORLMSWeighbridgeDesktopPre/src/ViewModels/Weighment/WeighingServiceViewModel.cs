@@ -773,9 +773,17 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
             return;
         }
 
+        await RouteSlipAsync(_lastSlip, _lastCompleted.Id, _lastCompleted.WeighingNumber);
+    }
+
+    /// <summary>
+    /// Sends one slip through the print routing. Print (the last saved weighing) and the history
+    /// row's reprint both end here.
+    /// </summary>
+    private async Task RouteSlipAsync(WeighmentSlipData slip, Guid weighingId, string? weighingNumber)
+    {
         try
         {
-            var slip = _lastSlip;
             // RouteAsync returning 0 means nothing was printed. HasRuleFor separates "no rule"
             // from "every printer in the rule failed".
             var printed = await _printerRouter.RouteAsync(slip) != 0;
@@ -792,12 +800,12 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
             // A failure there is reported as a print error.
             if (_printerRouter.WantsLoyaltyQr(slip))
             {
-                await _api.SendTadaLoyaltyQrAsync(_lastCompleted.Id);
+                await _api.SendTadaLoyaltyQrAsync(weighingId);
             }
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Print failed for {WeighingNumber}.", _lastCompleted.WeighingNumber);
+            _logger.LogWarning(ex, "Print failed for {WeighingNumber}.", weighingNumber);
             _notification.ShowWarning($"Print error: {ex.Message}", null);
         }
     }
@@ -931,11 +939,32 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Prints a history row again, through the same routing as Print. The row carries no capture
+    /// times, so the slip is dated with the weighing date.
+    /// </summary>
     [RelayCommand]
-    private void Reprint(OfflineManualWeighHistoryDto item)
+    private Task Reprint(OfflineManualWeighHistoryDto item) => RouteSlipAsync(new WeighmentSlipData
     {
-        _notification.ShowSuccess("Print not yet implemented", null);
-    }
+        WeighingNumber = item.WeighingNumber ?? string.Empty,
+        TruckContainerNo = item.TruckPlateNumber ?? string.Empty,
+        ItemProduct = item.ProductName ?? string.Empty,
+        ProductCode = item.ProductCode ?? string.Empty,
+        CargoOwner = item.CustomerName ?? string.Empty,
+        CustomerCode = item.CustomerCode ?? string.Empty,
+        Project = item.Project ?? string.Empty,
+        Vessel = item.VesselName ?? string.Empty,
+        DocNo = item.DocumentNumber ?? string.Empty,
+        DocumentType = item.DocumentType ?? string.Empty,
+        Warehouse = _session.WarehouseCode ?? string.Empty,
+        TransactionFlow = PrintTransactionFlow.WeighingService,
+        Stage = PrintStage.WbIn,
+        TareWeightKg = item.Tare ?? 0,
+        GrossWeightKg = item.Bruto ?? 0,
+        PrintedAt = item.WeighingDate ?? DateTime.UtcNow,
+        Remarks = item.Remarks,
+        IsReprint = true
+    }, item.Id, item.WeighingNumber);
 
     #endregion
 }
