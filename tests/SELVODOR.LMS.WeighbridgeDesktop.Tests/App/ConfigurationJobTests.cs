@@ -315,7 +315,7 @@ public class ConfigurationJobTests
         var line = config.BridgeEditors[0];
 
         line.AddPrintRoutingRuleCommand.Execute(null);
-        var rule = line.PrintRoutingRules[2];
+        var rule = line.PrintRoutingRules[^1];
         Assert.Equal((PrintTransactionFlow.Inbound, PrintStage.WbOut), (rule.TransactionFlow, rule.Stage));
         rule.AddOutputCommand.Execute(null);
         Assert.Same(line.PrinterIdOptions, rule.Outputs.Single().PrinterIdOptions);
@@ -391,7 +391,7 @@ public class ConfigurationJobTests
         await config.OnNavigatedToAsync();
         var line = config.BridgeEditors[0];
 
-        Assert.Equal([false, true], line.PrintRoutingRules.Select(r => r.IsDuplicate));
+        Assert.Equal([false, true, false], line.PrintRoutingRules.Select(r => r.IsDuplicate));
         Assert.True(line.HasPrintRoutingDuplicates);
         line.PrintRoutingRules[1].TransactionFlow = PrintTransactionFlow.Outbound;
         Assert.False(line.HasPrintRoutingDuplicates || line.HasPrintRoutingWarning);
