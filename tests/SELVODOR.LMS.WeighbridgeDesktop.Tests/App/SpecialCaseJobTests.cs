@@ -179,6 +179,9 @@ public class SpecialCaseJobTests
         vm.SelectedTruck = vm.Trucks.Single(t => t.PlateNumber == "B 1234 XY");
         await Until(() => vm.IsSecondPass, "the open weighing");
         Assert.Equal((14200m, WeighingMode.FullWeight, false, "P-SUGAR"), (vm.EmptyWeightKg, vm.WeighingMode, vm.CanCaptureEmptyWeight, vm.ProductCode));
+        // The document box then selects the document its number names; the open weighing's item stays chosen.
+        vm.SelectedServiceDocument = vm.ServiceDocuments.Single(d => d.ReferenceCode == "DO-SV-001");
+        Assert.Equal("P-SUGAR", vm.SelectedServiceDocumentItem?.ProductCode);
         await site.WeighAsync(26200, () => vm.LiveWeightKg == 26200 && vm.ScaleStable);
         vm.CaptureWeightCommand.Execute(null);
         await vm.SubmitCommand.ExecuteAsync(null);

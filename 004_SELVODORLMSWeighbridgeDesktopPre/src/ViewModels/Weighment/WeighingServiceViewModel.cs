@@ -287,10 +287,14 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
 
         // With exactly one item, it is auto-selected and its handler fills the product. With no
         // items, the product comes from the document header, and blank header values keep the
-        // current text. With several items, the product stays blank until the operator picks one.
-        if (ServiceDocumentItems.Count == 1)
+        // current text. With several items, the product stays blank until the operator picks one,
+        // unless the truck's open weighing on this document already names it.
+        var openItem = OpenWeighing?.DocumentNumber == value.ReferenceCode
+            ? ServiceDocumentItems.FirstOrDefault(i => i.ProductCode == OpenWeighing.ProductCode)
+            : null;
+        if (ServiceDocumentItems.Count == 1 || openItem is not null)
         {
-            SelectedServiceDocumentItem = ServiceDocumentItems[0];
+            SelectedServiceDocumentItem = openItem ?? ServiceDocumentItems[0];
         }
         else if (ServiceDocumentItems.Count == 0)
         {
