@@ -101,7 +101,7 @@ public static class WeighingApi
             if (w.Status == "COMPLETED") return Reply.Fail(422, $"Weighing {w.Number} is already completed.");
             if (req.Weight <= 0) return Reply.Fail(400, "Weight must be greater than zero.");
             var at = Store.Utc(req.WeightCapturedAt);
-            var hold = req.IsTemporary && !w.IsAllowOut;
+            var hold = req.IsTemporary && !w.IsAllowOut && !w.IsNeedAdjustment;
             var (bruto, tare) = p.FirstIsTare ? (req.Weight, w.Tare ?? 0) : (w.Bruto ?? 0, req.Weight);
             if (!hold && bruto - tare <= 0) return Reply.Fail(422, $"Net weight must be positive (gross {bruto:N0} kg, tare {tare:N0} kg).");
             w.IsSampling = req.IsSampling; w.LineOut = req.WeighbridgeLineId; w.GateOut = st.GateOfLine(req.WeighbridgeLineId) ?? "Out";
@@ -113,7 +113,7 @@ public static class WeighingApi
             w.PackagingName = req.PackagingName ?? w.PackagingName;
             w.IsProRate |= req.IsProRate;
             if (hold)
-            {   // a temporary hold: the truck goes out to load and comes back once released
+            {   // a temporary hold: the gate stays shut until the back office allows the truck out or asks for an adjustment
                 w.IsTemporary = true; w.HeldWeight = req.Weight; w.SecondAt = at;
                 return Reply.Ok(Txn(p, w, req.Weight), $"Weighing {w.Number} is held at {req.Weight:N0} kg until it is released.");
             }
@@ -221,7 +221,7 @@ public static class WeighingApi
             var p = st.PassOf(Uri.UnescapeDataString(code));
             var w = p is null ? null : st.ActiveOf(p);
             if (w is null || !w.IsOpen) return Reply.Fail(404, $"No open weighing for '{code}'.");
-            w.IsAllowOut = true; w.IsNeedAdjustment = req?.NeedsAdjustment ?? false;
+            w.IsNeedAdjustment = req?.NeedsAdjustment ?? false; w.IsAllowOut = !w.IsNeedAdjustment;
             return Reply.Ok(new { w.Id, WeighingNumber = w.Number, w.IsAllowOut, w.IsNeedAdjustment, w.HeldWeight });
         });
 
@@ -333,7 +333,7 @@ public static class WeighingApi
             FullWeight = w.Bruto ?? (p.FirstIsTare ? held ?? 0 : 0), FullWeightAt = fullAt,
             NetWeight = w.Netto ?? 0, IsProRate = w.IsProRate, w.IsTemporary, w.IsSampling, w.SealNumber, w.Remarks,
             SelectedRefDocs = w.Docs.Select(d => new { d.RefDocNo, d.RemainingQty, d.TakeQty, d.TotalBags }).ToList(),
-            AwaitingSecondWeighing = !done, LoyaltyQrEligible = p.IsLoyalty,
+            AwaitingSecondWeighing = !done && held is null, LoyaltyQrEligible = p.IsLoyalty,
         };
     }
 }
