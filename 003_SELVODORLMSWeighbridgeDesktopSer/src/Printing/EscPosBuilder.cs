@@ -118,6 +118,16 @@ public static class EscPosBuilder
                 sb.AppendLine($"  {b.RefDocNo,-20}  {b.TakeQty:N0} kg  ({b.TotalBags} bags)");
             Sep('-');
         }
+        // The charge receipt lists the charges read for the weighing, as ChargeControl does.
+        if (docType == PrintDocType.Charge && d.Charge is { } charge)
+        {
+            Line("Tanggal Antri", charge.QueuedAtDisplay);
+            Line("Biaya Timbang", charge.WeighChargeDisplay);
+            Line("Biaya Lembur", charge.OvertimeChargeDisplay);
+            Line("Biaya Muat", charge.LoadingChargeDisplay);
+            Line("Total Biaya", charge.TotalChargeDisplay);
+            Sep('-');
+        }
         if (!string.IsNullOrEmpty(d.SealNumber)) Line("No. Seal", d.SealNumber);
         if (!string.IsNullOrEmpty(d.Remarks)) Line("Catatan", d.Remarks);
         Line("Dicetak", d.PrintedAt.ToString("dd/MM/yyyy HH:mm:ss"));
