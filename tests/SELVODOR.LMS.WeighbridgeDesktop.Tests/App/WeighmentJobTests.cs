@@ -95,7 +95,7 @@ internal sealed class Yard : IAsyncDisposable
     public LmsServer.Weighing WeighingOf(string pass) => Host.Store.Weighings.Last(w => w.PassCode == pass);
     public bool Said(string text) => Host.Ui.Messages.Any(m => m.Message.Contains(text));
     public PrintDocType[] Printed => Host.Ui.Printed.Select(p => p.DocType).ToArray();
-    public int Requests(string route) => Host.Requests.Count(r => r.StartsWith(route));
+    public int Requests(string route) => Host.Requests.Count(r => r == route);
 
     public async ValueTask DisposeAsync()
     {
