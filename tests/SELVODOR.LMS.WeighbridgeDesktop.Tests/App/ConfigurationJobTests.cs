@@ -316,15 +316,15 @@ public class ConfigurationJobTests
 
         line.AddPrintRoutingRuleCommand.Execute(null);
         var rule = line.PrintRoutingRules[^1];
-        Assert.Equal((PrintTransactionFlow.Inbound, PrintStage.WbOut), (rule.TransactionFlow, rule.Stage));
+        Assert.Equal((PrintTransactionFlow.WeighingService, PrintStage.WbOut), (rule.TransactionFlow, rule.Stage));
         rule.AddOutputCommand.Execute(null);
         Assert.Same(line.PrinterIdOptions, rule.Outputs.Single().PrinterIdOptions);
         rule.RemoveOutputCommand.Execute(rule.Outputs[0]);
         Assert.Empty(rule.Outputs);
 
         rule.Stage = PrintStage.WbIn;
-        Assert.True(rule.IsDuplicate && !line.PrintRoutingRules[0].IsDuplicate);
-        Assert.Equal("Inbound × WbIn is configured more than once. Only the first rule will print.", line.PrintRoutingWarning);
+        Assert.True(rule.IsDuplicate && !line.PrintRoutingRules[4].IsDuplicate);
+        Assert.Equal("WeighingService × WbIn is configured more than once. Only the first rule will print.", line.PrintRoutingWarning);
         await config.SaveCommand.ExecuteAsync(null);
         Assert.Equal("Bridge 1: " + line.PrintRoutingWarning, LastMessage(host));
         Assert.Empty(Writes(host));
@@ -385,15 +385,15 @@ public class ConfigurationJobTests
     {
         await using var host = await TestHost.StartAsync();
         var rules = host.Store.Lines[0]["PrintRouting"]!["Rules"]!;
-        (rules[1]!["TransactionFlow"], rules[1]!["GateArea"]) = ("Inbound", "In");
+        rules[3]!["GateArea"] = "In";
         await host.SignInAsync();
         var config = host.Get<ConfigurationViewModel>();
         await config.OnNavigatedToAsync();
         var line = config.BridgeEditors[0];
 
-        Assert.Equal([false, true, false], line.PrintRoutingRules.Select(r => r.IsDuplicate));
+        Assert.Equal([false, false, false, true, false], line.PrintRoutingRules.Select(r => r.IsDuplicate));
         Assert.True(line.HasPrintRoutingDuplicates);
-        line.PrintRoutingRules[1].TransactionFlow = PrintTransactionFlow.Outbound;
+        line.PrintRoutingRules[3].Stage = PrintStage.WbOut;
         Assert.False(line.HasPrintRoutingDuplicates || line.HasPrintRoutingWarning);
 
         foreach (var _ in Enumerable.Range(0, 4)) line.AddPrintRoutingRuleCommand.Execute(null);
