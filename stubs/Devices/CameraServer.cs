@@ -19,6 +19,16 @@ public sealed class CameraServer : LoopbackTcpServer
     /// <summary>The snapshot body; set non-JPEG bytes to exercise the client's "not a JPEG" path.</summary>
     public byte[] Jpeg { get; set; } = BlankJpeg;
 
+    /// <summary>
+    /// <see cref="BlankJpeg"/> with <paramref name="plate"/> in a comment (COM) segment after SOI: the LMS API
+    /// stand-in's plate/recognize reads that comment as the plate. The picture stays grey.
+    /// </summary>
+    public static byte[] WithPlate(string plate)
+    {
+        var text = Encoding.ASCII.GetBytes(plate);
+        return [0xFF, 0xD8, 0xFF, 0xFE, (byte)((text.Length + 2) >> 8), (byte)(text.Length + 2), .. text, .. BlankJpeg[2..]];
+    }
+
     /// <summary>Raised with the request path of each GET served.</summary>
     public event Action<string>? SnapshotServed;
 

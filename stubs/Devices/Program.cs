@@ -17,7 +17,7 @@ const string Usage = """
       Protocols: 
     """;
 const string Commands = """
-    commands: w KG | motion | stable | Status SYes | Status SNo | line TEXT | scan CODE | help | quit
+    commands: w KG | motion | stable | Status SYes | Status SNo | line TEXT | scan CODE | plate [TEXT] | help | quit
     """;
 
 var opts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -134,6 +134,10 @@ _ = Task.Run(async () =>
                 case "status" when scale is not null: scale.SendLine(line); break;
                 case "line" when scale is not null: scale.SendLine(rest); break;
                 case "scan" when scanner is not null && rest.Length > 0: await scanner.ScanAsync(rest); break;
+                case "plate" when camera is not null:
+                    camera.Jpeg = rest.Length > 0 ? CameraServer.WithPlate(rest) : CameraServer.BlankJpeg;
+                    Log(rest.Length > 0 ? $"camera: the snapshot now shows plate {rest}" : "camera: the snapshot is grey again (no plate)");
+                    break;
                 default: Console.WriteLine($"not understood (or that device is off): {line}\n{Commands}"); break;
             }
         }

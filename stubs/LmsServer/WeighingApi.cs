@@ -183,9 +183,15 @@ public static class WeighingApi
 
         app.MapPost($"{Wb}/plate/recognize", (PlateRequest req) =>
         {
-            // No camera model here: the "image" is read as text (a test can send base64 of the plate).
+            // No camera model here: the "image" is read as text: a JPEG's comment segment (what the device
+            // stand-in's `plate TEXT` serves), else the bytes themselves (a test can send base64 of the plate).
             string? raw = null;
-            try { if (req.ImageBase64 is { Length: > 0 } b) raw = Encoding.UTF8.GetString(Convert.FromBase64String(b)).Trim(); } catch (FormatException) { }
+            try
+            {
+                if (req.ImageBase64 is { Length: > 0 } b && Convert.FromBase64String(b) is var image)
+                    raw = (JpegComment(image) ?? Encoding.UTF8.GetString(image)).Trim();
+            }
+            catch (FormatException) { }
             if (raw is null || raw.Length is 0 or > 16 || raw.Any(c => char.IsControl(c)))
                 return Reply.Ok(new { Plate = "", Confidence = 0.0, IsValid = false, Verdict = "ManualEntryRequired", RawText = raw, Message = "No plate could be read." });
             var match = req.ExpectedPlate is null || Store.Plate(raw) == Store.Plate(req.ExpectedPlate);
@@ -243,6 +249,15 @@ public static class WeighingApi
             int page = Math.Max(1, Page ?? 1), limit = Math.Clamp(Limit ?? 20, 1, 1000);
             return Reply.List(all.Skip((page - 1) * limit).Take(limit).Select(x => HistoryRow(st, x.w, x.p)), Reply.Paging(page, limit, all.Count));
         });
+    }
+
+    /// <summary>The text of a JPEG's first comment (COM) segment before its scan; null when it has none.</summary>
+    static string? JpegComment(byte[] jpeg)
+    {
+        if (jpeg.Length < 2 || jpeg[0] != 0xFF || jpeg[1] != 0xD8) return null;
+        for (var i = 2; i + 4 <= jpeg.Length && jpeg[i] == 0xFF && jpeg[i + 1] != 0xDA; i += 2 + (jpeg[i + 2] << 8 | jpeg[i + 3]))
+            if (jpeg[i + 1] == 0xFE) return Encoding.ASCII.GetString(jpeg, i + 4, Math.Min(jpeg.Length - i - 4, (jpeg[i + 2] << 8 | jpeg[i + 3]) - 2));
+        return null;
     }
 
     static object HistoryRow(Store st, Weighing w, Pass p) => new
