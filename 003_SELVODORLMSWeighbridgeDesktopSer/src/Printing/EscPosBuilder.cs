@@ -104,12 +104,34 @@ public static class EscPosBuilder
             Line("Alamat", d.Address);
         }
         Sep('-');
-        Weight("Berat Kosong (Tare)  : ", d.TareWeightKg, d.TareWeightAt);
-        Weight("Berat Isi   (Gross)  : ", d.GrossWeightKg, d.GrossWeightAt);
-        Sep('=');
-        Center("BERAT BERSIH / NET WEIGHT");
-        Center($">>> {d.NetWeightKg:N0} KG <<<");
-        Sep('=');
+        // A detach form prints its container, head and weight rows (as DetachSlipControl does) in
+        // place of tare, gross and net; the rows' times are UTC.
+        if (d.Detach is { } detach && DetachWeightBlock.For(detach, docType) is { Count: > 0 } rows)
+        {
+            Line("No. Container", detach.ContainerNo);
+            Line("No. Kepala", detach.HeadPlate);
+            Sep('-');
+            foreach (var row in rows)
+            {
+                if (row.Emphasised) Sep('=');
+                Weight($"{row.Description,-30}: ", row.Kg, row.At?.ToLocalTime());
+                if (row.Emphasised) Center($">>> {row.Kg:N0} KG <<<");
+            }
+            Sep('=');
+        }
+        else
+        {
+            // A first weighing prints only the weights already taken, and no net (the slip data's rule).
+            if (d.ShowTare) Weight("Berat Kosong (Tare)  : ", d.TareWeightKg, d.TareWeightAt);
+            if (d.ShowGross) Weight("Berat Isi   (Gross)  : ", d.GrossWeightKg, d.GrossWeightAt);
+            Sep('=');
+            if (d.ShowGrossAndNet)
+            {
+                Center("BERAT BERSIH / NET WEIGHT");
+                Center($">>> {d.NetWeightKg:N0} KG <<<");
+                Sep('=');
+            }
+        }
 
         // The reference-document block, along with its closing separator, is left out entirely
         // when there are no reference documents.
@@ -149,11 +171,11 @@ public static class EscPosBuilder
         }
         void Line(string label, string value) =>
             sb.AppendLine($"{label,-18}: {value ?? "-"}");
-        void Weight(string label, decimal kg, DateTime? at)
+        void Weight(string label, decimal? kg, DateTime? at)
         {
             // The weighing time follows the weight on the same line when it fits (60 columns);
-            // on a receipt roll it moves to the next line.
-            var weight = $"{label}{kg:N0} kg";
+            // on a receipt roll it moves to the next line. A weight not yet taken prints as "-".
+            var weight = kg is null ? $"{label}-" : $"{label}{kg:N0} kg";
             var time = $"@ {at?.ToString("dd/MM/yy HH:mm:ss") ?? "-"}";
             if (weight.Length + 4 + time.Length <= width)
                 sb.AppendLine($"{weight}    {time}");

@@ -105,6 +105,44 @@ public class PrintingTests
     }
 
     [Fact]
+    public void A_first_weighing_slip_prints_the_weight_taken_and_no_net()
+    {
+        var data = new WeighmentSlipData { Stage = PrintStage.WbIn, GrossWeightKg = 26_340m };
+
+        var text = EscPosBuilder.BuildText(data, PrintDocType.WeighSlip, 60, PrintTextSize.Normal);
+
+        Assert.Contains("Berat Isi   (Gross)  : 26,340 kg", text);
+        Assert.DoesNotContain("Berat Kosong", text);
+        Assert.DoesNotContain("NET WEIGHT", text);
+        Assert.DoesNotContain(">>>", text);
+    }
+
+    [Fact]
+    public void A_detach_phase_2_out_slip_prints_the_container_head_and_seven_rows_with_the_net_cargo()
+    {
+        var at = new DateTime(2025, 1, 2, 3, 0, 0, DateTimeKind.Utc);
+        var data = new WeighmentSlipData
+        {
+            Stage = PrintStage.WbOut, Detach = new()
+            {
+                ContainerNo = "MSKU1234567", HeadPlate = "B 9 TT", Phase1GrossKg = 29_640m, Phase1GrossAt = at, Phase1HeadTareKg = 7_720m,
+                Phase1HeadTareAt = at, Phase2HeadTareKg = 7_850m, Phase2HeadTareAt = at, Phase2CombinedKg = 11_430m, Phase2CombinedAt = at,
+            },
+        };
+
+        var lines = EscPosBuilder.BuildText(data, PrintDocType.DetachPhase2Out, 60, PrintTextSize.Normal).Split(Environment.NewLine);
+
+        Assert.Contains("No. Container     : MSKU1234567", lines);
+        Assert.Contains("No. Kepala        : B 9 TT", lines);
+        string[] rows = ["Kepala IN, Container dan Cargo: 29,640", "Kepala IN                     : 7,720", "Container dan Cargo           : 21,920",
+            "Kepala OUT                    : 7,850", "Kepala OUT dan Container      : 11,430", "Container                     : 3,580",
+            "Cargo/Nett                    : 18,340"];
+        Assert.Equal(rows, lines.Where(l => l.Contains(" kg")).Select(l => l[..(l.IndexOf(" kg"))]));
+        Assert.Contains(lines, l => l.Trim() == ">>> 18,340 KG <<<");
+        Assert.DoesNotContain(lines, l => l.StartsWith("Berat"));
+    }
+
+    [Fact]
     public async Task Network_printer_sends_one_esc_pos_job_sized_for_the_paper_and_text_size()
     {
         using var device = Listen(out var port);
