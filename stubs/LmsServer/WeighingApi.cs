@@ -255,8 +255,12 @@ public static class WeighingApi
     static string? JpegComment(byte[] jpeg)
     {
         if (jpeg.Length < 2 || jpeg[0] != 0xFF || jpeg[1] != 0xD8) return null;
-        for (var i = 2; i + 4 <= jpeg.Length && jpeg[i] == 0xFF && jpeg[i + 1] != 0xDA; i += 2 + (jpeg[i + 2] << 8 | jpeg[i + 3]))
-            if (jpeg[i + 1] == 0xFE) return Encoding.ASCII.GetString(jpeg, i + 4, Math.Min(jpeg.Length - i - 4, (jpeg[i + 2] << 8 | jpeg[i + 3]) - 2));
+        for (var i = 2; i + 4 <= jpeg.Length && jpeg[i] == 0xFF && jpeg[i + 1] != 0xDA;)
+        {
+            var length = jpeg[i + 2] << 8 | jpeg[i + 3]; // the segment's length, counting these two bytes
+            if (jpeg[i + 1] == 0xFE) return Encoding.ASCII.GetString(jpeg, i + 4, Math.Min(jpeg.Length - i - 4, length - 2));
+            i += 2 + length;
+        }
         return null;
     }
 
