@@ -35,6 +35,7 @@ public sealed class ApiActivityLog : IActivityLog
     private readonly string _pendingPath;
     private readonly object _lock = new();
     private readonly SemaphoreSlim _sending = new(1, 1);
+    private bool _trimFailed;
 
     public ApiActivityLog(
         IActivityLog local,
@@ -125,7 +126,14 @@ public sealed class ApiActivityLog : IActivityLog
                 lock (_lock)
                 {
                     // Re-read under the lock so events queued while the batch was in flight are kept.
+                    _trimFailed = false;
                     WritePending(ReadPending().Skip(batch.Count).ToList());
+                }
+
+                // The queue could not be trimmed, so rereading it would send the same batch again.
+                if (_trimFailed)
+                {
+                    return;
                 }
 
                 // Everything that was read has been sent.
@@ -244,6 +252,7 @@ public sealed class ApiActivityLog : IActivityLog
             }
             catch (Exception ex)
             {
+                _trimFailed = true;
                 _logger.LogWarning("Activity log: could not trim the queue — {Message}", ex.Message);
             }
         }
