@@ -110,7 +110,10 @@ public static class WindowsFirewall
             // against the port like a TCP rule. Any other protocol falls through to the executable
             // check.
             if (protocol is ProtocolTcp or ProtocolAny
-                && PortMatches(rule.LocalPorts as string, port))
+                && PortMatches(rule.LocalPorts as string, port)
+                && (string.IsNullOrEmpty(rule.ApplicationName as string)
+                    || string.Equals(rule.ApplicationName as string, applicationPath,
+                        StringComparison.OrdinalIgnoreCase)))
                 return true;
 
             // Executable rules match the whole path, case-insensitively, with no normalising. A
