@@ -30,6 +30,12 @@ public sealed class TcpScaleReader : IScaleReader, IAsyncDisposable
     private readonly IScaleProtocolParser _parser;
     private readonly ILogger<TcpScaleReader> _logger;
 
+    /// <summary>
+    /// Where readings that run together without a terminator are cut: where a sign follows a
+    /// digit, and before each of the parser's frame-start characters.
+    /// </summary>
+    private readonly Regex _unterminatedSplit;
+
     // -------------------------------------------------------------------------
     // State
     // -------------------------------------------------------------------------
@@ -79,6 +85,8 @@ public sealed class TcpScaleReader : IScaleReader, IAsyncDisposable
         _port = port;
         _parser = parser;
         _logger = logger;
+        _unterminatedSplit = new Regex(@"(?<=\d)(?=[+-])"
+            + string.Concat(parser.FrameStarts.Select(c => $"|(?={Regex.Escape(c.ToString())})")));
     }
 
     // -------------------------------------------------------------------------
@@ -214,7 +222,8 @@ public sealed class TcpScaleReader : IScaleReader, IAsyncDisposable
     /// <summary>
     /// Extracts complete frames from the residue buffer.
     /// Regular frames are split on CR+LF. Without CR+LF, the buffer is split wherever a
-    /// sign follows a digit and every piece is decoded.
+    /// sign follows a digit or a frame-start character opens the next reading, and every piece
+    /// but the last is decoded.
     /// </summary>
     private void ProcessFrames(StringBuilder residue)
     {
@@ -242,13 +251,15 @@ public sealed class TcpScaleReader : IScaleReader, IAsyncDisposable
         }
 
         // No terminator: readings may run together in one chunk, so split between a digit
-        // and the sign that starts the next reading.
-        foreach (var frame in Regex.Split(content.Trim(), @"(?<=\d)(?=[+-])"))
-            TryEmitWeight(frame);
+        // and the sign that starts the next reading, and before a frame-start character.
+        var frames = _unterminatedSplit.Split(content.Trim());
+        for (var i = 0; i < frames.Length - 1; i++)
+            TryEmitWeight(frames[i]);
 
-        // Without a terminator, the whole buffer counts as consumed, so nothing is held for the
-        // next read.
+        // Without a terminator, the last reading may still be incomplete, so it is held for the
+        // next read (or emitted by the flush when the link closes).
         residue.Clear();
+        residue.Append(frames[^1]);
     }
 
     // CR+LF framing for regular framed scales, longest terminator first.

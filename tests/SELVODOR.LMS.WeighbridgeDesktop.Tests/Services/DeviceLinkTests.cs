@@ -24,7 +24,12 @@ public class DeviceLinkTests
         await reader.StartAsync();
         using (var first = await AcceptAsync(scale))
         {
-            await SendAsync(first, "US,GS,+0001000kg\r\nST,GS,+0001390kg\r\n");
+            await SendAsync(first, "US,GS,+0001000kg\r\n");
+            await Until(() => readings.Count == 1, "the first reading");
+            // A reading that arrives in two pieces, the first without a terminator, is read once, whole.
+            await SendAsync(first, "ST,GS,+00013");
+            await Task.Delay(200);
+            await SendAsync(first, "90kg\r\n");
             await Until(() => readings.Count == 2, "two readings");
         }
         // The scale hung up: the reader reports the drop, zeroes the weight and dials again at once.
