@@ -95,6 +95,13 @@ public class ConfigurationJobTests
         var left = Assert.Single(config.BridgeEditors);
         Assert.Same(left, config.SelectedBridgeEditor);
         Assert.Null(left.ScalePortError);
+
+        // With line 1 removed, a new line is numbered after the highest line left, not by the count.
+        config.AddBridgeCommand.Execute(null);
+        config.SelectedBridgeEditor = left;
+        config.RemoveBridgeCommand.Execute(null);
+        config.AddBridgeCommand.Execute(null);
+        Assert.Equal([2, 3], config.BridgeEditors.Select(e => e.BridgeId));
     }
 
     [Fact]

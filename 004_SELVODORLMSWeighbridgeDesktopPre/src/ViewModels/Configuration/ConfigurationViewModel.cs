@@ -291,9 +291,9 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
     [RelayCommand]
     private void AddBridge()
     {
-        // Defaults follow the count, not the highest existing number. For the third line this
-        // gives L03, scale port 5002, scanner port 6002 and gate port 5012.
-        var nextBridgeId = BridgeEditors.Count + 1;
+        // Defaults follow the highest existing bridge number, not the count. After lines 1 and 2
+        // this gives L03, scale port 5002, scanner port 6002 and gate port 5012.
+        var nextBridgeId = BridgeEditors.Select(b => b.BridgeId).DefaultIfEmpty(0).Max() + 1;
         var line = new BridgeEditorViewModel
         {
             Id = null,
