@@ -107,6 +107,9 @@ public sealed partial class WeighInViewModel : ObservableObject, INavigationAwar
             _currentScale = null;
         }
 
+        CapturedWeightKg = 0;
+        CapturedAtUtc    = null;
+
         if (newValue is null) return;
 
         _currentScale = _bridgeService.GetScale(newValue.BridgeId);
@@ -114,10 +117,12 @@ public sealed partial class WeighInViewModel : ObservableObject, INavigationAwar
 
         // Scale events are applied through _uiThread.Post, so the bound properties change on the
         // UI thread. Stability is read from the scale when the post runs.
+        var scale = _currentScale;
         _scaleWeightHandler = (_, w) => _uiThread.Post(() =>
         {
+            if (!ReferenceEquals(_currentScale, scale)) return;
             LiveWeightKg = w;
-            ScaleStable = _currentScale.IsStable;
+            ScaleStable = scale.IsStable;
         });
         _scaleConnectionHandler = (_, connected) => _uiThread.Post(() => IsScaleOnline = connected);
 
