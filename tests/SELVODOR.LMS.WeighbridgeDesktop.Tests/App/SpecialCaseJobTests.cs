@@ -289,6 +289,13 @@ public class SpecialCaseJobTests
         Assert.Equal(["Scale is not stable — please wait for a stable reading.", "Live weight is zero — is the scale connected?",
             "Scale is not stable — please wait for a stable reading.", "Live weight is zero — is the scale connected?", "Scale not stable — please wait"],
             host.Ui.Messages.Select(m => m.Message));
+
+        // A weight captured on one bridge is dropped when the operator picks another bridge.
+        (weighIn.LiveWeightKg, weighIn.ScaleStable, weighOut.LiveWeightKg, weighOut.ScaleStable) = (31500, true, 8000, true);
+        weighIn.CaptureWeightCommand.Execute(null);
+        weighOut.CaptureWeightCommand.Execute(null);
+        weighIn.SelectedBridge = weighOut.SelectedBridge = new BridgeOption { BridgeId = 2, BridgeName = "Bridge 2" };
+        Assert.Equal((0m, 0m), (weighIn.CapturedWeightKg, weighOut.CapturedWeightKg));
     }
 
     [Fact]
@@ -303,6 +310,8 @@ public class SpecialCaseJobTests
         vm.Phase1Lookup = new DetachPairLookupDto { Phase1GrossKg = 30000, Phase1HeadTareKg = 8000 };
         Assert.Equal((22000m, 3800m, 18200m), (vm.ContainerCargoKg, vm.EmptyContainerKg, vm.NetCargoKg));
         Assert.True(vm.SubmitCommand.CanExecute(null));
+        vm.Phase2ContainerNo = "TGHU0000000"; // an edited container number needs its own lookup
+        Assert.False(vm.SubmitCommand.CanExecute(null));
 
         vm.SelectedItem = new OpenDetachWeighingDto { Id = Guid.NewGuid(), Kind = "Phase1", TruckPlate = "B 9 TT" };
         Assert.Equal((0m, 0m, "B 9 TT"), (vm.CapturedWeightKg, vm.Phase2HeadTareKg, vm.TruckPlateNumber));

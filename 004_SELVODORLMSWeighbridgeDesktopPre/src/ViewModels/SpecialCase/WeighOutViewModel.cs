@@ -51,13 +51,16 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
             _scaleWeightHandler = null;
             _currentScale = null;
         }
+        CapturedWeightKg = 0;
+        CapturedAtUtc = null;
         if (newValue is null) return;
         _currentScale = _bridgeService.GetScale(newValue.BridgeId);
         if (_currentScale is null) return;
         // The handler is kept in a field so it can be detached later. It posts to the UI thread so
         // the bound properties are set there, and it reads stability from the scale that is
         // current when the post runs.
-        _scaleWeightHandler = (_, w) => _uiThread.Post(() => { LiveWeightKg = w; ScaleStable = _currentScale!.IsStable; });
+        var scale = _currentScale;
+        _scaleWeightHandler = (_, w) => _uiThread.Post(() => { if (!ReferenceEquals(scale, _currentScale)) return; LiveWeightKg = w; ScaleStable = scale.IsStable; });
         _currentScale.WeightChanged += _scaleWeightHandler;
         IsScaleOnline = _currentScale.IsConnected;
         // Clears the live reading until the new scale reports, so a weight from the previous
@@ -84,6 +87,13 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
 
     [ObservableProperty]
     private string _phase2ContainerNo = string.Empty;
+
+    partial void OnPhase2ContainerNoChanged(string value)
+    {
+        Phase1Lookup = null;
+        Phase1LookupMessage = string.Empty;
+        IsPhase1LookupError = false;
+    }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsPhase1Selected), nameof(IsPhase2Selected), nameof(HasSelection), nameof(HasNoSelection), nameof(CapturedWeightLabel),
@@ -315,7 +325,9 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
         IsPhase1LookupError = false;
         try
         {
-            var lookup = await _api.GetOpenPhase1ByContainerAsync(Phase2ContainerNo.Trim());
+            var requestedNo = Phase2ContainerNo.Trim();
+            var lookup = await _api.GetOpenPhase1ByContainerAsync(requestedNo);
+            if (!string.Equals(Phase2ContainerNo.Trim(), requestedNo, StringComparison.Ordinal)) return;
             if (lookup is null)
             {
                 Phase1LookupMessage = $"No open Phase-1 weighing found for container '{Phase2ContainerNo}'.";
