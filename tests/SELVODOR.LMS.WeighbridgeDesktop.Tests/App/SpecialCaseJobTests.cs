@@ -337,5 +337,10 @@ public class SpecialCaseJobTests
         vm.WeighingMode = WeighingMode.EmptyWeight;
         vm.CaptureWeightCommand.Execute(null);
         Assert.Equal((9000m, 21000m), (vm.EmptyWeightKg, vm.NetWeightKg));
+
+        // A truck with no open weighing drops what the open weighing filled in.
+        vm.SelectedTruck = new TruckOptionDto { PlateNumber = "B 5555 ZZ" };
+        await Until(() => vm.OpenWeighing is null, "the second truck's lookup");
+        Assert.Equal((0m, 0m, WeighingMode.EmptyWeight), (vm.EmptyWeightKg, vm.FullWeightKg, vm.WeighingMode));
     }
 }

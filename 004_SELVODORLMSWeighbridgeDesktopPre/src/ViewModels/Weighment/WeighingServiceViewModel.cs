@@ -127,11 +127,13 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
 
         // The handlers are kept in fields because a lambda can only be unsubscribed with the same
         // delegate instance. Both handlers post to the UI thread before touching bound properties.
+        var scale = _currentScale;
         _scaleWeightHandler = (_, w) => _uiThread.Post(() =>
         {
+            // Work posted before a bridge switch is dropped once another scale is current.
+            if (!ReferenceEquals(_currentScale, scale)) return;
             LiveWeightKg = w;
-            // _currentScale is read when the posted work runs, not when the event fired.
-            ScaleStable = _currentScale!.IsStable;
+            ScaleStable = scale.IsStable;
         });
         _scaleConnectionHandler = (_, connected) => _uiThread.Post(() => IsScaleOnline = connected);
 
@@ -522,9 +524,29 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
         _uiThread.Post(() =>
         {
             // This runs even when open is null. A previous truck's open weighing is dropped, and
-            // the form fields are left as they are.
+            // the fields it prefilled are cleared; otherwise the form fields are left as they are.
+            var previous = OpenWeighing;
             OpenWeighing = open;
-            if (open is null) return;
+            if (open is null)
+            {
+                if (previous is not null)
+                {
+                    DocumentNumber = string.Empty;
+                    DocumentType = string.Empty;
+                    CargoOwnerCode = string.Empty;
+                    CargoOwnerName = string.Empty;
+                    ProductCode = string.Empty;
+                    ProductName = string.Empty;
+                    Project = string.Empty;
+                    VesselName = string.Empty;
+                    EmptyWeightKg = 0;
+                    EmptyWeightAt = null;
+                    FullWeightKg = 0;
+                    FullWeightAt = null;
+                    WeighingMode = WeighingMode.EmptyWeight;
+                }
+                return;
+            }
 
             DocumentNumber = open.DocumentNumber ?? string.Empty;
             DocumentType = open.DocumentType ?? string.Empty;
