@@ -21,6 +21,6 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:99
 fi
 sleep 3
-dotnet 002_SELVODORLMSWeighbridgeDesktopAva/bin/Debug/net10.0/SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.dll > app.log 2>&1 &
+dotnet SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI/bin/Debug/net10.0/SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.dll > app.log 2>&1 &
 pids+=($!)
 dotnet stubs/Devices/bin/Debug/net10.0/Devices.dll --protocol toledo
