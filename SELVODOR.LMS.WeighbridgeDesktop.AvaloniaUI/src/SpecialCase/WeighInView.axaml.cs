@@ -20,7 +20,7 @@ public partial class WeighInView : UserControl
     public WeighInView()
     {
         InitializeComponent();
-        // The card and bridge-name templates live in WeighInView.2.axaml.cs; the markup picks them up by key.
+        // The card and bridge-name templates live in WeighInView.Templates.axaml.cs; the markup picks them up by key.
         Resources["CaptureCardTemplate"] = CaptureCardTemplate;
         Resources["BridgeNameTemplate"] = BridgeNameTemplate;
     }
