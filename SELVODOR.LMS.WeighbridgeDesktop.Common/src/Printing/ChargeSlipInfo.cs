@@ -14,7 +14,7 @@ public sealed class ChargeSlipInfo
     /// Cultures are cached, so this and the shared instance in DetachWeightBlock format the same
     /// way.
     /// </summary>
-    private static readonly CultureInfo Id = new("id-ID");
+    private static readonly CultureInfo Indonesian = new("id-ID");
 
     public DateTime? QueuedAt { get; init; }
 
@@ -28,7 +28,7 @@ public sealed class ChargeSlipInfo
     public decimal TotalCharge { get; init; }
 
     /// <summary>Indonesian long-month form — "10-Juli-2026".</summary>
-    public string QueuedAtDisplay => QueuedAt?.ToString("dd-MMMM-yyyy", Id) ?? string.Empty;
+    public string QueuedAtDisplay => QueuedAt?.ToString("dd-MMMM-yyyy", Indonesian) ?? string.Empty;
 
     public string WeighChargeDisplay => Rupiah(WeighCharge);
     public string OvertimeChargeDisplay => Rupiah(OvertimeCharge);
@@ -39,5 +39,5 @@ public sealed class ChargeSlipInfo
     /// N2 always shows two decimals with Indonesian separators and no space after the symbol:
     /// 150000 prints as "Rp150.000,00".
     /// </summary>
-    private static string Rupiah(decimal value) => "Rp" + value.ToString("N2", Id);
+    private static string Rupiah(decimal value) => "Rp" + value.ToString("N2", Indonesian);
 }

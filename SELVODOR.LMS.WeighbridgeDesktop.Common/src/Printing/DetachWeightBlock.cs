@@ -20,7 +20,7 @@ public sealed class DetachWeightBlock
     /// A fixed Indonesian culture keeps grouping and month names the same whatever the machine's
     /// regional settings are.
     /// </summary>
-    private static readonly CultureInfo Id = CultureInfo.GetCultureInfo("id-ID");
+    private static readonly CultureInfo Indonesian = CultureInfo.GetCultureInfo("id-ID");
 
     /// <summary>Row label as printed ("Kepala IN", "Container dan Cargo", "Kepala OUT", …).</summary>
     public string Description { get; init; } = string.Empty;
@@ -44,7 +44,7 @@ public sealed class DetachWeightBlock
     /// </summary>
     public string KgDisplay => Kg is null
         ? string.Empty
-        : Kg.Value.ToString("N0", Id) + " Kg.";
+        : Kg.Value.ToString("N0", Indonesian) + " Kg.";
 
     /// <summary>
     /// Local-time formatted display for the printed line. Stored value
@@ -53,7 +53,7 @@ public sealed class DetachWeightBlock
     /// </summary>
     public string AtDisplay =>
         At is { } dt
-            ? dt.ToLocalTime().ToString("dd MMM yyyy HH:mm:ss", Id)
+            ? dt.ToLocalTime().ToString("dd MMM yyyy HH:mm:ss", Indonesian)
             : string.Empty;
 
     /// <summary>
@@ -63,35 +63,35 @@ public sealed class DetachWeightBlock
     /// so the operator can read back the entire weigh trail off the
     /// printed slip. Other document kinds get an empty list.
     /// </summary>
-    public static List<DetachWeightBlock> For(DetachSlipInfo x, PrintDocType docType) =>
+    public static List<DetachWeightBlock> For(DetachSlipInfo slip, PrintDocType docType) =>
         docType switch
         {
             PrintDocType.DetachPhase1In =>
             [
-                new DetachWeightBlock { Description = "Kepala, Container dan Cargo", Kg = x.Phase1GrossKg, At = x.Phase1GrossAt },
+                new DetachWeightBlock { Description = "Kepala, Container dan Cargo", Kg = slip.Phase1GrossKg, At = slip.Phase1GrossAt },
             ],
 
             PrintDocType.DetachPhase1Out =>
             [
-                new DetachWeightBlock { Description = "Kepala IN, Container dan Cargo", Kg = x.Phase1GrossKg, At = x.Phase1GrossAt },
-                new DetachWeightBlock { Description = "Kepala IN",                       Kg = x.Phase1HeadTareKg, At = x.Phase1HeadTareAt },
-                new DetachWeightBlock { Description = "Container dan Cargo",             Kg = x.ContainerCargoKg, At = x.Phase1HeadTareAt },
+                new DetachWeightBlock { Description = "Kepala IN, Container dan Cargo", Kg = slip.Phase1GrossKg, At = slip.Phase1GrossAt },
+                new DetachWeightBlock { Description = "Kepala IN",                       Kg = slip.Phase1HeadTareKg, At = slip.Phase1HeadTareAt },
+                new DetachWeightBlock { Description = "Container dan Cargo",             Kg = slip.ContainerCargoKg, At = slip.Phase1HeadTareAt },
             ],
 
             PrintDocType.DetachPhase2In =>
             [
-                new DetachWeightBlock { Description = "Kepala",  Kg = x.Phase2HeadTareKg,   At = x.Phase2HeadTareAt },
+                new DetachWeightBlock { Description = "Kepala",  Kg = slip.Phase2HeadTareKg,   At = slip.Phase2HeadTareAt },
             ],
 
             PrintDocType.DetachPhase2Out =>
             [
-                new DetachWeightBlock { Description = "Kepala IN, Container dan Cargo", Kg = x.Phase1GrossKg,         At = x.Phase1GrossAt },
-                new DetachWeightBlock { Description = "Kepala IN",                       Kg = x.Phase1HeadTareKg,     At = x.Phase1HeadTareAt },
-                new DetachWeightBlock { Description = "Container dan Cargo",             Kg = x.ContainerCargoKg,     At = x.Phase1HeadTareAt },
-                new DetachWeightBlock { Description = "Kepala OUT",                      Kg = x.Phase2HeadTareKg,     At = x.Phase2HeadTareAt },
-                new DetachWeightBlock { Description = "Kepala OUT dan Container",        Kg = x.Phase2CombinedKg,     At = x.Phase2CombinedAt },
-                new DetachWeightBlock { Description = "Container",                      Kg = x.EmptyContainerKg,     At = x.Phase2CombinedAt },
-                new DetachWeightBlock { Description = "Cargo/Nett",                      Kg = x.NetCargoKg,           At = x.Phase2CombinedAt, Emphasised = true },
+                new DetachWeightBlock { Description = "Kepala IN, Container dan Cargo", Kg = slip.Phase1GrossKg,         At = slip.Phase1GrossAt },
+                new DetachWeightBlock { Description = "Kepala IN",                       Kg = slip.Phase1HeadTareKg,     At = slip.Phase1HeadTareAt },
+                new DetachWeightBlock { Description = "Container dan Cargo",             Kg = slip.ContainerCargoKg,     At = slip.Phase1HeadTareAt },
+                new DetachWeightBlock { Description = "Kepala OUT",                      Kg = slip.Phase2HeadTareKg,     At = slip.Phase2HeadTareAt },
+                new DetachWeightBlock { Description = "Kepala OUT dan Container",        Kg = slip.Phase2CombinedKg,     At = slip.Phase2CombinedAt },
+                new DetachWeightBlock { Description = "Container",                      Kg = slip.EmptyContainerKg,     At = slip.Phase2CombinedAt },
+                new DetachWeightBlock { Description = "Cargo/Nett",                      Kg = slip.NetCargoKg,           At = slip.Phase2CombinedAt, Emphasised = true },
             ],
 
             _ => [],

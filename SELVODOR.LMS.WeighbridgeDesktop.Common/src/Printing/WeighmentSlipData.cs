@@ -146,23 +146,23 @@ public sealed partial class WeighmentSlipData
     /// For example, 12345.6 renders as "12.346 Kg", because id-ID groups digits with a dot and N0
     /// rounds to a whole number.
     /// </summary>
-    public string TareDisplay => $"{TareWeightKg.ToString("N0", Id)} Kg";
+    public string TareDisplay => $"{TareWeightKg.ToString("N0", Indonesian)} Kg";
 
-    public string GrossDisplay => $"{GrossWeightKg.ToString("N0", Id)} Kg";
+    public string GrossDisplay => $"{GrossWeightKg.ToString("N0", Indonesian)} Kg";
 
-    public string NetDisplay => $"{NetWeightKg.ToString("N0", Id)} Kg";
-    public string TareDisplayKg => $"{TareWeightKg.ToString("N0", Id)} KG";
-    public string GrossDisplayKg => $"{GrossWeightKg.ToString("N0", Id)} KG";
-    public string NetDisplayKg => $"{NetWeightKg.ToString("N0", Id)} KG";
-    public string DateDisplay => ToLocal(PrintedAt).ToString("dd-MMMM-yyyy", Id);
+    public string NetDisplay => $"{NetWeightKg.ToString("N0", Indonesian)} Kg";
+    public string TareDisplayKg => $"{TareWeightKg.ToString("N0", Indonesian)} KG";
+    public string GrossDisplayKg => $"{GrossWeightKg.ToString("N0", Indonesian)} KG";
+    public string NetDisplayKg => $"{NetWeightKg.ToString("N0", Indonesian)} KG";
+    public string DateDisplay => ToLocal(PrintedAt).ToString("dd-MMMM-yyyy", Indonesian);
 
-    public string PrintedAtStampDisplay => ToLocal(PrintedAt).ToString("dd MMMM yyyy HH:mm:ss", Id);
+    public string PrintedAtStampDisplay => ToLocal(PrintedAt).ToString("dd MMMM yyyy HH:mm:ss", Indonesian);
     /// <summary>
     /// Settable after construction, unlike most members, so a reprint can flag an already built
     /// slip.
     /// </summary>
     public bool IsReprint { get; set; }
-    public string DateSlashDisplay => ToLocal(PrintedAt).ToString("yyyy/MM/dd", Id);
+    public string DateSlashDisplay => ToLocal(PrintedAt).ToString("yyyy/MM/dd", Indonesian);
     public string CustomerDisplay => string.IsNullOrWhiteSpace(CustomerCode)
         ? CargoOwner
         : $"{CustomerCode} - {CargoOwner}";
@@ -203,15 +203,15 @@ public sealed partial class WeighmentSlipData
     private static string Signature(string name) =>
         string.IsNullOrWhiteSpace(name) ? "( )" : $"( {name.Trim()} )";
 
-    public string BagCountDisplay => BagCount?.ToString("N0", Id) ?? string.Empty;
+    public string BagCountDisplay => BagCount?.ToString("N0", Indonesian) ?? string.Empty;
     public string TargetWeightDisplay => TargetWeightKg.HasValue
-        ? $"{TargetWeightKg.Value.ToString("N0", Id)} KG"
+        ? $"{TargetWeightKg.Value.ToString("N0", Indonesian)} KG"
         : string.Empty;
     public bool HasTargetWeight => TargetWeightKg.HasValue;
 
     public string PicklistDisplay => string.Join(" | ", SelectedRefDocs
         .Where(r => !string.IsNullOrWhiteSpace(r.RefDocNo))
-        .Select(r => r.TakeQty > 0m ? $"{r.RefDocNo} #{r.TakeQty.ToString("N0", Id)}" : r.RefDocNo));
+        .Select(r => r.TakeQty > 0m ? $"{r.RefDocNo} #{r.TakeQty.ToString("N0", Indonesian)}" : r.RefDocNo));
 
     public bool HasBothWeighTimes => TareWeightAt.HasValue && GrossWeightAt.HasValue;
     public bool HasWeighingLine => !string.IsNullOrWhiteSpace(WeighingLine);
@@ -275,6 +275,6 @@ public sealed partial class WeighmentSlipData
 
     /// <summary>id-ID (comma-decimal) is the canonical format for the reference slip; ToString()
     /// reads the host's OS culture, which an unattended PC1 does not hold, so never rely on it.</summary>
-    private static readonly System.Globalization.CultureInfo Id =
+    private static readonly System.Globalization.CultureInfo Indonesian =
         System.Globalization.CultureInfo.GetCultureInfo("id-ID");
 }
