@@ -23,22 +23,22 @@ public sealed class LineScopedNotificationService : INotificationService
     }
 
     /// <summary>
-    /// The sourceView passed by a caller is always discarded in favour of the line name. The same
+    /// The lineName passed by a caller is always discarded in favour of the line name. The same
     /// holds for every method below.
     /// </summary>
-    public void ShowSuccess(string message, string? sourceView = null) =>
+    public void ShowSuccess(string message, string? lineName = null) =>
         _inner.ShowSuccess(message, _lineName);
 
-    public void ShowError(string message, string? sourceView = null) =>
+    public void ShowError(string message, string? lineName = null) =>
         _inner.ShowError(message, _lineName);
 
-    public void ShowWarning(string message, string? sourceView = null) =>
+    public void ShowWarning(string message, string? lineName = null) =>
         _inner.ShowWarning(message, _lineName);
 
     /// <summary>
     /// The title is passed through unchanged. Only the source is overridden.
     /// </summary>
-    public bool ShowConfirm(string message, string title = "Confirm", string? sourceView = null) =>
+    public bool ShowConfirm(string message, string title = "Confirm", string? lineName = null) =>
         _inner.ShowConfirm(message, title, _lineName);
 
     public Task<bool> ShowConfirmAsync(
@@ -46,7 +46,7 @@ public sealed class LineScopedNotificationService : INotificationService
         string title = "Confirm",
         string confirmText = "OK",
         string cancelText = "Cancel",
-        string? sourceView = null) =>
+        string? lineName = null) =>
         _inner.ShowConfirmAsync(message, title, confirmText, cancelText, _lineName);
 }
 
