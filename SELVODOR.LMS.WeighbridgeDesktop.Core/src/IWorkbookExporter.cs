@@ -1,9 +1,10 @@
 namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 
 /// <summary>
-/// Writes an Excel workbook (.xlsx) — Core-side contract; the OpenXml
-/// implementation lives in Infrastructure (NuGet dependency, kept out of
-/// Core per the client-monorepo rule). Every export in the app routes through
+/// Writes an Excel workbook (.xlsx) — Core-side contract; the ClosedXML
+/// implementation (<c>ClosedXmlWorkbookExporter</c>) lives in the AvaloniaUI
+/// project (NuGet dependency, kept out of Core per the client-monorepo
+/// rule). Every export in the app routes through
 /// this, which always marks the workbook read-only (Excel's "open as
 /// read-only" flag: users don't own an offline copy to modify —
 /// the client spec's "exports are read-only backup copies" rule).

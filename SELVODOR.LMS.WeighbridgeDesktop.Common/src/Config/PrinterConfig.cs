@@ -48,7 +48,7 @@ public static class PrintTextScale
 
     /// <summary>Suggested slider stops.</summary>
     public static IReadOnlyList<int> Options { get; } =
-        [MinPercent, 110, 120, RenderedTallPercent, 130, 140, RenderedLargePercent, 160, 170, 175, 180, 190, 200];
+        [MinPercent, 110, 120, RenderedTallPercent, 130, 140, RenderedLargePercent, 160, 170, 175, 180, 190, MaxPercent];
 
     public static int NearestOption(int percent)
     {
