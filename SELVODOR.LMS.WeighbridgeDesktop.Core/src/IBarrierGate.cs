@@ -7,8 +7,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 /// moment a line has an active barrier with controller PORT or REST.
 ///
 /// Nothing triggers the gate automatically yet — confirmed design decision:
-/// it is opened/closed manually from the weighing page for now; wiring the
-/// auto open/close policy around the weighing transaction is a later step.
+/// it is opened/closed manually from the weighing page for now.
 /// </summary>
 public interface IBarrierGate
 {

@@ -5,12 +5,12 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 /// an optional QR scanner for every weighbridge line assigned to the
 /// warehouse — GET /weighbridge/config.
 ///
-/// OBS-1 (9–10 Haz ziyareti, kesin): weighbridge bridge instance (HW row)
+/// The weighbridge bridge instance (HW row)
 /// is the one position-committed hardware ID in the app — scale/boom/
 /// scanner are scoped to a LINE, not to a warehouse or a global device ID.
 /// Weigh-in/out tabs are bridge-pinned (<see cref="BridgeOption"/> is what
 /// they bind to); QR scan routing, the open-truck query and scale→focus
-/// (OBS-5) are line-scoped and can see trucks on any bridge, not just their
+/// are line-scoped and can see trucks on any bridge, not just their
 /// own.
 /// </summary>
 public interface IBridgeService
@@ -35,7 +35,7 @@ public interface IBridgeService
     /// <see cref="ILineSensorReader.IsAvailable"/> is false when the line is
     /// in the registry but has no sensor wired (non-detach lines), and the
     /// factory degrades to <see cref="ILineSensorReader"/>.Null when the
-    /// bridge is unknown to the selected warehouse config (OBS-1 edge).
+    /// bridge is unknown to the selected warehouse config.
     /// </summary>
     ILineSensorReader GetLineSensor(int bridgeId);
 }

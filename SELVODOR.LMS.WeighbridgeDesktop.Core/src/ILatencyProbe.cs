@@ -5,7 +5,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 /// (.../api/v5/health). "Heartbeat" in the weighbridge UI sense — most
 /// hardware here already speaks TCP keepalive for its connection state, so
 /// this is specifically for showing API link quality, independent of any
-/// weighbridge line's hardware connection state (OBS-1-adjacent: line
+/// weighbridge line's hardware connection state (line
 /// sensors/gates connect to their own IP; this is the backend API only).
 /// </summary>
 public interface ILatencyProbe

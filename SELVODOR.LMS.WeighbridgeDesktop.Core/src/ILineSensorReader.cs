@@ -15,7 +15,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 /// this sensor reading activated; the backend enforces the same rule
 /// independently (CreateFirstWeighCommand's Holland guard).
 ///
-/// OBS-1: scoped to a Line (CalWeighBridges.Id), not a scale ID — same
+/// Scoped to a Line (CalWeighBridges.Id), not a scale ID — same
 /// way the scale itself is.
 /// </summary>
 public interface ILineSensorReader

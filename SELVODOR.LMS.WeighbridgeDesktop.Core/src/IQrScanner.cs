@@ -5,7 +5,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 /// the scanner dials the PC, not the reverse) connect to. A line can have
 /// more than one scanner (e.g. ENTRY + EXIT): multiple can be connected at
 /// once, and the warehouse config maps each connected socket's source IP to
-/// a line code (S270) — see SELVODOR.LMS.WeighbridgeDesktop.Infrastructure's
+/// a line code — see SELVODOR.LMS.WeighbridgeDesktop.Infrastructure's
 /// <c>QrScanHardwareService</c> for the ip→line resolver it uses.
 /// </summary>
 public interface IQrScanner

@@ -3,7 +3,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts;
 /// <summary>
 /// Completes a scale's emptiness-stability clock from OUTSIDE the scale —
 /// "optik sensör bekleme süresini kesip dengeyi sağlar" (1-2 June 2026
-/// meet notes, Holland/Poland, verified field note for CZW-1). Some sites
+/// meet notes, Holland/Poland, verified field note). Some sites
 /// mount a separate photoelectric sensor purely to gate weighing — when
 /// <see cref="IsUsed"/> is TRUE, <see cref="IScaleReader"/>'s own
 /// "emptiness has persisted" timer is satisfied the moment this sensor

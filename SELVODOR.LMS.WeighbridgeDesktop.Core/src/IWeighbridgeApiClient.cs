@@ -100,7 +100,7 @@ public interface IWeighbridgeApiClient
     /// GET /api/v5/refCustomerShippingAddress/{customerId} — 404
     /// "Currently No Shipping Address" when the customer has none (empty
     /// result here, custom TextBox stays usable); customer Guid = WB box
-    /// Customer value (OBS-10).
+    /// Customer value.
     /// </summary>
     Task<List<CustomerShippingAddressOptionDto>> GetCustomerShippingAddressesAsync(Guid customerId, CancellationToken ct = default);
 
@@ -197,7 +197,7 @@ public interface IWeighbridgeApiClient
     Task<PagedResult<WeighingHistoryDto>> GetHistoryAsync(int page = 1, int limit = 20, DateTime? dateFrom = null, DateTime? dateTo = null, string? keyword = null, OperationMode? operationMode = null, string? warehouseCode = null, string? gateArea = null, CancellationToken ct = default);
 
     /// <summary>
-    /// US-BRG-DETACH data flow step 2: the SAME container's still-open Phase
+    /// The SAME container's still-open Phase
     /// 1 record (trailer number / gross weight / weigh-in time) for the
     /// Container+Trailer pairing hint — the Phase 2 → Phase 1 link is the
     /// container number.

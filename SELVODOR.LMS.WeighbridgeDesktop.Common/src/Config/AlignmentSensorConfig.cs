@@ -56,7 +56,7 @@ public sealed class AlignmentSensorConfig
 /// </summary>
 public sealed class AlignmentRestApiConfig
 {
-    /// <summary>True when the workstation configuration supplies the REST base URL. UTLPDS-C3 stages disable it.</summary>
+    /// <summary>True when the workstation configuration supplies the REST base URL.</summary>
     public bool Enabled { get; set; }
 
     /// <summary>No shared fixed address/port. A deployment supplies the authenticated base URL.</summary>

@@ -17,7 +17,7 @@ public sealed class AppSettings
     /// </summary>
     public BridgeLayout BridgeLayout { get; set; }
 
-    /// <summary>WBCOMP-382: the gate ACTIONS this PC runs. A one-gate PC serves only its gate's screens.</summary>
+    /// <summary>The gate ACTIONS this PC runs. A one-gate PC serves only its gate's screens.</summary>
     public WeighStageSelection WeighStageSelection { get; set; }
 
     /// <summary>
@@ -47,7 +47,7 @@ public sealed class AppSettings
     public int UiScalePercent { get; set; } = 100;
 
     /// <summary>
-    /// WBCOMP-382: whether this PC serves the two gate actions.
+    /// Whether this PC serves the two gate actions.
     /// </summary>
     public bool ServesGateIn { get; set; } = true;
     /// <summary>

@@ -33,7 +33,7 @@ public sealed class ServiceDocumentOptionDto
 
     /// <summary>
     /// Dokumentets item-rader (PG4 <c>*_items</c>). Tom för PO (PO har inga item-rader och
-    /// använder remaining-tracking i kolumnen istället — se MD-0 förtydligande 4).
+    /// använder remaining-tracking i kolumnen istället).
     /// </summary>
     public List<ServiceDocumentOptionItemDto> Items { get; init; } = new();
 
@@ -99,7 +99,7 @@ public sealed class ServiceDocumentOptionItemDto
 }
 
 /// <summary>
-/// Lagerbins / silos / tanks (PK13). Hämtas via
+/// Lagerbins / silos / tanks. Hämtas via
 /// <c>inventory_bin_service.get_bins_for_picker</c>.
 /// </summary>
 public sealed class StorageOptionDto
@@ -121,7 +121,7 @@ public sealed class StorageOptionDto
         : Code;
 }
 
-/// <summary>PK12 — alternativa platsval under lossning i hamn.</summary>
+/// <summary>Alternativa platsval under lossning i hamn.</summary>
 public sealed class LoadingPointOptionDto
 {
     public string Code { get; init; } = string.Empty;

@@ -86,10 +86,10 @@ public sealed class EntryPassLoadDto
     /// <summary>2026-06-21 v1.8.161 — Waktu Weight Truck (CODE_OK). Null = BIN TRUCK masih jalan.</summary>
     public DateTime? TruckSecondInAt { get; init; }
 
-    /// <summary>A2 NCD — true ketika truk masuk NCD sementara (Detach container filter terpisah).</summary>
+    /// <summary>NCD — true ketika truk masuk NCD sementara (Detach container filter terpisah).</summary>
     public bool IsNcd { get; init; }
 
-    /// <summary>R4a lot 5 — gate pass berhenti di bawah hook tanpa timbang (1st In only).</summary>
+    /// <summary>Gate pass berhenti di bawah hook tanpa timbang (1st In only).</summary>
     public string? GatePassOnlyAt { get; init; }
 
     /// <summary>

@@ -13,7 +13,7 @@ public sealed class OfflineManualWeighResultDto
     public decimal FullWeight { get; init; }
     public decimal? Netto { get; init; }
 
-    // 2026-07-14 v1.8.167 Issue #21(d): seed remaining product untuk KBS submit.
+    // Seed remaining product untuk KBS submit.
     public string? ProductCode { get; init; }
     public string? ProductName { get; init; }
     /// <summary>

@@ -7,7 +7,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
 /// uses that to decide which single field to focus.
 /// 2026-06-24 v1.8.162 — tambah DocumentType/CargoOwnerCode/CargoOwnerName/ProductCode/
 /// ProductName/Project/VesselName/Remarks supaya klik baris grid "Belum Selesai" memulihkan
-/// SEMUA field form (sesuai klarifikasi pemilik #3).
+/// SEMUA field form.
 /// </summary>
 public sealed class OpenManualWeighDto
 {

@@ -70,7 +70,7 @@ public sealed class DetachPhase2WeighInRequest
     public string? Remarks { get; init; }
 }
 
-/// <summary>Item S-022 v1.8.172 — DETACH Phase 2 TARE (head kosong setelah cabut kontainer).</summary>
+/// <summary>DETACH Phase 2 TARE (head kosong setelah cabut kontainer).</summary>
 public sealed class DetachPhase2WeighOutRequest
 {
     /// <summary>2026-09-19 v1.8.185 — scan ulang kontainer shift ini oleh CS. Server cocokkan dengan PH2 target supaya truk lain di gate yang sama tidak tertimbang salah.</summary>

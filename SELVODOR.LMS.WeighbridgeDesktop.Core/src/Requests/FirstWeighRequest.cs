@@ -3,7 +3,7 @@ using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums;
 namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Requests;
 
 /// <summary>
-/// 2026-06-19 v1.8.158 S-017 — terima dua bentuk input:
+/// 2026-06-19 v1.8.158 — terima dua bentuk input:
 /// <list type="bullet">
 ///   <item>Entry pass lokal: isi <see cref="EntryPassCode"/>.</item>
 ///   <item>DETACH truck-only (no dokumen):
@@ -33,7 +33,7 @@ public sealed class FirstWeighRequest
     /// </summary>
     public OperationMode OperationMode { get; init; }
 
-    /// <summary>No truck/container untuk DETACH truck-only flow (Item 5/6). Hanya dipakai saat <see cref="OperationMode"/> = TruckContainerIn / TruckContainerOut dan <see cref="EntryPassCode"/> kosong.</summary>
+    /// <summary>No truck/container untuk DETACH truck-only flow. Hanya dipakai saat <see cref="OperationMode"/> = TruckContainerIn / TruckContainerOut dan <see cref="EntryPassCode"/> kosong.</summary>
     public string TruckContainerNo { get; init; } = string.Empty;
 
     /// <summary>Optional — hanya dipakai untuk DETACH truck-only flow.</summary>

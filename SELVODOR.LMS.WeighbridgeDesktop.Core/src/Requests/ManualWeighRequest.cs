@@ -3,7 +3,7 @@ using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Enums;
 namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Requests;
 
 /// <summary>
-/// 2026-06-19 v1.8.159 S-018 — signature diperluas jadi lebih lengkap supaya operator
+/// 2026-06-19 v1.8.159 — signature diperluas jadi lebih lengkap supaya operator
 /// gampang mencatat full master-data metadata (jenis dokumen, cargo owner, produk,
 /// project, vessel, remarks) tanpa harus edit hasil setelah proses selesai.
 /// </summary>

@@ -27,7 +27,7 @@ public sealed class OfflineManualWeighRequest
     public string? Project { get; init; }
     public string? VesselName { get; init; }
     public string? Remarks { get; init; }
-    /// <summary>2026-06-27 v1.8.165 dev follow-up R2/X #21.b — kode gudang eksplisit dari dropdown form (mis. "GD-001"). Null/empty → fallback resolver dari stream.EntryPassCodePrefix.</summary>
+    /// <summary>Kode gudang eksplisit dari dropdown form (mis. "GD-001"). Null/empty → fallback resolver dari stream.EntryPassCodePrefix.</summary>
     public string? WarehouseCode { get; init; }
 
     /// <summary>

@@ -2,7 +2,7 @@ using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
 
 namespace SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Requests;
 
-/// <summary>Item S-011 v1.8.174 — body for POST /weighbridge-lines/config.</summary>
+/// <summary>Body for POST /weighbridge-lines/config.</summary>
 public sealed class WeighbridgeLineRequestDto
 {
     /// <summary>
@@ -72,7 +72,7 @@ public sealed class WeighbridgeLineRequestDto
     public string GateOpenCommand { get; init; } = "OPEN\r\n";
     public string GateCloseCommand { get; init; } = "CLOSE\r\n";
 
-    /// <summary>Item 1 v1.8.175 — Align Test readiness. Disuplai dari
+    /// <summary>Align Test readiness. Disuplai dari
     /// <c>WeighbridgeSettings.AlignTest*</c>; null saat legacy clients tidak mengirimkan field ini
     /// (server fallback ke default <c>DefaultAlignTest*</c> di service).</summary>
     public string AlignmentSensorMode { get; init; } = "SerialToken";
@@ -83,7 +83,7 @@ public sealed class WeighbridgeLineRequestDto
     public string AlignmentFailSafe { get; init; } = "BlockWhenUnknownOrNotOk";
     public string AlignmentRestApiBaseUrl { get; init; } = string.Empty;
     public string AlignmentRestApiCheckPath { get; init; } = "/api/v1/com/stabilitystatus";
-    /// <summary>2026-10-04 v1.8.192 b9 — gunakan REST API sebagai pengganti serial readiness saat AlignTestRestApiEnabled=true.</summary>
+    /// <summary>Gunakan REST API sebagai pengganti serial readiness saat AlignTestRestApiEnabled=true.</summary>
     public bool AlignmentRestApiEnabled { get; init; }
     public int AlignmentRestApiTimeoutMs { get; init; } = 2000;
     public string AlignmentDeviceId { get; init; } = string.Empty;
@@ -91,7 +91,7 @@ public sealed class WeighbridgeLineRequestDto
     public string AlignmentWbmsStartPath { get; init; } = "/api/sensorStart";
     public string AlignmentWbmsStopPath { get; init; } = "/api/sensorStop";
 
-    /// <summary>Item 2 v1.8.175 — printer inventory + routing per line. Null fields ⇒
+    /// <summary>Printer inventory + routing per line. Null fields ⇒
     /// ProofPrint disabled (operator harus assign di Settings). UI yang menjaga invariant 1 printer/role.</summary>
     public List<LinePrinterPayload> Printers { get; init; } = new();
     /// <summary>
