@@ -68,9 +68,9 @@ public sealed class BridgeHardwareFactory
         WbmsStabilitySensor stability = new(
             config.AlignmentSensor,
             _loggerFactory.CreateLogger<WbmsStabilitySensor>(),
-            fetch: null,
+            send: null,
             lmsBaseUrl: _lmsBaseUrl,
-            gateId: sensorId,
+            sensorId: sensorId,
             warehouseCode: config.WarehouseCode);
 
         return new BridgeInstance(

@@ -186,14 +186,14 @@ public sealed class TcpClientQrScanner : IQrScanner, IAsyncDisposable
             // user can throw a code before that and would have it discarded as a ghost,
             // so this is off unless the operator has tuned the quiet window for a device
             // that needs it.
-            TimeSpan quiet = Stopwatch.GetElapsedTime(connectedAt);
+            TimeSpan sinceConnect = Stopwatch.GetElapsedTime(connectedAt);
             // With a 1000 ms window, a chunk arriving 300 ms after connect is dropped and one at
             // 1200 ms is parsed. Dropped bytes never reach the parser.
-            if (quiet < _connectQuiet)
+            if (sinceConnect < _connectQuiet)
             {
                 _logger.LogWarning(
                     "TcpClientQrScanner: discarded {Bytes} bytes from {Endpoint} received {Elapsed} ms after connecting, taps held from before the connection: '{Data}'",
-                    read, Endpoint, (int)quiet.TotalMilliseconds, chunk.Trim());
+                    read, Endpoint, (int)sinceConnect.TotalMilliseconds, chunk.Trim());
                 continue;
             }
 

@@ -19,21 +19,21 @@ public sealed class WbmsStabilitySensor : IStabilitySensor
     private readonly string _lmsBaseUrl;
     private readonly string _sensorId;
 
-    /// <param name="fetch">Sends one request; null sends it over a shared HttpClient.</param>
+    /// <param name="send">Sends one request; null sends it over a shared HttpClient.</param>
     /// <param name="warehouseCode">The line's warehouse; the stop calls name the sensor alone.</param>
     public WbmsStabilitySensor(
         AlignmentSensorConfig? config,
         ILogger<WbmsStabilitySensor> logger,
-        Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>>? fetch = null,
+        Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>>? send = null,
         string? lmsBaseUrl = null,
-        string? gateId = null,
+        string? sensorId = null,
         string? warehouseCode = null)
     {
         _config = config ?? new AlignmentSensorConfig();
         _logger = logger;
-        _send = fetch ?? ((request, ct) => SharedHttp.SendAsync(request, ct));
+        _send = send ?? ((request, ct) => SharedHttp.SendAsync(request, ct));
         _lmsBaseUrl = lmsBaseUrl ?? string.Empty;
-        _sensorId = (gateId ?? string.Empty).Trim();
+        _sensorId = (sensorId ?? string.Empty).Trim();
     }
 
     public bool IsUsed => _config.Mode != AlignmentSensorMode.None && StartUrl is not null;
