@@ -12,13 +12,13 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Services.Hardware;
 /// Two modes (BridgeConfig.GateCommandMode):
 /// <list type="bullet">
 /// <item>
-/// <term>PerConnection</term>
+/// <term>ConnectPerCommand</term>
 /// <description>One command is one complete TCP exchange — no identification,
 /// no handshake, just the bytes. After sending, the socket is shut down and
 /// dropped; no reply is read.</description>
 /// </item>
 /// <item>
-/// <term>PersistentSocket</term>
+/// <term>PersistentWithAck</term>
 /// <description>One resident connection, with each command confirmed by a
 /// reply line from the controller within GateAckTimeoutMs.</description>
 /// </item>
@@ -196,7 +196,7 @@ public sealed partial class TcpBarrierGate : IBarrierGate, IAsyncDisposable
     }
 
     /// <summary>
-    /// PerConnection transaction: connect, send, shut down — sending ONLY the
+    /// ConnectPerCommand transaction: connect, send, shut down — sending ONLY the
     /// command bytes. No identification, no handshake, no keep-alive, and no
     /// reply is read.
     /// </summary>
