@@ -18,8 +18,7 @@ public sealed class CorrelationIdHandler(ILogger<CorrelationIdHandler> logger) :
         // An empty header entry counts as absent, so a fresh GUID is added instead.
         if (!request.Headers.TryGetValues(HeaderName, out var existing) || !existing.Any())
         {
-            var cid = Guid.NewGuid().ToString();
-            request.Headers.TryAddWithoutValidation(HeaderName, cid);
+            request.Headers.TryAddWithoutValidation(HeaderName, Guid.NewGuid().ToString());
         }
 
         // An existing header is kept, so a caller-supplied ID wins over a new one; only its first

@@ -133,11 +133,10 @@ public sealed class RestLineSensorReader : ILineSensorReader
 
         // When an authenticated LMS call is supplied and the sensor is named,
         // the question goes through it.
-        var asked = _askLmsAuthenticated;
-        if (asked is not null && _sensorId.Length > 0)
+        if (_askLmsAuthenticated is not null && _sensorId.Length > 0)
         {
             // A null answer from the authenticated call counts as not centered.
-            return await asked.Invoke(_sensorId, ct) == true;
+            return await _askLmsAuthenticated.Invoke(_sensorId, ct) == true;
         }
 
         using var response = await _http

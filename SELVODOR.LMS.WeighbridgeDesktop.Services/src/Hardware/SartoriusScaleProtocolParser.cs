@@ -17,15 +17,13 @@ public sealed class SartoriusScaleProtocolParser : IScaleProtocolParser
     /// <returns>Weight value, or null if unparseable.</returns>
     public decimal? TryParse(string rawFrame)
     {
-        var reading = Read(rawFrame);
-        return reading?.Kilograms;
+        return Read(rawFrame)?.Kilograms;
     }
 
     /// <returns>True if stable (a unit is reported), false if no unit is reported, null if unparseable.</returns>
     public bool? TryParseStability(string rawFrame)
     {
-        var reading = Read(rawFrame);
-        return reading?.IsStable;
+        return Read(rawFrame)?.IsStable;
     }
 
     private static Reading? Read(string rawFrame)

@@ -17,15 +17,13 @@ public sealed class SmaScaleProtocolParser : IScaleProtocolParser
     /// <returns>Weight value, or null if unparseable.</returns>
     public decimal? TryParse(string rawFrame)
     {
-        var reading = Read(rawFrame);
-        return reading?.Kilograms;
+        return Read(rawFrame)?.Kilograms;
     }
 
     /// <returns>True if stable (motion flag is not 'M'), false if motion detected (motion flag = 'M'), null if unparseable.</returns>
     public bool? TryParseStability(string rawFrame)
     {
-        var reading = Read(rawFrame);
-        return reading?.IsStable;
+        return Read(rawFrame)?.IsStable;
     }
 
     private static Reading? Read(string rawFrame)
