@@ -28,7 +28,7 @@ public sealed class ScannerFrameParser
             .Replace(@"\r", "\r")
             .Replace(@"\n", "\n");
         // Zero or negative falls back to 512, matching the scale assembler's cap.
-        _maxFrameLength = maxFrameLength > 0 ? maxFrameLength : 512;
+        _maxFrameLength = maxFrameLength > 0 ? maxFrameLength : ScaleFrameAssembler.MaxBufferChars;
     }
 
     /// <summary>True when a delimiter is configured; false means pause-closed frames only.</summary>

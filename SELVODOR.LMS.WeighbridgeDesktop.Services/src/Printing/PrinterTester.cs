@@ -3,6 +3,7 @@ using SELVODOR.LMS.WeighbridgeDesktop.Common.Printing;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.Drawing.Printing;
+using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 
@@ -126,7 +127,7 @@ public sealed class PrinterTester : IPrinterTester
             return PrinterTestResult.Fail("IP address is empty.");
         // Port 0 and values above 65535 are rejected before any socket is opened, so a bad config
         // produces a clear message rather than an exception.
-        if (config.Port < 1 || config.Port > 65535)
+        if (config.Port < 1 || config.Port > IPEndPoint.MaxPort)
             return PrinterTestResult.Fail($"Port {config.Port} is out of range (1–65535).");
 
         // The link keeps the caller's token in force while also adding the connect timeout, so
