@@ -8,7 +8,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Configuration;
 public partial class ConfigurationView
 {
     /// <summary>The view now showing the print rules; the static rule templates build their job rows through it.</summary>
-    private static ConfigurationView? _showing;
+    private static ConfigurationView? _currentView;
 
     private partial class PrinterSlotTemplates
     {
@@ -34,6 +34,6 @@ public partial class ConfigurationView
 
     private static partial class PrintRoutingTemplates
     {
-        private static Control BuildOutputItem() => _showing!.BuildPrintOutputRow();
+        private static Control BuildOutputItem() => _currentView!.BuildPrintOutputRow();
     }
 }

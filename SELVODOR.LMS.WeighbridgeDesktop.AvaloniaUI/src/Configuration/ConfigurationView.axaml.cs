@@ -14,7 +14,7 @@ public partial class ConfigurationView : UserControl
     public ConfigurationView()
     {
         InitializeComponent();
-        _showing = this;
+        _currentView = this;
         // The lists' item templates are the code-built cards of the partial pieces.
         BridgeList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBridgeCard());
         PrinterList.ItemTemplate = new FuncDataTemplate<object>((_, _) => PrinterSlotTemplates.BuildPrinterSlot());

@@ -36,8 +36,8 @@ public partial class LoadSlipControl : UserControl
             using var qrData = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.M);
             // Pixels per module are sized to the module count so the bitmap fits the XAML box; an
             // error-correction level change alters the count.
-            var requestedPixels = SlipQr.PixelsPerModule(qrData.ModuleMatrix.Count, SlipQr.BoxDevicePx);
-            var png = new PngByteQRCode(qrData).GetGraphic(requestedPixels);
+            var pixelsPerModule = SlipQr.PixelsPerModule(qrData.ModuleMatrix.Count, SlipQr.BoxDevicePx);
+            var png = new PngByteQRCode(qrData).GetGraphic(pixelsPerModule);
             using var stream = new MemoryStream(png);
             image.Source = new Bitmap(stream);
         }

@@ -23,8 +23,8 @@ public partial class LoyaltyQrControl : UserControl
         DataContextChanged += (_, _) =>
         {
             SlipLogo.Render(this, nameof(LogoImage), nameof(CompanyFallback));
-            var plain = (DataContext as WeighmentSlipData)?.QrEncryptedWeighingNo;
-            SlipQrRenderer.Render(this, nameof(QrImage), plain, QrBoxDip);
+            var encryptedWeighingNo = (DataContext as WeighmentSlipData)?.QrEncryptedWeighingNo;
+            SlipQrRenderer.Render(this, nameof(QrImage), encryptedWeighingNo, QrBoxDip);
 
             if (this.FindControl<Image>("QrImage") is { } qr)
                 qr.IsVisible = qr.Source != null;
