@@ -27,9 +27,8 @@ internal static class SlipQrRenderer
             // The module count includes the quiet zone, so the drawn border is part of the fitted
             // size.
             var pixelsPerModule = SlipQr.PixelsPerModule(data.ModuleMatrix.Count, targetDevicePx);
-            var qr = new PngByteQRCode(data);
             // Whole pixels per module keep module edges sharp when upscaled.
-            var raster = qr.GetGraphic(pixelsPerModule, drawQuietZones: true);
+            var raster = new PngByteQRCode(data).GetGraphic(pixelsPerModule, drawQuietZones: true);
             using var ms = new MemoryStream(raster);
             image.Source = new Bitmap(ms);
         }

@@ -41,8 +41,7 @@ public partial class WeighSlipControl : UserControl
             using var qrData = generator.CreateQrCode(data.WeighingNumber, QRCodeGenerator.ECCLevel.M);
             // Module size is chosen from the matrix width so the bitmap fills the fixed QR box.
             var pixelsPerModule = SlipQr.PixelsPerModule(qrData.ModuleMatrix.Count, SlipQr.BoxDevicePx);
-            var qr = new PngByteQRCode(qrData);
-            var bytes = qr.GetGraphic(pixelsPerModule: pixelsPerModule, drawQuietZones: true);
+            var bytes = new PngByteQRCode(qrData).GetGraphic(pixelsPerModule: pixelsPerModule, drawQuietZones: true);
             using var stream = new MemoryStream(bytes);
             qrImage.Source = new global::Avalonia.Media.Imaging.Bitmap(stream);
         }

@@ -174,8 +174,7 @@ public sealed class AvaloniaSlipPrinter : IPrinter
             // DeliveryNoteTextLayout's sizes and the margins worked out at 100 per inch.
             g.PageUnit = GraphicsUnit.Display;   // hundredths of an inch
 
-            var area = PrintableHundredths(e);
-            var (availWidth, availHeight) = area;
+            var (availWidth, availHeight) = PrintableHundredths(e);
 
             // When the driver refuses Landscape the whole page arrives portrait. Turning
             // the art by a quarter-turn restores the shape the layout was built for.
