@@ -556,7 +556,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
                 Name = "PwdBox",
                 [Grid.ColumnProperty] = 1,
                 Classes = { "field" },
-                PasswordChar = '●',
+                PasswordChar = MaskChar,
                 Watermark = "Password",
                 Margin = new Thickness(0)
             };
@@ -565,7 +565,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.AvaloniaUI.Views.Shell
             EyeIcon = new TextBlock
             {
                 Name = "EyeIcon",
-                Text = "\uE7B3",
+                Text = EyeShow,
                 FontFamily = new FontFamily(IconFont),
                 FontSize = 18,
                 Foreground = Hex("#9CA3AF"),

@@ -41,7 +41,7 @@ public partial class ShellWindow : Window
         if (RootScale is null) return;
         // With no ShellViewModel as DataContext the admin percentage falls back to 100, so only
         // the fit-to-window factor applies.
-        var pct = (DataContext as ShellViewModel)?.UiScalePercent ?? 100;
+        var pct = (DataContext as ShellViewModel)?.UiScalePercent ?? Common.Config.UiScale.DefaultPercent;
         var factor = Common.Config.UiScale.FactorFor(ClientSize.Width, ClientSize.Height, pct);
         // Within 0.001 of 1 the transform is cleared rather than set to an identity scale, so an
         // unscaled window does no transform work; otherwise a new ScaleTransform replaces the old
