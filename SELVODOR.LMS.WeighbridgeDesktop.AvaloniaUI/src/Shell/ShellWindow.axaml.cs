@@ -27,7 +27,7 @@ public partial class ShellWindow : Window
     }
 
     /// <summary>
-    /// S2a admin knob. The shell content is rendered inside a LayoutTransformControl
+    /// Applies the administrator's UI-scale setting. The shell content is rendered inside a LayoutTransformControl
     /// scaled by the factor that FITS this window — authored at 1280×800, so the
     /// displayed layout never changes — times the admin's tablet-mode percentage.
     /// Re-applied on open, every resize and every DPI change, so the pixel size
