@@ -125,7 +125,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection
             // identity chain has no SessionExpiryHandler.
             services.AddRefitClient<IIdentityRefitClient>(refitSettings)
                 .ConfigureHttpClient(c => c.BaseAddress = ApiBaseAddress(configuration))
-                .ConfigurePrimaryHttpMessageHandler(CreateCompressingHandler)
+                .ConfigurePrimaryHttpMessageHandler(CreateDecompressingHandler)
                 .SetHandlerLifetime(Timeout.InfiniteTimeSpan)
                 .AddHttpMessageHandler<CorrelationIdHandler>()
                 .AddHttpMessageHandler<BearerTokenHandler>();
@@ -135,7 +135,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection
 
             services.AddRefitClient<IWeighbridgeRefitClient>(refitSettings)
                 .ConfigureHttpClient(c => c.BaseAddress = ApiBaseAddress(configuration))
-                .ConfigurePrimaryHttpMessageHandler(CreateCompressingHandler)
+                .ConfigurePrimaryHttpMessageHandler(CreateDecompressingHandler)
                 .SetHandlerLifetime(Timeout.InfiniteTimeSpan)
                 .AddHttpMessageHandler<SessionExpiryHandler>()
                 .AddHttpMessageHandler<CorrelationIdHandler>()
@@ -199,10 +199,10 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection
                 {
                     return new NullPrinterRouter();
                 }
-                // Each router is keyed by its line id. The casts give the tuple the element types
+                // Each router is keyed by its line id. The cast gives the tuple the element types
                 // the composite expects.
                 return new CompositePrinterRouter(configs
-                    .Select(config => ((Guid?)config.LineId, (IPrinterRouter)new PrinterRouter(config, printerFactory, logFactory.CreateLogger<PrinterRouter>(), companyName)))
+                    .Select(config => (config.LineId, (IPrinterRouter)new PrinterRouter(config, printerFactory, logFactory.CreateLogger<PrinterRouter>(), companyName)))
                     .ToList());
             });
 
@@ -247,7 +247,7 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.DependencyInjection
         /// are never rotated, so this is the only point where a changed API host address gets
         /// resolved again.
         /// </summary>
-        private static HttpMessageHandler CreateCompressingHandler()
+        private static HttpMessageHandler CreateDecompressingHandler()
         {
             return new SocketsHttpHandler
             {

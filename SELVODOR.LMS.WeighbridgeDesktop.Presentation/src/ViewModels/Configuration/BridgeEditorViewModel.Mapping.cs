@@ -4,9 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using SELVODOR.LMS.WeighbridgeDesktop.Common.Config;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Dtos;
 using SELVODOR.LMS.WeighbridgeDesktop.Core.Contracts.Requests;
-using PrintRoutingCfg = SELVODOR.LMS.WeighbridgeDesktop.Common.Config.PrintRoutingConfig;
-using PrintRoutingRuleCfg =
-    SELVODOR.LMS.WeighbridgeDesktop.Common.Config.PrintRoutingRule;
 
 namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Configuration;
 
@@ -235,7 +232,7 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
             MaxRetry = PlateMaxRetry,
         },
         Printers = Printers.Select(p => p.ToConfig()).ToList(),
-        PrintRouting = new PrintRoutingCfg
+        PrintRouting = new PrintRoutingConfig
         {
             Rules = PrintRoutingRules.Select(r => r.ToConfig()).ToList(),
         },

@@ -854,9 +854,9 @@ public sealed partial class ConfigurationViewModel : ObservableObject, INavigati
         {
             // This replaces the whole file with these three parts. Unlike PersistBridges, it keeps
             // no other keys.
-            var document = new SettingsDocument<List<BridgeConfig>, Holder<string>, AppSettings>(
+            var document = new SettingsDocument<List<BridgeConfig>, ApiSection<string>, AppSettings>(
                 BridgeEditors.Select(b => b.ToConfig()).ToList(),
-                new Holder<string>(ApiBaseUrl),
+                new ApiSection<string>(ApiBaseUrl),
                 CurrentAppSettings());
             Directory.CreateDirectory(Path.GetDirectoryName(UserSettingsPath)!);
             File.WriteAllText(UserSettingsPath, JsonSerializer.Serialize(document, FileSerializerOptions));

@@ -7,4 +7,4 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Configuration;
 public sealed record SettingsDocument<TBridges, TApi, TApp>(TBridges Bridges, TApi ApiSettings, TApp AppSettings);
 
 /// <summary>The API section of the settings file: its one value, the server base URL.</summary>
-public sealed record Holder<T>(T BaseUrl);
+public sealed record ApiSection<T>(T BaseUrl);
