@@ -400,10 +400,9 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Presentation.ViewModels.Weighment
         /// </summary>
         private async Task<bool> ReleaseGatePassAsync(EntryPassLoadDto dto)
         {
-            var gate = _gateArea;
             // A manual stage choice pins the lane. With an auto-detected stage, the lane comes
             // from the gate area alone.
-            var lane = TruckLooseGate.CrossingAt(gate, IsWeighStageManual ? WeighStage : null);
+            var lane = TruckLooseGate.CrossingAt(_gateArea, IsWeighStageManual ? WeighStage : null);
             if (!TruckLooseGate.OpensOnScan(dto.GatePassOnlyAt, dto.TruckSecondInAt, lane))
             {
                 return false;

@@ -113,7 +113,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             // A null term is sent as empty. Any failure gives an empty suggestion list instead of
             // an error.
             var cities = await _api.SearchCitiesAsync(term ?? string.Empty, ct);
-            return cities.Select(c => (object)c.Display).ToList();
+            return cities.Select(c => c.Display).ToList();
         }
         catch (Exception ex)
         {
@@ -167,11 +167,11 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
     private static List<string>? CollectBoxValues(ObservableCollection<OtpEntry> boxes)
     {
-        var sup = new List<string>();
+        var values = new List<string>();
         // Blank boxes are skipped, so the entered digits close up. With nothing entered the result
         // is null rather than an empty list.
-        foreach (var d in boxes) { if (!string.IsNullOrWhiteSpace(d.Value)) sup.Add(d.Value.Trim()); }
-        return sup.Count > 0 ? sup : null;
+        foreach (var d in boxes) { if (!string.IsNullOrWhiteSpace(d.Value)) values.Add(d.Value.Trim()); }
+        return values.Count > 0 ? values : null;
     }
 
     // ─── Layout ───────────────────────────────────────────────────────────

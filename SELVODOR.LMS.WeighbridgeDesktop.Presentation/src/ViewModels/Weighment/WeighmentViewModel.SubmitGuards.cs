@@ -250,7 +250,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             return false;
         }
 
-        // GateFor only yields AreaA or Out, and AreaA was handled above for mismatches, so
+        // GateFor only yields In or Out, and In was handled above for mismatches, so
         // anything else is WB OUT.
         var what = belongsAt == GateArea.In ? "WB IN" : "WB OUT";
         var way = belongsAt == GateArea.In
@@ -260,7 +260,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         StatusMessage = $"{dto.EntryPassCode} is due {what} — {BridgeName} is a {_gateArea} lane";
         IsStatusError = true;
 
-        var send = await _notification.ShowConfirmAsync(
+        var weighHere = await _notification.ShowConfirmAsync(
             $"This entry pass {way}, so its next weighing is {what}.\n\n" +
             $"{BridgeName} is a Gate {_gateArea} lane, so taking it here records {what} against " +
             "this lane — and its slip prints here too." +
@@ -271,7 +271,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
         // The confirm button is "Weigh in/out here", so true means the operator keeps the truck at
         // this lane and the caller continues.
-        if (send)
+        if (weighHere)
         {
             StatusMessage = $"{what} taken at {BridgeName} — a Gate {_gateArea} lane";
             IsStatusError = false;
@@ -308,7 +308,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
             return true;
         }
 
-        var packaging = (SelectedPackaging ?? default)!;
+        var packaging = SelectedPackaging!;
         _notification.ShowError(
             $"Netto {netto:N0} kg is over the packaging allowance.\n\n" +
             $"{Amount:N0} × {packaging.Name} ({packaging.Multiplier:N0} kg) = {ExpectedWeightKg:N0} kg\n" +
@@ -666,7 +666,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 return await _api.CheckTareHistoryAsync(
                     plate, excludeWeighingId: ActiveTransactionId);
             }
-            catch (Exception ex) when (attempt < 3 && TareHistoryRetryPolicy.ShouldRetry(ex))
+            catch (Exception ex) when (attempt < TareHistoryRetryPolicy.MaxAttempts && TareHistoryRetryPolicy.ShouldRetry(ex))
             {
                 await Task.Delay(TareHistoryRetryPolicy.DelayBefore(attempt));
             }

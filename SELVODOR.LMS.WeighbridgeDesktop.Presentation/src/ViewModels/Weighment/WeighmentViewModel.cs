@@ -368,7 +368,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         // Alignment counts as active only when a sensor section exists and its mode is not
         // Disabled. Otherwise the sensor id stays empty, which turns off both the status stream
         // and the server refresh.
-        var alignmentActive = bridgeConfig.AlignmentSensor is { } al && mode != AlignmentSensorMode.None;
+        var alignmentActive = bridgeConfig.AlignmentSensor is not null && mode != AlignmentSensorMode.None;
         _lmsSensorId = alignmentActive
             ? WbmsSensorUrl.ResolveSensorId(
                 bridgeConfig.AlignmentSensor?.DeviceId,
