@@ -35,14 +35,14 @@ public static class RefDocShareCalculator
             return;
         }
 
-        var remaining = new decimal[items.Count];
+        var shares = new decimal[items.Count];
         decimal needed = netto;
         // Filled in list order; once netto is covered, later items take zero.
         for (int i = 0; i < items.Count && needed > 0; i++)
         {
-            decimal rem = items[i].RemainingQty > 0 ? items[i].RemainingQty : 0;
-            decimal taken = System.Math.Min(rem, needed);
-            remaining[i] = taken;
+            decimal available = items[i].RemainingQty > 0 ? items[i].RemainingQty : 0;
+            decimal taken = System.Math.Min(available, needed);
+            shares[i] = taken;
             needed -= taken;
         }
 
@@ -50,7 +50,7 @@ public static class RefDocShareCalculator
         {
             // Weight beyond all remaining quantities goes to the last item, even past its
             // remaining quantity.
-            remaining[remaining.Length - 1] += needed;
+            shares[shares.Length - 1] += needed;
         }
 
         int bagsLeft = totalBags;
@@ -58,12 +58,12 @@ public static class RefDocShareCalculator
         {
             // Bags are a floored proportional share, and the last item takes the rest so the total
             // matches. For example, netto 100 split 60/40 with 7 bags gives 4 then 3.
-            int item_bags = i == items.Count - 1 ? bagsLeft : (int)System.Math.Floor(totalBags * (remaining[i] / netto));
-            if (item_bags < 0) item_bags = 0;
-            bagsLeft -= item_bags;
+            int itemBags = i == items.Count - 1 ? bagsLeft : (int)System.Math.Floor(totalBags * (shares[i] / netto));
+            if (itemBags < 0) itemBags = 0;
+            bagsLeft -= itemBags;
 
-            items[i].TakeQty = remaining[i];
-            items[i].TotalBags = item_bags;
+            items[i].TakeQty = shares[i];
+            items[i].TotalBags = itemBags;
         }
     }
 }

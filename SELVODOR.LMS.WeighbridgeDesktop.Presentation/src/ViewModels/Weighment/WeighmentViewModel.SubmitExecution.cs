@@ -20,11 +20,11 @@ public sealed partial class WeighmentViewModel : ObservableObject
     /// <summary>
     /// Submits the weighing for the current mode: WB IN opens the transaction, WB OUT
     /// completes its second weigh on the same transaction. Returns two flags:
-    /// StopSubmitFlash is set once the OUT leg has been saved; the second flag is set
+    /// OutLegSaved is set once the OUT leg has been saved; the second flag is set
     /// when that OUT leg was held as Temporary. A WB IN, a blocked guard or a failure
     /// returns both as false.
     /// </summary>
-    private async Task<(bool StopSubmitFlash, bool SlipReady)> ExecuteSubmitAsync(decimal capturedWeight, SlipWeights weights)
+    private async Task<(bool OutLegSaved, bool HeldAsTemporary)> ExecuteSubmitAsync(decimal capturedWeight, SlipWeights weights)
     {
         // Packaging tolerance is checked first.
         if (!EnsureWithinPackagingTolerance())
@@ -71,7 +71,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         // The busy flag is raised only after all the guards have passed. A guard that blocks never
         // shows the submitting state.
         IsSubmitting = true;
-        var stopSubmitFlash = false;
+        var outLegSaved = false;
         var willHold = false;
         try
         {
@@ -88,9 +88,9 @@ public sealed partial class WeighmentViewModel : ObservableObject
 
                 // The request is built inside a factory rather than once, so each attempt made by
                 // the allocation-limit handling reads the current form state.
-                var wsResult = await SubmitWeighInAnsweringAllocationLimitAsync(() =>
+                var weighInResult = await SubmitWeighInAnsweringAllocationLimitAsync(() =>
                 {
-                    var req = new WeighInSubmitRequest
+                    return new WeighInSubmitRequest
                     {
                         WeighingId = ActiveTransactionId ?? Guid.Empty,
                         EntryPassCode = pendingCode ?? EntryPassCode,
@@ -111,22 +111,21 @@ public sealed partial class WeighmentViewModel : ObservableObject
                         PackagingName = string.IsNullOrWhiteSpace(Packaging) ? null : Packaging,
                         PackagingAmount = Amount > 0 ? Amount : null,
                     };
-                    return req;
                 });
 
                 // Only a pending first-weigh code triggers adoption and stamping. Without one, the
                 // transaction id and number already on the view model stay as they are.
                 if (pendingCode is not null)
                 {
-                    AdoptOpenedWeighing(wsResult);
+                    AdoptOpenedWeighing(weighInResult);
                     StampWeighingDetailsAsync(pendingCode);
                 }
 
                 // The API's number is preferred. If it comes back null or empty, the number
                 // already held on the form is shown instead.
-                var weighingNumber = string.IsNullOrEmpty(wsResult.WeighingNumber)
+                var weighingNumber = string.IsNullOrEmpty(weighInResult.WeighingNumber)
                     ? WeighingNumber
-                    : wsResult.WeighingNumber;
+                    : weighInResult.WeighingNumber;
 
                 RecordActivity(ActivityKind.WeighIn,
                     $"WB IN recorded as {weighingNumber}.{PlateSourceNote()}", weightKg: capturedWeight);
@@ -187,12 +186,12 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 };
                 // The transaction id is forced non-null. This branch runs only after WB IN has
                 // been submitted, which is when the id is expected to be set.
-                var wsSecondResult = await _api.CompleteSecondWeighAsync(secondReq);
+                var secondWeighResult = await _api.CompleteSecondWeighAsync(secondReq);
 
-                _loyaltyQrEligible = wsSecondResult.LoyaltyQrEligible;
+                _loyaltyQrEligible = secondWeighResult.LoyaltyQrEligible;
                 // Set as soon as the OUT leg is saved, before the gate and the messages. A later
                 // gate failure still reports the leg as saved.
-                stopSubmitFlash = true;
+                outLegSaved = true;
 
                 // Held only when Temporary is ticked and this submit is neither releasing the
                 // out-leg nor finishing an adjustment. Either of those overrides Temporary, so the
@@ -208,7 +207,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
                 // A second-weigh result can leave the transaction open for another weighing. That
                 // branch is checked before the Temporary hold, so a released-to-load truck always
                 // gets the gate, even when Temporary is ticked.
-                if (wsSecondResult?.AwaitingSecondWeighing == true)
+                if (secondWeighResult?.AwaitingSecondWeighing == true)
                 {
                     StatusMessage = $"Released to load — {WeighingNumber} returns for its loaded weighing";
                     IsStatusError = false;
@@ -258,7 +257,7 @@ public sealed partial class WeighmentViewModel : ObservableObject
         }
         // The WB IN path leaves both flags false. So does an exception, because the catch swallows
         // it and only shows the message.
-        return (stopSubmitFlash, willHold);
+        return (outLegSaved, willHold);
     }
 
 }
