@@ -73,7 +73,7 @@ public sealed partial class ActivityViewModel : ObservableObject, INavigationAwa
     {
         get
         {
-            var count = Items.Count switch
+            var summary = Items.Count switch
             {
                 0 => "No events in this range.",
                 1 => "1 event.",
@@ -81,7 +81,7 @@ public sealed partial class ActivityViewModel : ObservableObject, INavigationAwa
             };
 
             // Say plainly it is not the shared record.
-            return IsLocalOnly ? count + " Showing this PC only — the weighbridge service could not be reached." : count;
+            return IsLocalOnly ? summary + " Showing this PC only — the weighbridge service could not be reached." : summary;
         }
     }
     [ObservableProperty]

@@ -249,10 +249,10 @@ public sealed partial class HistoryViewModel : ObservableObject, INavigationAwar
 
         while (rows.Count < MaxRows)
         {
-            // The filters are the same as the on-screen search, including the end-of-day DataTo,
+            // The filters are the same as the on-screen search, including DateToEndOfDay,
             // warehouse and gate area, so the file holds what the search would page through.
             var result = await _api.GetHistoryAsync(page, FetchPageSize,
-                DateFrom, DataTo,
+                DateFrom, DateToEndOfDay,
                 string.IsNullOrWhiteSpace(Keyword) ? null : Keyword,
                 mode,
                 _session.WarehouseCode,
@@ -579,7 +579,7 @@ public sealed partial class HistoryViewModel : ObservableObject, INavigationAwar
             // Scoped to the session's warehouse and the gate area this PC serves.
             var result = await _api.GetHistoryAsync(page, PageSize,
                 DateFrom,
-                DataTo,
+                DateToEndOfDay,
                 string.IsNullOrWhiteSpace(Keyword) ? null : Keyword,
                 mode,
                 _session.WarehouseCode,
@@ -690,5 +690,5 @@ public sealed partial class HistoryViewModel : ObservableObject, INavigationAwar
     /// <summary>
     /// End of the "date to" day, inclusive (23:59:59).
     /// </summary>
-    private DateTime? DataTo => DateTo is null ? null : DateTo.Value.Date.AddDays(1).AddSeconds(-1);
+    private DateTime? DateToEndOfDay => DateTo is null ? null : DateTo.Value.Date.AddDays(1).AddSeconds(-1);
 }

@@ -210,8 +210,8 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
         if (string.IsNullOrEmpty(term)) return true;
         // This is a case-insensitive substring match on the trimmed term. A null field never
         // matches, and an empty term matches every item.
-        bool hl(string? value) => value is not null && value.Contains(term, StringComparison.OrdinalIgnoreCase);
-        return hl(item.ContainerNo) || hl(item.TruckPlate) || hl(item.EntryPassCode) || hl(item.CargoOwner) || hl(item.ItemProduct);
+        bool FieldMatches(string? value) => value is not null && value.Contains(term, StringComparison.OrdinalIgnoreCase);
+        return FieldMatches(item.ContainerNo) || FieldMatches(item.TruckPlate) || FieldMatches(item.EntryPassCode) || FieldMatches(item.CargoOwner) || FieldMatches(item.ItemProduct);
     }
 
     /// <summary>
@@ -512,7 +512,7 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
                 Phase2CombinedAt = isFinal ? printedAt : null
             };
 
-            var ctx = new WeighmentSlipData
+            var slip = new WeighmentSlipData
             {
                 Stage = PrintStage.WbOut,
                 WeighingLine = SelectedBridge?.BridgeName ?? string.Empty,
@@ -529,23 +529,23 @@ public sealed partial class WeighOutViewModel : ObservableObject, INavigationAwa
                 Detach = detach
             };
 
-            var printed = await _printer.RouteAsync(ctx, docType);
+            var printed = await _printer.RouteAsync(slip, docType);
             // Zero printed means no output at all. This is only logged, with the reason told apart
             // by whether a routing rule matched.
             if (printed == 0)
                 _logger.LogWarning(
                     "Detach slip produced no output for {DocType} — {Reason}.",
                     docType,
-                    _printer.HasRuleFor(ctx)
+                    _printer.HasRuleFor(slip)
                         ? "the rule matched but every printer in it failed"
                         : "no print routing rule matched");
         }
-        catch (Exception pex)
+        catch (Exception ex)
         {
             // The operator is warned that the weighing is saved, because a reprint is needed
             // rather than a resubmit.
-            _logger.LogError(pex, "Failed to print detach slip {DocType}", docType);
-            _notification.ShowWarning("Weighing saved, but printing failed: " + pex.Message);
+            _logger.LogError(ex, "Failed to print detach slip {DocType}", docType);
+            _notification.ShowWarning("Weighing saved, but printing failed: " + ex.Message);
         }
     }
 }

@@ -409,7 +409,7 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
     }
 
     /// <summary>
-    /// SearchableAutoComplete callback — queries the backend per keystroke so the
+    /// AutoCompleteBox AsyncPopulator — queries the backend per keystroke so the
     /// dropdown finds service documents outside the initially-loaded set. Also
     /// refreshes that collection with the fresh result set, which the existing
     /// dropdown bindings read from.
@@ -440,7 +440,7 @@ public sealed partial class WeighingServiceViewModel : ObservableObject
     }
 
     /// <summary>
-    /// SearchableAutoComplete callback — hits the backend per keystroke with the
+    /// AutoCompleteBox AsyncPopulator — hits the backend per keystroke with the
     /// partial plate number the operator typed, so the dropdown narrows as you type.
     /// Also refreshes the Trucks collection with the fresh result set so selecting an
     /// option from the dropdown works unchanged.
