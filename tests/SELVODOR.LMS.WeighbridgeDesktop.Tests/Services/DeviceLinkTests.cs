@@ -31,13 +31,15 @@ public class DeviceLinkTests
             await Task.Delay(200);
             await SendAsync(first, "90kg\r\n");
             await Until(() => readings.Count == 2, "two readings");
+            // The last reading before the scale hangs up has no terminator: it is held, then read when the link closes.
+            await SendAsync(first, "ST,GS,+0001500kg");
         }
         // The scale hung up: the reader reports the drop, zeroes the weight and dials again at once.
         using var second = await AcceptAsync(scale);
         await SendAsync(second, "ST,GS,+0002000kg\r\n");
-        await Until(() => readings.Count == 4, "the reading after the redial");
+        await Until(() => readings.Count == 5, "the reading after the redial");
 
-        Assert.Equal([(1000m, false), (1390m, true), (0m, false), (2000m, true)], readings);
+        Assert.Equal([(1000m, false), (1390m, true), (1500m, true), (0m, false), (2000m, true)], readings);
         Assert.Equal([true, false, true], links);
     }
 
