@@ -8,9 +8,9 @@ namespace SELVODOR.LMS.WeighbridgeDesktop.Services.Hardware;
 /// stream.
 /// </summary>
 /// <remarks>
-/// A line containing the OK token marks the truck aligned, a line containing
-/// the not-OK token marks it not aligned, and any other line leaves the state
-/// as it is. A dropped scale link clears the aligned state.
+/// A line containing the not-OK token marks the truck not aligned, any other
+/// line containing the OK token marks it aligned, and any other line leaves the
+/// state as it is. A dropped scale link clears the aligned state.
 /// </remarks>
 public sealed class ScaleTokenLineSensorReader : ILineSensorReader
 {
@@ -75,8 +75,10 @@ public sealed class ScaleTokenLineSensorReader : ILineSensorReader
 
     private void OnRawLine(object? sender, string line)
     {
-        // Ordinal, case-insensitive match on the configured tokens.
-        if (line.Contains(_okToken, StringComparison.OrdinalIgnoreCase))
+        // Ordinal, case-insensitive match on the configured tokens. A line with the not-OK token is
+        // never read as aligned, even where that token contains the OK one ("OK" / "NOT OK").
+        if (line.Contains(_okToken, StringComparison.OrdinalIgnoreCase)
+            && !line.Contains(_notOkToken, StringComparison.OrdinalIgnoreCase))
         {
             SetCentered(true, line);
             return;

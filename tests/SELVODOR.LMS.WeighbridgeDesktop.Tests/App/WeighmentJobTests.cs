@@ -240,16 +240,20 @@ public class WeighmentJobTests
     [Fact]
     public async Task J11_the_scale_tokens_say_whether_the_truck_is_centred_and_capture_waits_for_it()
     {
-        await using var yard = await Yard.StartAsync(configure: b => b.AlignmentSensor = new() { Mode = AlignmentSensorMode.SerialToken });
+        // The not-aligned token holds the aligned one: its line still reads not centred.
+        await using var yard = await Yard.StartAsync(configure: b => (b.AlignmentSensor, b.ScaleAlignOkToken, b.ScaleAlignNotOkToken) =
+            (new() { Mode = AlignmentSensorMode.SerialToken }, "ALIGNED", "NOT ALIGNED"));
         await yard.LoadAsync("EP-IN-001", 25000);
-        yard.Scale.SendLine("Status SNo");
+        yard.Scale.SendLine("ALIGNED");
+        await Until(() => yard.Lane.ShowCentered, "centred");
+        yard.Scale.SendLine("NOT ALIGNED");
         await Until(() => yard.Lane.ShowNotCentered, "not centred");
 
         await yard.Lane.CaptureWeightCommand.ExecuteAsync(null);
         Assert.True(yard.Said("Truck not centered on platform"));
         Assert.Equal(0, yard.Lane.FullWeightKg);
 
-        yard.Scale.SendLine("Status SYes");
+        yard.Scale.SendLine("ALIGNED");
         await Until(() => yard.Lane.ShowCentered, "centred");
         await yard.Lane.CaptureWeightCommand.ExecuteAsync(null);
         Assert.Equal(25000, yard.Lane.FullWeightKg);
