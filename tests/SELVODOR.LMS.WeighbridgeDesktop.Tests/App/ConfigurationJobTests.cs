@@ -195,6 +195,11 @@ public class ConfigurationJobTests
         Assert.Equal((DeviceHealth.Healthy, $"Scanner reachable at 127.0.0.1:{scanner.Port}."), (line.ScannerCheckHealth, line.ScannerCheckStatus));
         Assert.Equal((DeviceHealth.Healthy, $"{host.BaseUrl}/api/v1/com/stabilitystatus answered: aligned."), (line.SensorCheckHealth, line.SensorCheckStatus));
         Assert.Contains("GET /api/weighbridge/Sensor/get-by-sensor-id/WH01-IN-L01?warehouseCode=WH01", host.Requests);
+
+        // Scale tokens with the REST fallback: the result stands in the scale card, the REST card being hidden.
+        line.AlignmentMode = AlignmentSensorMode.SerialTokenOrRestApi;
+        await line.CheckDevicesCommand.ExecuteAsync(null);
+        Assert.Equal((true, false), (line.ShowSensorCheckInScaleCard, line.ShowSensorCheckInSensorCard));
     }
 
     [Fact]

@@ -262,10 +262,10 @@ public sealed partial class BridgeEditorViewModel : ObservableObject
     public bool HasSensorCheck => !string.IsNullOrEmpty(SensorCheckStatus);
 
     /// <summary>
-    /// Sensor result shown under Scale — only when the sensor is read from scale tokens.
+    /// Sensor result shown under Scale — on the scale-token modes, the REST fallback included.
     /// </summary>
     public bool ShowSensorCheckInScaleCard =>
-        HasSensorCheck && AlignmentMode == AlignmentSensorMode.SerialToken;
+        HasSensorCheck && ScaleIncludesAlignmentSensor;
 
     /// <summary>Sensor result in its own card when the sensor is read over REST.</summary>
     public bool ShowSensorCheckInSensorCard => HasSensorCheck && IsAlignmentSensorSectionVisible;
